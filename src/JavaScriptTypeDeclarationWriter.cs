@@ -1,6 +1,7 @@
 using System.CodeDom.Compiler;
 using cil2as.Configuration;
 using cil2as.Decompiler;
+using cil2as.Extensions;
 using ICSharpCode.NRefactory.CSharp;
 
 namespace cil2as

@@ -33,6 +33,14 @@ namespace cil2as.Extensions
             }
         }
 
+        /// <summary>
+        /// The old one-argument form of AcceptVisitor, for visitors that take a data argument.
+        /// </summary>
+        public static S AcceptVisitor<T, S>(this AstNode node, IAstVisitor<T, S> visitor)
+        {
+            return node.AcceptVisitor(visitor, default(T));
+        }
+
         public static T WithTypeInformation<T>(this T node, TypeReference inferredType) where T : AstNode
         {
             return node.WithAnnotation(new TypeInformation(inferredType));

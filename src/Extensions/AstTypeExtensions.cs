@@ -69,6 +69,11 @@ namespace cil2as.Extensions
             return typeReference;
         }
 
+        public static Expression ValueOf(this AstType enumType, Expression value)
+        {
+            return EnumMemberReferenceBuilder.ValueOf(enumType, value);
+        }
+
         public static TypeReference OptionalTypeReference(this AstType type)
         {
             return type.Annotation<TypeReference>();

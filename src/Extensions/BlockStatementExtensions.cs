@@ -36,5 +36,15 @@ namespace cil2as.Extensions
             block.AddRange(statements);
             return block;
         }
+
+        public static void AddRange(this BlockStatement block, IEnumerable<Statement> statements)
+        {
+            foreach (var statement in statements) block.Add(statement);
+        }
+
+        public static void AddAssignment(this BlockStatement block, Expression left, Expression right)
+        {
+            block.Add(new AssignmentExpression(left, right));
+        }
     }
 }

@@ -6,14 +6,6 @@ namespace cil2as.Extensions
 {
     public static class EnumerableExtensions
     {
-        /// <summary>
-        /// Lazy: the prefix comes first, and items is enumerated only when the result is.
-        /// </summary>
-        public static IEnumerable<T> Prepend<T>(this IEnumerable<T> items, T prefix)
-        {
-            return new[]{prefix}.Concat(items);
-        }
-
         public static string CommaSeparatedListOf<T>(this IEnumerable<T> items, Func<T, string> selector)
         {
             return items.Select(selector).CommaSeparatedList();

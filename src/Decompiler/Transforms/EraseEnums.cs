@@ -250,7 +250,7 @@ namespace cil2as.Decompiler.Transforms
                              .ToArray();
 
             foreach (var field in fieldDeclarations)
-                typeDeclaration.AddChild(field, TypeDeclaration.MemberRole);
+                typeDeclaration.AddChild(field, Roles.TypeMemberRole);
 
             var additionalMembers = new AttributedNode[]
             {
@@ -301,7 +301,7 @@ namespace cil2as.Decompiler.Transforms
             };
 
             foreach (var member in additionalMembers)
-                typeDeclaration.AddChild(member, TypeDeclaration.MemberRole);
+                typeDeclaration.AddChild(member, Roles.TypeMemberRole);
         }
 
         private static Statement ReturnEnumValueFrom(TypeDeclaration typeDeclaration, Expression expression)

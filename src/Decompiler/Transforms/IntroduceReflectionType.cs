@@ -45,7 +45,7 @@ namespace cil2as.Decompiler.Transforms
 			var metadataInitializer =
 				new ObjectLiteralExpression(from a in metadata select new NamedArgumentExpression
 				{
-					Identifier = a.OriginalName,
+					Name = a.OriginalName,
 					Expression =
 						a.Methods.Count > 1
 							? ListLiteralWith(a.Methods.Select(m => m.Declaration.Name))

@@ -1,0 +1,32 @@
+using System;
+using System.Collections.Generic;
+using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.NRefactory.PatternMatching;
+
+namespace cil2as.Decompiler.Ast
+{
+	public class DeleteExpression : Expression
+	{
+		public Expression Expression { get; set; }
+
+		public override void AcceptVisitor(IAstVisitor visitor)
+		{
+			throw new NotImplementedException();
+		}
+
+		public override T AcceptVisitor<T>(IAstVisitor<T> visitor)
+		{
+			throw new NotImplementedException();
+		}
+
+		public override S AcceptVisitor<T, S>(IAstVisitor<T, S> visitor, T data)
+		{
+			throw new NotImplementedException();
+		}
+
+		protected override bool DoMatch(AstNode other, Match match)
+		{
+			throw new NotImplementedException();
+		}
+	}
+}

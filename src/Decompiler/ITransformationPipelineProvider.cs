@@ -1,0 +1,9 @@
+using ICSharpCode.Decompiler.Ast.Transforms;
+
+namespace cil2as.Decompiler
+{
+	public interface ITransformationPipelineProvider
+	{
+		IAstTransform[] ActivateTransformationPipeline();
+	}
+}

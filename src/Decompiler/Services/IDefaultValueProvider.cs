@@ -1,0 +1,6 @@
+namespace cil2as.Decompiler.Services
+{
+	public interface IDefaultValueProvider
+	{
+	}
+}

@@ -1,0 +1,11 @@
+using ICSharpCode.NRefactory.CSharp;
+
+namespace cil2as.Decompiler.Transforms
+{
+	/// <summary>
+	/// TODO
+	/// </summary>
+	public class ApplyMemberMappings : DepthFirstAstTransform
+	{
+	}
+}

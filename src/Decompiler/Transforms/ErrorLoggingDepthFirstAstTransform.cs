@@ -1,0 +1,6 @@
+namespace cil2as.Decompiler.Transforms
+{
+	public class ErrorLoggingDepthFirstAstTransform : DepthFirstAstTransform
+	{
+	}
+}
