@@ -1,13 +1,28 @@
-using System;
 using System.CodeDom.Compiler;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using cil2as.Decompiler.Ast;
+using cil2as.Decompiler.Core;
 using ICSharpCode.NRefactory.CSharp;
 
 namespace cil2as.Decompiler
 {
-	public class EcmaScriptOutputVisitor : CodeGenerator, IAstVisitor<object, object>
+	/// <summary>
+	/// Prints a syntax tree in the syntax that ActionScript 3 and JavaScript share. Declared types
+	/// go through WriteDeclaredType, so each language decides whether it writes them. Nodes that the
+	/// pipeline should have erased (goto, lock, properties, ...) throw a not-supported error, which
+	/// fails their type. Parentheses come from operator precedence, so a transform may nest
+	/// expressions without adding parenthesized nodes.
+	/// </summary>
+	public class EcmaScriptOutputVisitor : CodeGenerator, IAstVisitor<object, object>, RawTextExpression.Visitor,
+		ObjectLiteralExpression.Visitor, ListLiteralExpression.Visitor, InExpression.Visitor, DeleteExpression.Visitor
 	{
+		const int Assignment = 3, Conditional = 4, Relational = 12, Unary = 17, Postfix = 18, Primary = 20;
+
 		protected EcmaScriptOutputVisitor(IndentedTextWriter writer) : base(writer)
 		{
 		}
@@ -16,9 +31,17 @@ namespace cil2as.Decompiler
 		{
 		}
 
+		/// <summary>
+		/// An expression whose operator binds looser than its place in the parent requires is
+		/// written in parentheses.
+		/// </summary>
 		protected void Visit(AstNode node)
 		{
+			var expression = node as Expression;
+			var parenthesize = expression != null && PrecedenceOf(expression) < RequiredPrecedenceOf(expression);
+			if (parenthesize) Write("(");
 			node.AcceptVisitor(this, null);
+			if (parenthesize) Write(")");
 		}
 
 		protected void Visit<T>(AstNodeCollection<T> nodes) where T : AstNode
@@ -33,22 +56,29 @@ namespace cil2as.Decompiler
 
 		protected void WriteBlockOf(IEnumerable<AstNode> nodes, bool newLine)
 		{
-			throw new NotImplementedException();
+			BeginBlock();
+			foreach (var node in nodes) Visit(node);
+			EndBlock(newLine);
 		}
 
 		protected void WriteVariable(VariableInitializer variable, AstType type)
 		{
-			throw new NotImplementedException();
+			WriteDeclaration("var ", variable.Name, type);
+			WriteInitializer(variable);
 		}
 
 		protected void WriteDeclaration(string keyword, string name, AstType type)
 		{
-			throw new NotImplementedException();
+			Write(keyword);
+			Write(name);
+			WriteDeclaredType(type);
 		}
 
 		protected void WriteInitializer(VariableInitializer variable)
 		{
-			throw new NotImplementedException();
+			if (variable.Initializer.IsNull) return;
+			Write(" = ");
+			Visit(variable.Initializer);
 		}
 
 		protected void WriteCommaSeparatedListOf(IEnumerable<AstNode> nodes)
@@ -63,586 +93,1005 @@ namespace cil2as.Decompiler
 
 		protected virtual void WriteMethodDeclaration(MethodDeclaration methodDeclaration)
 		{
-			throw new NotImplementedException();
+			WriteLine();
+			Write("function " + methodDeclaration.Name);
+			WriteParenthesizedCommaSeparatedListOf(methodDeclaration.Parameters);
+			WriteDeclaredType(methodDeclaration.ReturnType);
+			Write(" ");
+			Visit(methodDeclaration.Body);
 		}
 
 		protected virtual void WriteDeclaredType(AstType type)
 		{
 		}
 
+		static int PrecedenceOf(Expression expression)
+		{
+			var unary = expression as UnaryOperatorExpression;
+			if (unary != null)
+				return unary.Operator == UnaryOperatorType.PostIncrement || unary.Operator == UnaryOperatorType.PostDecrement ? Postfix : Unary;
+			var binary = expression as BinaryOperatorExpression;
+			if (binary != null) return PrecedenceOf(binary.Operator);
+			if (expression is DeleteExpression || IsNegativeNumber(expression)) return Unary;
+			if (expression is IsExpression || expression is AsExpression || expression is InExpression) return Relational;
+			if (expression is ConditionalExpression) return Conditional;
+			if (expression is AssignmentExpression || expression is AnonymousMethodExpression) return Assignment;
+			return Primary;
+		}
+
+		static int PrecedenceOf(BinaryOperatorType op)
+		{
+			switch (op)
+			{
+				case BinaryOperatorType.Multiply:
+				case BinaryOperatorType.Divide:
+				case BinaryOperatorType.Modulus: return 15;
+				case BinaryOperatorType.Add:
+				case BinaryOperatorType.Subtract: return 14;
+				case BinaryOperatorType.ShiftLeft:
+				case BinaryOperatorType.ShiftRight: return 13;
+				case BinaryOperatorType.Equality:
+				case BinaryOperatorType.InEquality: return 11;
+				case BinaryOperatorType.BitwiseAnd: return 10;
+				case BinaryOperatorType.ExclusiveOr: return 9;
+				case BinaryOperatorType.BitwiseOr: return 8;
+				case BinaryOperatorType.ConditionalAnd: return 7;
+				case BinaryOperatorType.ConditionalOr: return 6;
+				case BinaryOperatorType.NullCoalescing: return 5;
+				default: return Relational;
+			}
+		}
+
+		/// <summary>
+		/// Binary operators associate to the left, so a right operand of the same precedence keeps
+		/// its parentheses: a - (b - c).
+		/// </summary>
+		static int RequiredPrecedenceOf(Expression expression)
+		{
+			var parent = expression.Parent;
+			var role = expression.Role;
+			if (role == Roles.TargetExpression || parent is RawTextExpression) return Primary;
+			if (parent is BinaryOperatorExpression || parent is InExpression)
+				return PrecedenceOf((Expression) parent) + (role == BinaryOperatorExpression.RightRole ? 1 : 0);
+			if (parent is UnaryOperatorExpression || parent is DeleteExpression) return PrecedenceOf((Expression) parent);
+			if (parent is AssignmentExpression) return role == AssignmentExpression.LeftRole ? Postfix : Assignment;
+			if (parent is ConditionalExpression) return role == Roles.Condition ? Conditional + 1 : Conditional;
+			if (parent is IsExpression || parent is AsExpression) return Relational;
+			return 0;
+		}
+
+		static bool IsNegativeNumber(Expression expression)
+		{
+			var primitive = expression as PrimitiveExpression;
+			return primitive != null && Literal(primitive.Value).StartsWith("-");
+		}
+
+		static string Literal(object value)
+		{
+			if (value == null) return "null";
+			if (value is bool) return (bool) value ? "true" : "false";
+			if (value is string) return Quote((string) value);
+			// ActionScript has no character type: a char is its character code.
+			if (value is char) return ((int) (char) value).ToString(CultureInfo.InvariantCulture);
+			if (value is double) return ((double) value).ToString("R", CultureInfo.InvariantCulture);
+			if (value is float) return ((float) value).ToString("R", CultureInfo.InvariantCulture);
+			return string.Format(CultureInfo.InvariantCulture, "{0}", value);
+		}
+
+		/// <summary>
+		/// Everything outside printable ASCII is escaped, so the text survives any file encoding
+		/// and JavaScript's line separators (U+2028, U+2029) cannot end the literal.
+		/// </summary>
+		static string Quote(string text)
+		{
+			var result = new StringBuilder("\"");
+			foreach (var c in text)
+			{
+				switch (c)
+				{
+					case '"': result.Append("\\\""); break;
+					case '\\': result.Append("\\\\"); break;
+					case '\n': result.Append("\\n"); break;
+					case '\r': result.Append("\\r"); break;
+					case '\t': result.Append("\\t"); break;
+					default:
+						if (c < ' ' || c > '~') result.AppendFormat("\\u{0:x4}", (int) c);
+						else result.Append(c);
+						break;
+				}
+			}
+			return result.Append('"').ToString();
+		}
+
+		/// <summary>
+		/// A statement body always gets braces; with a continuation (" else", " while (") the
+		/// closing brace is followed by it on the same line.
+		/// </summary>
+		void WriteBody(Statement body, string continuation = null)
+		{
+			Write(" ");
+			BeginBlock();
+			var block = body as BlockStatement;
+			if (block != null) Visit(block.Statements);
+			else Visit(body);
+			if (continuation == null)
+			{
+				EndBlock();
+				return;
+			}
+			Dedent();
+			Write("}" + continuation);
+		}
+
+		/// <summary>
+		/// The initializer and iterator statements of a for loop, without their semicolons.
+		/// </summary>
+		void WriteInline(IEnumerable<Statement> statements)
+		{
+			var declaration = statements.OfType<VariableDeclarationStatement>().SingleOrDefault();
+			if (declaration == null)
+			{
+				WriteCommaSeparatedListOf(statements.Cast<ExpressionStatement>().Select(s => s.Expression));
+				return;
+			}
+			Write("var ");
+			WriteCommaSeparatedListOf(declaration.Variables, v =>
+			{
+				WriteDeclaration("", v.Name, declaration.Type);
+				WriteInitializer(v);
+			});
+		}
+
+		void WriteCall(string open, IEnumerable<AstNode> arguments, string close)
+		{
+			Write(open);
+			WriteCommaSeparatedListOf(arguments);
+			Write(close);
+		}
+
+		static object Unsupported(AstNode node)
+		{
+			throw Errors.NotSupported(node);
+		}
+
 		public virtual object VisitAnonymousMethodExpression(AnonymousMethodExpression anonymousMethodExpression, object data)
 		{
-			throw new NotImplementedException();
+			Write("function ");
+			WriteParenthesizedCommaSeparatedListOf(anonymousMethodExpression.Parameters);
+			// The return type, when a transform has given one, is an AstType annotation.
+			var returnType = anonymousMethodExpression.Annotation<AstType>();
+			if (returnType != null) WriteDeclaredType(returnType);
+			Write(" ");
+			BeginBlock();
+			Visit(anonymousMethodExpression.Body.Statements);
+			Dedent();
+			Write("}");
+			return null;
 		}
 
 		public virtual object VisitUndocumentedExpression(UndocumentedExpression undocumentedExpression, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(undocumentedExpression);
 		}
 
 		public virtual object VisitArrayCreateExpression(ArrayCreateExpression arrayCreateExpression, object data)
 		{
-			throw new NotImplementedException();
+			if (!arrayCreateExpression.Initializer.IsNull) Visit(arrayCreateExpression.Initializer);
+			else WriteCall("new Array(", arrayCreateExpression.Arguments, ")");
+			return null;
 		}
 
 		public virtual object VisitArrayInitializerExpression(ArrayInitializerExpression arrayInitializerExpression, object data)
 		{
-			throw new NotImplementedException();
+			WriteCall("[", arrayInitializerExpression.Elements, "]");
+			return null;
 		}
 
 		public virtual object VisitAsExpression(AsExpression asExpression, object data)
 		{
-			throw new NotImplementedException();
+			Visit(asExpression.Expression);
+			Write(" as ");
+			WriteType(asExpression.Type);
+			return null;
 		}
 
 		public virtual object VisitAssignmentExpression(AssignmentExpression assignmentExpression, object data)
 		{
-			throw new NotImplementedException();
+			Visit(assignmentExpression.Left);
+			Write(" " + AssignmentExpression.GetOperatorRole(assignmentExpression.Operator).Token + " ");
+			Visit(assignmentExpression.Right);
+			return null;
 		}
 
 		public virtual object VisitBaseReferenceExpression(BaseReferenceExpression baseReferenceExpression, object data)
 		{
-			throw new NotImplementedException();
+			Write("super");
+			return null;
 		}
 
 		public virtual object VisitBinaryOperatorExpression(BinaryOperatorExpression binaryOperatorExpression, object data)
 		{
-			throw new NotImplementedException();
+			Visit(binaryOperatorExpression.Left);
+			Write(" " + BinaryOperatorExpression.GetOperatorRole(binaryOperatorExpression.Operator).Token + " ");
+			Visit(binaryOperatorExpression.Right);
+			return null;
 		}
 
+		/// <summary>
+		/// A cast is a call of the type, T(x): ActionScript converts or throws, as a C# cast does.
+		/// </summary>
 		public virtual object VisitCastExpression(CastExpression castExpression, object data)
 		{
-			throw new NotImplementedException();
+			WriteType(castExpression.Type);
+			Write("(");
+			Visit(castExpression.Expression);
+			Write(")");
+			return null;
 		}
 
 		public virtual object VisitCheckedExpression(CheckedExpression checkedExpression, object data)
 		{
-			throw new NotImplementedException();
+			Visit(checkedExpression.Expression);
+			return null;
 		}
 
 		public virtual object VisitConditionalExpression(ConditionalExpression conditionalExpression, object data)
 		{
-			throw new NotImplementedException();
+			Visit(conditionalExpression.Condition);
+			Write(" ? ");
+			Visit(conditionalExpression.TrueExpression);
+			Write(" : ");
+			Visit(conditionalExpression.FalseExpression);
+			return null;
 		}
 
 		public virtual object VisitDefaultValueExpression(DefaultValueExpression defaultValueExpression, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(defaultValueExpression);
 		}
 
 		public virtual object VisitDirectionExpression(DirectionExpression directionExpression, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(directionExpression);
 		}
 
 		public virtual object VisitIdentifierExpression(IdentifierExpression identifierExpression, object data)
 		{
-			throw new NotImplementedException();
+			Write(identifierExpression.Identifier);
+			return null;
 		}
 
 		public virtual object VisitIndexerExpression(IndexerExpression indexerExpression, object data)
 		{
-			throw new NotImplementedException();
+			Visit(indexerExpression.Target);
+			WriteCall("[", indexerExpression.Arguments, "]");
+			return null;
 		}
 
 		public virtual object VisitInvocationExpression(InvocationExpression invocationExpression, object data)
 		{
-			throw new NotImplementedException();
+			Visit(invocationExpression.Target);
+			WriteCall("(", invocationExpression.Arguments, ")");
+			return null;
 		}
 
 		public virtual object VisitIsExpression(IsExpression isExpression, object data)
 		{
-			throw new NotImplementedException();
+			Visit(isExpression.Expression);
+			Write(" is ");
+			WriteType(isExpression.Type);
+			return null;
 		}
 
 		public virtual object VisitLambdaExpression(LambdaExpression lambdaExpression, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(lambdaExpression);
 		}
 
 		public virtual object VisitMemberReferenceExpression(MemberReferenceExpression memberReferenceExpression, object data)
 		{
-			throw new NotImplementedException();
+			Visit(memberReferenceExpression.Target);
+			Write("." + memberReferenceExpression.MemberName);
+			return null;
 		}
 
+		/// <summary>
+		/// A name that is no identifier (an explicit interface member's dotted name) is quoted.
+		/// </summary>
 		public virtual object VisitNamedArgumentExpression(NamedArgumentExpression namedArgumentExpression, object data)
 		{
-			throw new NotImplementedException();
+			var name = namedArgumentExpression.Name;
+			Write(Regex.IsMatch(name, @"^[A-Za-z_$][\w$]*$") ? name : Quote(name));
+			Write(": ");
+			Visit(namedArgumentExpression.Expression);
+			return null;
 		}
 
 		public virtual object VisitNamedExpression(NamedExpression namedExpression, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(namedExpression);
 		}
 
 		public virtual object VisitNullReferenceExpression(NullReferenceExpression nullReferenceExpression, object data)
 		{
-			throw new NotImplementedException();
+			Write("null");
+			return null;
 		}
 
 		public virtual object VisitObjectCreateExpression(ObjectCreateExpression objectCreateExpression, object data)
 		{
-			throw new NotImplementedException();
+			if (!objectCreateExpression.Initializer.IsNull) return Unsupported(objectCreateExpression);
+			Write("new ");
+			WriteType(objectCreateExpression.Type);
+			WriteCall("(", objectCreateExpression.Arguments, ")");
+			return null;
 		}
 
 		public virtual object VisitAnonymousTypeCreateExpression(AnonymousTypeCreateExpression anonymousTypeCreateExpression, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(anonymousTypeCreateExpression);
 		}
 
 		public virtual object VisitParenthesizedExpression(ParenthesizedExpression parenthesizedExpression, object data)
 		{
-			throw new NotImplementedException();
+			Write("(");
+			Visit(parenthesizedExpression.Expression);
+			Write(")");
+			return null;
 		}
 
 		public virtual object VisitPointerReferenceExpression(PointerReferenceExpression pointerReferenceExpression, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(pointerReferenceExpression);
 		}
 
 		public virtual object VisitPrimitiveExpression(PrimitiveExpression primitiveExpression, object data)
 		{
-			throw new NotImplementedException();
+			Write(Literal(primitiveExpression.Value));
+			return null;
 		}
 
 		public virtual object VisitSizeOfExpression(SizeOfExpression sizeOfExpression, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(sizeOfExpression);
 		}
 
 		public virtual object VisitStackAllocExpression(StackAllocExpression stackAllocExpression, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(stackAllocExpression);
 		}
 
 		public virtual object VisitThisReferenceExpression(ThisReferenceExpression thisReferenceExpression, object data)
 		{
-			throw new NotImplementedException();
+			Write("this");
+			return null;
 		}
 
+		/// <summary>
+		/// The type's name is its class object in both languages.
+		/// </summary>
 		public virtual object VisitTypeOfExpression(TypeOfExpression typeOfExpression, object data)
 		{
-			throw new NotImplementedException();
+			WriteType(typeOfExpression.Type);
+			return null;
 		}
 
 		public virtual object VisitTypeReferenceExpression(TypeReferenceExpression typeReferenceExpression, object data)
 		{
-			throw new NotImplementedException();
+			WriteType(typeReferenceExpression.Type);
+			return null;
 		}
 
+		/// <summary>
+		/// A space keeps "- -x" from reading as a decrement.
+		/// </summary>
 		public virtual object VisitUnaryOperatorExpression(UnaryOperatorExpression unaryOperatorExpression, object data)
 		{
-			throw new NotImplementedException();
+			var op = unaryOperatorExpression.Operator;
+			var token = UnaryOperatorExpression.GetOperatorRole(op).Token;
+			if (op == UnaryOperatorType.PostIncrement || op == UnaryOperatorType.PostDecrement)
+			{
+				Visit(unaryOperatorExpression.Expression);
+				Write(token);
+				return null;
+			}
+			if (op == UnaryOperatorType.Dereference || op == UnaryOperatorType.AddressOf || op == UnaryOperatorType.Await)
+				return Unsupported(unaryOperatorExpression);
+			Write(token);
+			var operand = unaryOperatorExpression.Expression;
+			if ((op == UnaryOperatorType.Minus || op == UnaryOperatorType.Plus) && (PrecedenceOf(operand) == Unary)) Write(" ");
+			Visit(operand);
+			return null;
 		}
 
 		public virtual object VisitUncheckedExpression(UncheckedExpression uncheckedExpression, object data)
 		{
-			throw new NotImplementedException();
+			Visit(uncheckedExpression.Expression);
+			return null;
 		}
 
 		public virtual object VisitQueryExpression(QueryExpression queryExpression, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(queryExpression);
 		}
 
 		public virtual object VisitQueryContinuationClause(QueryContinuationClause queryContinuationClause, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(queryContinuationClause);
 		}
 
 		public virtual object VisitQueryFromClause(QueryFromClause queryFromClause, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(queryFromClause);
 		}
 
 		public virtual object VisitQueryLetClause(QueryLetClause queryLetClause, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(queryLetClause);
 		}
 
 		public virtual object VisitQueryWhereClause(QueryWhereClause queryWhereClause, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(queryWhereClause);
 		}
 
 		public virtual object VisitQueryJoinClause(QueryJoinClause queryJoinClause, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(queryJoinClause);
 		}
 
 		public virtual object VisitQueryOrderClause(QueryOrderClause queryOrderClause, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(queryOrderClause);
 		}
 
 		public virtual object VisitQueryOrdering(QueryOrdering queryOrdering, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(queryOrdering);
 		}
 
 		public virtual object VisitQuerySelectClause(QuerySelectClause querySelectClause, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(querySelectClause);
 		}
 
 		public virtual object VisitQueryGroupClause(QueryGroupClause queryGroupClause, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(queryGroupClause);
 		}
 
-		public virtual object VisitAttribute(ICSharpCode.NRefactory.CSharp.Attribute attribute, object data)
+		public virtual object VisitAttribute(Attribute attribute, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(attribute);
 		}
 
 		public virtual object VisitAttributeSection(AttributeSection attributeSection, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(attributeSection);
 		}
 
 		public virtual object VisitDelegateDeclaration(DelegateDeclaration delegateDeclaration, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(delegateDeclaration);
 		}
 
+		/// <summary>
+		/// The global namespace is the unnamed package.
+		/// </summary>
 		public virtual object VisitNamespaceDeclaration(NamespaceDeclaration namespaceDeclaration, object data)
 		{
-			throw new NotImplementedException();
+			Write(string.IsNullOrEmpty(namespaceDeclaration.Name) ? "package " : "package " + namespaceDeclaration.Name + " ");
+			WriteBlockOf(namespaceDeclaration.Members, true);
+			return null;
 		}
 
 		public virtual object VisitTypeDeclaration(TypeDeclaration typeDeclaration, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(typeDeclaration);
 		}
 
 		public virtual object VisitUsingAliasDeclaration(UsingAliasDeclaration usingAliasDeclaration, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(usingAliasDeclaration);
 		}
 
 		public virtual object VisitUsingDeclaration(UsingDeclaration usingDeclaration, object data)
 		{
-			throw new NotImplementedException();
+			WriteLine("import {0};", usingDeclaration.Namespace);
+			return null;
 		}
 
 		public virtual object VisitExternAliasDeclaration(ExternAliasDeclaration externAliasDeclaration, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(externAliasDeclaration);
 		}
 
 		public virtual object VisitBlockStatement(BlockStatement blockStatement, object data)
 		{
-			throw new NotImplementedException();
+			WriteBlockOf(blockStatement.Statements, true);
+			return null;
 		}
 
 		public virtual object VisitBreakStatement(BreakStatement breakStatement, object data)
 		{
-			throw new NotImplementedException();
+			WriteLine("break;");
+			return null;
 		}
 
 		public virtual object VisitCheckedStatement(CheckedStatement checkedStatement, object data)
 		{
-			throw new NotImplementedException();
+			Visit(checkedStatement.Body);
+			return null;
 		}
 
 		public virtual object VisitContinueStatement(ContinueStatement continueStatement, object data)
 		{
-			throw new NotImplementedException();
+			WriteLine("continue;");
+			return null;
 		}
 
 		public virtual object VisitDoWhileStatement(DoWhileStatement doWhileStatement, object data)
 		{
-			throw new NotImplementedException();
+			Write("do");
+			WriteBody(doWhileStatement.EmbeddedStatement, " while (");
+			Visit(doWhileStatement.Condition);
+			WriteLine(");");
+			return null;
 		}
 
 		public virtual object VisitEmptyStatement(EmptyStatement emptyStatement, object data)
 		{
-			throw new NotImplementedException();
+			WriteLine(";");
+			return null;
 		}
 
 		public virtual object VisitExpressionStatement(ExpressionStatement expressionStatement, object data)
 		{
-			throw new NotImplementedException();
+			Visit(expressionStatement.Expression);
+			WriteLine(";");
+			return null;
 		}
 
 		public virtual object VisitFixedStatement(FixedStatement fixedStatement, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(fixedStatement);
 		}
 
 		public virtual object VisitForeachStatement(ForeachStatement foreachStatement, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(foreachStatement);
 		}
 
 		public virtual object VisitForStatement(ForStatement forStatement, object data)
 		{
-			throw new NotImplementedException();
+			Write("for (");
+			WriteInline(forStatement.Initializers);
+			Write("; ");
+			if (!forStatement.Condition.IsNull) Visit(forStatement.Condition);
+			Write("; ");
+			WriteInline(forStatement.Iterators);
+			Write(")");
+			WriteBody(forStatement.EmbeddedStatement);
+			return null;
 		}
 
 		public virtual object VisitGotoCaseStatement(GotoCaseStatement gotoCaseStatement, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(gotoCaseStatement);
 		}
 
 		public virtual object VisitGotoDefaultStatement(GotoDefaultStatement gotoDefaultStatement, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(gotoDefaultStatement);
 		}
 
 		public virtual object VisitGotoStatement(GotoStatement gotoStatement, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(gotoStatement);
 		}
 
 		public virtual object VisitIfElseStatement(IfElseStatement ifElseStatement, object data)
 		{
-			throw new NotImplementedException();
+			Write("if (");
+			Visit(ifElseStatement.Condition);
+			Write(")");
+			var falseStatement = ifElseStatement.FalseStatement;
+			if (falseStatement.IsNull)
+			{
+				WriteBody(ifElseStatement.TrueStatement);
+				return null;
+			}
+			WriteBody(ifElseStatement.TrueStatement, " else");
+			if (falseStatement is IfElseStatement)
+			{
+				Write(" ");
+				Visit(falseStatement);
+			}
+			else WriteBody(falseStatement);
+			return null;
 		}
 
 		public virtual object VisitLabelStatement(LabelStatement labelStatement, object data)
 		{
-			throw new NotImplementedException();
+			WriteLine(labelStatement.Label + ":");
+			return null;
 		}
 
 		public virtual object VisitLockStatement(LockStatement lockStatement, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(lockStatement);
 		}
 
 		public virtual object VisitReturnStatement(ReturnStatement returnStatement, object data)
 		{
-			throw new NotImplementedException();
+			Write("return");
+			if (!returnStatement.Expression.IsNull)
+			{
+				Write(" ");
+				Visit(returnStatement.Expression);
+			}
+			WriteLine(";");
+			return null;
 		}
 
 		public virtual object VisitSwitchStatement(SwitchStatement switchStatement, object data)
 		{
-			throw new NotImplementedException();
+			Write("switch (");
+			Visit(switchStatement.Expression);
+			Write(") ");
+			WriteBlockOf(switchStatement.SwitchSections, true);
+			return null;
 		}
 
 		public virtual object VisitSwitchSection(SwitchSection switchSection, object data)
 		{
-			throw new NotImplementedException();
+			Visit(switchSection.CaseLabels);
+			Indent();
+			Visit(switchSection.Statements);
+			Dedent();
+			return null;
 		}
 
 		public virtual object VisitCaseLabel(CaseLabel caseLabel, object data)
 		{
-			throw new NotImplementedException();
+			if (caseLabel.Expression.IsNull) WriteLine("default:");
+			else
+			{
+				Write("case ");
+				Visit(caseLabel.Expression);
+				WriteLine(":");
+			}
+			return null;
 		}
 
+		/// <summary>
+		/// A rethrow ("throw;") throws the variable of its catch clause.
+		/// </summary>
 		public virtual object VisitThrowStatement(ThrowStatement throwStatement, object data)
 		{
-			throw new NotImplementedException();
+			Write("throw ");
+			if (throwStatement.Expression.IsNull) Write(CatchVariableOf(throwStatement.Ancestors.OfType<CatchClause>().First()));
+			else Visit(throwStatement.Expression);
+			WriteLine(";");
+			return null;
+		}
+
+		static string CatchVariableOf(CatchClause catchClause)
+		{
+			return string.IsNullOrEmpty(catchClause.VariableName) ? "$e" : catchClause.VariableName;
 		}
 
 		public virtual object VisitTryCatchStatement(TryCatchStatement tryCatchStatement, object data)
 		{
-			throw new NotImplementedException();
+			Write("try");
+			WriteBody(tryCatchStatement.TryBlock, "");
+			foreach (var catchClause in tryCatchStatement.CatchClauses) Visit(catchClause);
+			if (!tryCatchStatement.FinallyBlock.IsNull)
+			{
+				Write(" finally");
+				WriteBody(tryCatchStatement.FinallyBlock, "");
+			}
+			WriteLine();
+			return null;
 		}
 
+		/// <summary>
+		/// ActionScript and JavaScript need a variable in every catch; an untyped one catches all.
+		/// </summary>
 		public virtual object VisitCatchClause(CatchClause catchClause, object data)
 		{
-			throw new NotImplementedException();
+			Write(" catch (" + CatchVariableOf(catchClause));
+			if (!catchClause.Type.IsNull) WriteDeclaredType(catchClause.Type);
+			Write(")");
+			WriteBody(catchClause.Body, "");
+			return null;
 		}
 
 		public virtual object VisitUncheckedStatement(UncheckedStatement uncheckedStatement, object data)
 		{
-			throw new NotImplementedException();
+			Visit(uncheckedStatement.Body);
+			return null;
 		}
 
 		public virtual object VisitUnsafeStatement(UnsafeStatement unsafeStatement, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(unsafeStatement);
 		}
 
 		public virtual object VisitUsingStatement(UsingStatement usingStatement, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(usingStatement);
 		}
 
 		public virtual object VisitVariableDeclarationStatement(VariableDeclarationStatement variableDeclarationStatement, object data)
 		{
-			throw new NotImplementedException();
+			foreach (var variable in variableDeclarationStatement.Variables)
+			{
+				WriteVariable(variable, variableDeclarationStatement.Type);
+				WriteLine(";");
+			}
+			return null;
 		}
 
 		public virtual object VisitWhileStatement(WhileStatement whileStatement, object data)
 		{
-			throw new NotImplementedException();
+			Write("while (");
+			Visit(whileStatement.Condition);
+			Write(")");
+			WriteBody(whileStatement.EmbeddedStatement);
+			return null;
 		}
 
 		public virtual object VisitYieldBreakStatement(YieldBreakStatement yieldBreakStatement, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(yieldBreakStatement);
 		}
 
 		public virtual object VisitYieldReturnStatement(YieldReturnStatement yieldReturnStatement, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(yieldReturnStatement);
 		}
 
 		public virtual object VisitAccessor(Accessor accessor, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(accessor);
 		}
 
+		/// <summary>
+		/// ActionScript constructors are public and have no return type; the base or this
+		/// constructor call becomes the body's first statement.
+		/// </summary>
 		public virtual object VisitConstructorDeclaration(ConstructorDeclaration constructorDeclaration, object data)
 		{
-			throw new NotImplementedException();
+			if (constructorDeclaration.HasModifier(Modifiers.Static)) return Unsupported(constructorDeclaration);
+			WriteLine();
+			Write("public function " + constructorDeclaration.Name);
+			WriteParenthesizedCommaSeparatedListOf(constructorDeclaration.Parameters);
+			Write(" ");
+			BeginBlock();
+			if (!constructorDeclaration.Initializer.IsNull) Visit(constructorDeclaration.Initializer);
+			Visit(constructorDeclaration.Body.Statements);
+			EndBlock();
+			return null;
 		}
 
 		public virtual object VisitConstructorInitializer(ConstructorInitializer constructorInitializer, object data)
 		{
-			throw new NotImplementedException();
+			if (constructorInitializer.ConstructorInitializerType != ConstructorInitializerType.Base) return Unsupported(constructorInitializer);
+			WriteCall("super(", constructorInitializer.Arguments, ")");
+			WriteLine(";");
+			return null;
 		}
 
 		public virtual object VisitDestructorDeclaration(DestructorDeclaration destructorDeclaration, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(destructorDeclaration);
 		}
 
 		public virtual object VisitEnumMemberDeclaration(EnumMemberDeclaration enumMemberDeclaration, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(enumMemberDeclaration);
 		}
 
 		public virtual object VisitEventDeclaration(EventDeclaration eventDeclaration, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(eventDeclaration);
 		}
 
 		public virtual object VisitCustomEventDeclaration(CustomEventDeclaration customEventDeclaration, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(customEventDeclaration);
 		}
 
 		public virtual object VisitFieldDeclaration(FieldDeclaration fieldDeclaration, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(fieldDeclaration);
 		}
 
 		public virtual object VisitIndexerDeclaration(IndexerDeclaration indexerDeclaration, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(indexerDeclaration);
 		}
 
 		public virtual object VisitMethodDeclaration(MethodDeclaration methodDeclaration, object data)
 		{
-			throw new NotImplementedException();
+			WriteMethodDeclaration(methodDeclaration);
+			return null;
 		}
 
 		public virtual object VisitOperatorDeclaration(OperatorDeclaration operatorDeclaration, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(operatorDeclaration);
 		}
 
 		public virtual object VisitParameterDeclaration(ParameterDeclaration parameterDeclaration, object data)
 		{
-			throw new NotImplementedException();
+			WriteDeclaration("", parameterDeclaration.Name, parameterDeclaration.Type);
+			if (parameterDeclaration.DefaultExpression.IsNull) return null;
+			Write(" = ");
+			Visit(parameterDeclaration.DefaultExpression);
+			return null;
 		}
 
 		public virtual object VisitPropertyDeclaration(PropertyDeclaration propertyDeclaration, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(propertyDeclaration);
 		}
 
 		public virtual object VisitVariableInitializer(VariableInitializer variableInitializer, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(variableInitializer);
 		}
 
 		public virtual object VisitFixedFieldDeclaration(FixedFieldDeclaration fixedFieldDeclaration, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(fixedFieldDeclaration);
 		}
 
 		public virtual object VisitFixedVariableInitializer(FixedVariableInitializer fixedVariableInitializer, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(fixedVariableInitializer);
 		}
 
 		public virtual object VisitSyntaxTree(SyntaxTree syntaxTree, object data)
 		{
-			throw new NotImplementedException();
+			Visit(syntaxTree.Members);
+			return null;
 		}
 
+		/// <summary>
+		/// Type arguments use ActionScript's Vector.&lt;T&gt; form.
+		/// </summary>
 		public virtual object VisitSimpleType(SimpleType simpleType, object data)
 		{
-			throw new NotImplementedException();
+			Write(simpleType.Identifier);
+			WriteTypeArguments(simpleType.TypeArguments);
+			return null;
+		}
+
+		void WriteTypeArguments(AstNodeCollection<AstType> typeArguments)
+		{
+			if (typeArguments.Count > 0) WriteCall(".<", typeArguments, ">");
 		}
 
 		public virtual object VisitMemberType(MemberType memberType, object data)
 		{
-			throw new NotImplementedException();
+			WriteType(memberType.Target);
+			Write("." + memberType.MemberName);
+			WriteTypeArguments(memberType.TypeArguments);
+			return null;
 		}
 
 		public virtual object VisitComposedType(ComposedType composedType, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(composedType);
 		}
 
 		public virtual object VisitArraySpecifier(ArraySpecifier arraySpecifier, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(arraySpecifier);
 		}
 
 		public virtual object VisitPrimitiveType(PrimitiveType primitiveType, object data)
 		{
-			throw new NotImplementedException();
+			Write(primitiveType.Keyword);
+			return null;
 		}
 
 		public virtual object VisitComment(Comment comment, object data)
 		{
-			throw new NotImplementedException();
+			return null;
 		}
 
 		public virtual object VisitNewLine(NewLineNode newLineNode, object data)
 		{
-			throw new NotImplementedException();
+			return null;
 		}
 
 		public virtual object VisitWhitespace(WhitespaceNode whitespaceNode, object data)
 		{
-			throw new NotImplementedException();
+			return null;
 		}
 
 		public virtual object VisitText(TextNode textNode, object data)
 		{
-			throw new NotImplementedException();
+			return null;
 		}
 
 		public virtual object VisitPreProcessorDirective(PreProcessorDirective preProcessorDirective, object data)
 		{
-			throw new NotImplementedException();
+			return null;
 		}
 
 		public virtual object VisitDocumentationReference(DocumentationReference documentationReference, object data)
 		{
-			throw new NotImplementedException();
+			return null;
 		}
 
 		public virtual object VisitTypeParameterDeclaration(TypeParameterDeclaration typeParameterDeclaration, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(typeParameterDeclaration);
 		}
 
 		public virtual object VisitConstraint(Constraint constraint, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(constraint);
 		}
 
 		public virtual object VisitCSharpTokenNode(CSharpTokenNode cSharpTokenNode, object data)
 		{
-			throw new NotImplementedException();
+			return null;
 		}
 
 		public virtual object VisitIdentifier(Identifier identifier, object data)
 		{
-			throw new NotImplementedException();
+			Write(identifier.Name);
+			return null;
 		}
 
 		public virtual object VisitPatternPlaceholder(AstNode placeholder, ICSharpCode.NRefactory.PatternMatching.Pattern pattern, object data)
 		{
-			throw new NotImplementedException();
+			return Unsupported(placeholder);
+		}
+
+		/// <summary>
+		/// Each {n} in the text is replaced by the n-th argument; other braces stay as written.
+		/// </summary>
+		public virtual void VisitRawTextExpression(RawTextExpression rawTextExpression)
+		{
+			var text = rawTextExpression.Text;
+			var arguments = rawTextExpression.Arguments.ToList();
+			var start = 0;
+			foreach (Match hole in Regex.Matches(text, @"\{(\d+)\}"))
+			{
+				Write(text.Substring(start, hole.Index - start));
+				Visit(arguments[int.Parse(hole.Groups[1].Value)]);
+				start = hole.Index + hole.Length;
+			}
+			Write(text.Substring(start));
+		}
+
+		public virtual void VisitObjectLiteralExpression(ObjectLiteralExpression objectLiteralExpression)
+		{
+			WriteCall("{", objectLiteralExpression.Members, "}");
+		}
+
+		public virtual void VisitListLiteralExpression(ListLiteralExpression listLiteralExpression)
+		{
+			WriteCall("[", listLiteralExpression.Items, "]");
+		}
+
+		public virtual void VisitInExpression(InExpression inExpression)
+		{
+			Visit(inExpression.Left);
+			Write(" in ");
+			Visit(inExpression.Right);
+		}
+
+		public virtual void VisitDeleteExpression(DeleteExpression deleteExpression)
+		{
+			Write("delete ");
+			Visit(deleteExpression.Expression);
 		}
 	}
 }

@@ -1,34 +1,61 @@
-using System;
 using System.Collections.Generic;
+using ICSharpCode.NRefactory;
 using ICSharpCode.NRefactory.CSharp;
 using ICSharpCode.NRefactory.PatternMatching;
 
 namespace cil2as.Decompiler.Ast
 {
+	/// <summary>
+	/// An object literal, {a: x, b: y}; each member is a named argument.
+	/// Visitors that implement Visitor print it; any other visitor walks its children.
+	/// </summary>
 	public class ObjectLiteralExpression : Expression
 	{
+		public interface Visitor
+		{
+			void VisitObjectLiteralExpression(ObjectLiteralExpression objectLiteralExpression);
+		}
+
+		public static readonly Role<NamedArgumentExpression> MemberRole = new Role<NamedArgumentExpression>("Member");
+
 		public ObjectLiteralExpression(IEnumerable<NamedArgumentExpression> members)
 		{
+			Members.AddRange(members);
+		}
+
+		public AstNodeCollection<NamedArgumentExpression> Members
+		{
+			get { return GetChildrenByRole(MemberRole); }
 		}
 
 		public override void AcceptVisitor(IAstVisitor visitor)
 		{
-			throw new NotImplementedException();
+			if (!Accept(visitor)) foreach (var child in Children) child.AcceptVisitor(visitor);
 		}
 
 		public override T AcceptVisitor<T>(IAstVisitor<T> visitor)
 		{
-			throw new NotImplementedException();
+			if (!Accept(visitor)) foreach (var child in Children) child.AcceptVisitor(visitor);
+			return default(T);
 		}
 
 		public override S AcceptVisitor<T, S>(IAstVisitor<T, S> visitor, T data)
 		{
-			throw new NotImplementedException();
+			if (!Accept(visitor)) foreach (var child in Children) child.AcceptVisitor(visitor, data);
+			return default(S);
+		}
+
+		bool Accept(object visitor)
+		{
+			var v = visitor as Visitor;
+			if (v != null) v.VisitObjectLiteralExpression(this);
+			return v != null;
 		}
 
 		protected override bool DoMatch(AstNode other, Match match)
 		{
-			throw new NotImplementedException();
+			var o = other as ObjectLiteralExpression;
+			return o != null && Pattern.DoMatchCollection(MemberRole, FirstChild, o.FirstChild, match);
 		}
 	}
 }

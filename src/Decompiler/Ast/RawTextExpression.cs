@@ -1,10 +1,13 @@
-using System;
 using System.Collections.Generic;
 using ICSharpCode.NRefactory.CSharp;
 using ICSharpCode.NRefactory.PatternMatching;
 
 namespace cil2as.Decompiler.Ast
 {
+	/// <summary>
+	/// Literal ActionScript text in which each {n} stands for the n-th argument expression.
+	/// Visitors that implement Visitor print it; any other visitor walks its children.
+	/// </summary>
 	public class RawTextExpression : Expression
 	{
 		public interface Visitor
@@ -13,7 +16,6 @@ namespace cil2as.Decompiler.Ast
 		}
 
 		public readonly string Text;
-		public readonly List<Expression> Arguments = new List<Expression>();
 
 		public RawTextExpression(string text, IEnumerable<Expression> arguments)
 		{
@@ -21,24 +23,39 @@ namespace cil2as.Decompiler.Ast
 			Arguments.AddRange(arguments);
 		}
 
+		public AstNodeCollection<Expression> Arguments
+		{
+			get { return GetChildrenByRole(Roles.Argument); }
+		}
+
 		public override void AcceptVisitor(IAstVisitor visitor)
 		{
-			throw new NotImplementedException();
+			if (!Accept(visitor)) foreach (var child in Children) child.AcceptVisitor(visitor);
 		}
 
 		public override T AcceptVisitor<T>(IAstVisitor<T> visitor)
 		{
-			throw new NotImplementedException();
+			if (!Accept(visitor)) foreach (var child in Children) child.AcceptVisitor(visitor);
+			return default(T);
 		}
 
 		public override S AcceptVisitor<T, S>(IAstVisitor<T, S> visitor, T data)
 		{
-			throw new NotImplementedException();
+			if (!Accept(visitor)) foreach (var child in Children) child.AcceptVisitor(visitor, data);
+			return default(S);
+		}
+
+		bool Accept(object visitor)
+		{
+			var v = visitor as Visitor;
+			if (v != null) v.VisitRawTextExpression(this);
+			return v != null;
 		}
 
 		protected override bool DoMatch(AstNode other, Match match)
 		{
-			throw new NotImplementedException();
+			var o = other as RawTextExpression;
+			return o != null && Text == o.Text && Pattern.DoMatchCollection(Roles.Argument, FirstChild, o.FirstChild, match);
 		}
 	}
 }
