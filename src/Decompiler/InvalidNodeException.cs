@@ -1,15 +1,15 @@
-using System;
 using ICSharpCode.NRefactory.CSharp;
 
 namespace cil2as.Decompiler
 {
-	public class InvalidNodeException : Exception
+	/// <summary>
+	/// The source uses a construct the converter refuses; the message says which, so the log
+	/// needs no stack trace.
+	/// </summary>
+	public class InvalidNodeException : ConversionException
 	{
-		public readonly AstNode SourceNode;
-
-		public InvalidNodeException(AstNode sourceNode, string message) : base(message)
+		public InvalidNodeException(AstNode sourceNode, string message) : base(sourceNode, message)
 		{
-			SourceNode = sourceNode;
 		}
 	}
 }
