@@ -5,9 +5,15 @@ namespace cil2as.Extensions
 {
     internal static class VariableDeclarationStatementExtensions
     {
+        /// <summary>
+        /// The declared variable's identifier, typed as the declaration's type so later transforms
+        /// (EraseArrays on an array variable) know what it holds.
+        /// </summary>
         public static Expression Reference(this VariableDeclarationStatement node)
         {
-            return new IdentifierExpression(node.VariableName());
+            var reference = new IdentifierExpression(node.VariableName());
+            var type = node.Type.OptionalTypeReference();
+            return type == null ? reference : reference.WithTypeInformation(type);
         }
 
         public static string VariableName(this VariableDeclarationStatement node)

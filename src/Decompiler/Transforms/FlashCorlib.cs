@@ -1,10 +1,16 @@
-using System;
 using Mono.Cecil;
 
 namespace cil2as.Decompiler.Transforms
 {
 	public static class FlashCorlib
 	{
-		public static bool IsASOperatorsMethod(MethodReference method) { throw new NotImplementedException(); }
+		/// <summary>
+		/// A method of the Flash corlib's ASOperators class, whose methods stand for the
+		/// ActionScript operators of the same name (in, delete).
+		/// </summary>
+		public static bool IsASOperatorsMethod(MethodReference method)
+		{
+			return method.DeclaringType.Name == "ASOperators";
+		}
 	}
 }
