@@ -23,7 +23,7 @@ namespace cil2as.Configuration
         {
             var type = member as TypeDefinition;
             // Only types are checked; methods and fields pass straight to the wrapped filter.
-            if (type != null && !_whiteList.Contains(type.FullName)) return FilteringResult.Refused("is not in the white list.");
+            if (type != null && !_whiteList.Contains(type.FullName)) return FilteringResult.Refused("it is not in the white list");
 
             return base.Filter(member);
         }
