@@ -62,6 +62,7 @@ namespace cil2as.Decompiler
                        Activate<ConvertStructs>(), // must be after PreserveValueTypeSemantics that need to know of orignal struct types
                        Activate<ImplementDeserializationSupport>(),
                        Activate<ImplementSequentialLayoutMarshalling>(),
+                       Activate<IntroduceCollectionAdapters>(), // before EraseArrays, while arguments are still typed as arrays
                        Activate<EraseArrays>(),
                        Activate<EraseDelegates>(),
                        Activate<EraseConstructors>(),

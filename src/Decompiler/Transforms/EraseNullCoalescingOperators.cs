@@ -1,11 +1,59 @@
+using System.Linq;
+using cil2as.Extensions;
 using ICSharpCode.NRefactory.CSharp;
 
 namespace cil2as.Decompiler.Transforms
 {
 	/// <summary>
-	/// TODO
+	/// ActionScript has no "??": "a ?? b" becomes "a != null ? a : b". An "a" that is not a plain
+	/// variable, literal or field read is evaluated once, into a temporary declared at the top of
+	/// the function: "($0 = a) != null ? $0 : b".
 	/// </summary>
 	public class EraseNullCoalescingOperators : DepthFirstAstTransform
 	{
+		private readonly TypeInference _typeInference;
+
+		public EraseNullCoalescingOperators(TypeInference typeInference)
+		{
+			_typeInference = typeInference;
+		}
+
+		public override object VisitBinaryOperatorExpression(BinaryOperatorExpression binaryOperatorExpression, object data)
+		{
+			base.VisitBinaryOperatorExpression(binaryOperatorExpression, data);
+			if (binaryOperatorExpression.Operator != BinaryOperatorType.NullCoalescing) return null;
+
+			var type = _typeInference.TypeOf(binaryOperatorExpression.Left);
+			var left = binaryOperatorExpression.Left.Detach();
+			Expression test = left, value = left.Clone();
+			var body = FunctionBodyOf(binaryOperatorExpression);
+			var entity = binaryOperatorExpression.EnclosingOrDefault<EntityDeclaration>();
+			if (!IsEvaluatedOnceAnyway(left) && body != null && entity != null)
+			{
+				var temp = entity.UniqueName();
+				var tempType = type != null ? ActionScriptAstNodeBuilder.AstTypeFor(type) : new PrimitiveType("Object");
+				body.InsertFirst(new VariableDeclarationStatement(tempType, temp));
+				test = new ParenthesizedExpression(temp.ToIdentifier().Assign(left));
+				value = temp.ToIdentifier();
+			}
+			var conditional = test.NotEqual(new NullReferenceExpression()).Conditional(value, binaryOperatorExpression.Right.Detach());
+			binaryOperatorExpression.ReplaceWith(conditional.WithAnnotations(binaryOperatorExpression));
+			return null;
+		}
+
+		private static bool IsEvaluatedOnceAnyway(Expression expression)
+		{
+			var member = expression as MemberReferenceExpression;
+			if (member != null) return IsEvaluatedOnceAnyway(member.Target);
+			return expression is IdentifierExpression || expression is ThisReferenceExpression || expression is BaseReferenceExpression
+				|| expression is PrimitiveExpression || expression is TypeReferenceExpression;
+		}
+
+		private static BlockStatement FunctionBodyOf(AstNode node)
+		{
+			var function = node.Ancestors.FirstOrDefault(n => n is EntityDeclaration || n is AnonymousMethodExpression || n is LambdaExpression);
+			var body = function == null ? null : function.GetChildByRole(Roles.Body);
+			return body == null || body.IsNull ? null : body;
+		}
 	}
 }

@@ -1,11 +1,27 @@
+using cil2as.Extensions;
 using ICSharpCode.NRefactory.CSharp;
+using Mono.Cecil;
 
 namespace cil2as.Decompiler.Transforms
 {
 	/// <summary>
-	/// TODO
+	/// "typeof(T)" becomes "T.$Type", the static getter of the runtime type object that
+	/// IntroduceReflectionType gives every class. A primitive keyword (typeof(int)) names its CLI
+	/// class instead (System.Int32), since the ActionScript built-in types have no such getter;
+	/// ApplyTypeMappings leaves the target of "$Type" alone.
 	/// </summary>
 	public class EraseTypeOfExpressions : DepthFirstAstTransform
 	{
+		public const string TypeGetter = "$Type";
+
+		public override object VisitTypeOfExpression(TypeOfExpression typeOfExpression, object data)
+		{
+			var type = typeOfExpression.Type.Detach();
+			var typeReference = type.OptionalTypeReference();
+			if (type is PrimitiveType && typeReference != null)
+				type = new SimpleType(typeReference.Name).WithAnnotations(type);
+			typeOfExpression.ReplaceWith(new TypeReferenceExpression(type).Member(TypeGetter).WithAnnotations(typeOfExpression));
+			return null;
+		}
 	}
 }

@@ -1,11 +1,55 @@
+using cil2as.Decompiler.Ast;
+using cil2as.Extensions;
 using ICSharpCode.NRefactory.CSharp;
+using Mono.Cecil;
 
 namespace cil2as.Decompiler.Transforms
 {
 	/// <summary>
-	/// TODO
+	/// ActionScript's bitwise operators give signed 32-bit results. On uint operands, "&amp;", "|",
+	/// "^", "&lt;&lt;" and "~" are wrapped in uint(...) so that a set top bit stays positive, and
+	/// "&gt;&gt;" becomes the unsigned shift "&gt;&gt;&gt;", which does not copy the top bit.
 	/// </summary>
 	public class PreserveBitwiseOperatorSemantics : DepthFirstAstTransform
 	{
+		private readonly TypeInference _typeInference;
+
+		public PreserveBitwiseOperatorSemantics(TypeInference typeInference)
+		{
+			_typeInference = typeInference;
+		}
+
+		public override object VisitBinaryOperatorExpression(BinaryOperatorExpression binaryOperatorExpression, object data)
+		{
+			base.VisitBinaryOperatorExpression(binaryOperatorExpression, data);
+			var @operator = binaryOperatorExpression.Operator;
+			if (@operator != BinaryOperatorType.BitwiseAnd && @operator != BinaryOperatorType.BitwiseOr && @operator != BinaryOperatorType.ExclusiveOr
+				&& @operator != BinaryOperatorType.ShiftLeft && @operator != BinaryOperatorType.ShiftRight) return null;
+
+			var type = _typeInference.TypeOf(binaryOperatorExpression) ?? _typeInference.TypeOf(binaryOperatorExpression.Left);
+			if (!IsUnsigned(type)) return null;
+			if (@operator == BinaryOperatorType.ShiftRight)
+			{
+				var operands = new[] { binaryOperatorExpression.Left.Detach(), binaryOperatorExpression.Right.Detach() };
+				binaryOperatorExpression.ReplaceWith(new RawTextExpression("({0} >>> {1})", operands).WithTypeInformation(type));
+				return null;
+			}
+			binaryOperatorExpression.ReplaceWith(e => PreserveIntegerMathSemantics.ConversionTo(type, (Expression) e));
+			return null;
+		}
+
+		public override object VisitUnaryOperatorExpression(UnaryOperatorExpression unaryOperatorExpression, object data)
+		{
+			base.VisitUnaryOperatorExpression(unaryOperatorExpression, data);
+			var type = _typeInference.TypeOf(unaryOperatorExpression.Expression);
+			if (unaryOperatorExpression.Operator == UnaryOperatorType.BitNot && IsUnsigned(type))
+				unaryOperatorExpression.ReplaceWith(e => PreserveIntegerMathSemantics.ConversionTo(type, (Expression) e));
+			return null;
+		}
+
+		private static bool IsUnsigned(TypeReference type)
+		{
+			return type != null && type.MetadataType == MetadataType.UInt32;
+		}
 	}
 }
