@@ -1,4 +1,4 @@
-using System.Linq;
+using System.Text.RegularExpressions;
 using ICSharpCode.NRefactory.CSharp;
 
 namespace cil2as.Decompiler.Transforms
@@ -7,7 +7,8 @@ namespace cil2as.Decompiler.Transforms
 	/// Compiler-generated names such as "&lt;&gt;c__DisplayClass1" or "&lt;x&gt;k__BackingField",
 	/// and names with backticks, are not ActionScript identifiers. Every identifier of the tree
 	/// (declarations and uses alike, package names and imports apart) gets each character that
-	/// ActionScript does not allow replaced by "$", so a declaration and its uses keep matching.
+	/// ActionScript does not allow replaced by "_", as ActionScriptIdentifiers does for class names,
+	/// so a declaration, its uses and the class index keep matching.
 	/// </summary>
 	public class FixIdentifiers : DepthFirstAstTransform
 	{
@@ -20,7 +21,7 @@ namespace cil2as.Decompiler.Transforms
 
 		public static string ValidIdentifierFor(string name)
 		{
-			return new string(name.Select(c => char.IsLetterOrDigit(c) || c == '_' || c == '$' ? c : '$').ToArray());
+			return Regex.Replace(name, @"[^\w$]", "_");
 		}
 
 		public override object VisitUsingDeclaration(UsingDeclaration usingDeclaration, object data)
