@@ -51,6 +51,7 @@ namespace cil2as.Decompiler
 					   Activate<ConvertStructs>(),
 					   Activate<ImplementDeserializationSupport>(),
 					   Activate<ImplementSequentialLayoutMarshalling>(),
+					   Activate<IntroduceCollectionAdapters>(),
 					   Activate<EraseArrays>(),
 					   Activate<EraseDelegates>(),
 					   Activate<EraseConstructors>(),

@@ -1,0 +1,148 @@
+using System.CodeDom.Compiler;
+using System.IO;
+using System.Linq;
+using cil2as.Decompiler.Ast;
+using cil2as.Decompiler.Transforms;
+using cil2as.Extensions;
+using ICSharpCode.NRefactory.CSharp;
+using Xunit;
+
+namespace cil2as.Tests
+{
+    /// <summary>
+    /// The printer's rules, on trees parsed from C# and printed by the ActionScript writer.
+    /// </summary>
+    public class OutputTests
+    {
+        static string Print(string members, bool keepParentheses = true)
+        {
+            var tree = new CSharpParser().Parse("namespace ns { class C : B { " + members + " } }");
+            if (!keepParentheses)
+                foreach (var parentheses in tree.Descendants.OfType<ParenthesizedExpression>().ToList())
+                    parentheses.ReplaceWith(parentheses.Expression.Detach());
+            return Print(tree);
+        }
+
+        static string Print(SyntaxTree tree)
+        {
+            var text = new StringWriter();
+            new ActionScriptTypeDeclarationWriter().WriteTo(new IndentedTextWriter(text, "\t"), tree.Descendants.OfType<TypeDeclaration>().First());
+            return text.ToString().Replace("\r", "");
+        }
+
+        static string Body(string text)
+        {
+            var lines = text.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
+            return string.Join("\n", lines.Skip(2).Take(lines.Count - 4));
+        }
+
+        [Fact]
+        public void ParenthesesComeBackWhereThePrecedenceNeedsThem()
+        {
+            var text = Print(@"int M() {
+a = (b + c) * d - (e - f);
+a = b - c - d;
+a = (b ? c : d) ? (e = f) : g;
+a = ((b + c).d)(-(-e), -(--f), (-1).ToString());
+a = !(b is D) && (c as D) == null || (d || e) && f;
+return (a = b) == (c == d);
+}", false);
+            Assert.Equal(@"public function M(): int {
+a = (b + c) * d - (e - f);
+a = b - c - d;
+a = (b ? c : d) ? (e = f) : g;
+a = (b + c).d(- -e, - --f, (-1).ToString());
+a = !(b is D) && c as D == null || (d || e) && f;
+return (a = b) == (c == d);
+}", Body(text));
+        }
+
+        [Fact]
+        public void StringsAreEscapedAndNumbersAreInvariant()
+        {
+            var text = Print(@"void M() { a = ""q\""b\\s\n\t\r\0é\u2028"" + 'A' + 1.5 + 1e30 + -2 + 0.25f; }");
+            Assert.Contains(@"a = ""q\""b\\s\n\t\r\u0000\u00e9\u2028"" + 65 + 1.5 + 1E+30 + -2 + 0.25;", text);
+        }
+
+        [Fact]
+        public void StatementsKeepTheirShape()
+        {
+            var text = Print(@"public C(int a) : base(a) { x = a; }
+int M(string s, int n = 2) {
+switch (n) { case 1: case 2: n++; break; default: return 0; }
+try { n = (int)s.Length; } catch (E e) { throw; } catch { n = 1; } finally { n--; }
+for (int i = 0, j = 1; i < n; i++, j--) if (i == j) continue; else if (i > j) break; else n = 0;
+do { x: n--; } while (n > 0);
+int[] v = new int[] { 1, 2 };
+return M(delegate(int k) { return k; });
+}");
+            Assert.Equal(@"public function C(a: int) {
+super(a);
+x = a;
+}
+public function M(s: String, n: int = 2): int {
+switch (n) {
+case 1:
+case 2:
+n++;
+break;
+default:
+return 0;
+}
+try {
+n = int(s.Length);
+} catch (e: E) {
+throw e;
+} catch ($e) {
+n = 1;
+} finally {
+n--;
+}
+for (var i: int = 0, j: int = 1; i < n; i++, j--) {
+if (i == j) {
+continue;
+} else if (i > j) {
+break;
+} else {
+n = 0;
+}
+}
+do {
+x:
+n--;
+} while (n > 0);
+var v: Vector.<int> = Vector.<int>([1, 2]);
+return M(function (k: int) {
+return k;
+});
+}".Replace("String", "string"), Body(text));
+        }
+
+        [Fact]
+        public void ActionScriptNodesPrintAndTheirChildrenAreWalked()
+        {
+            var tree = new CSharpParser().Parse("namespace ns { class C : B { void M() { } } }");
+            var body = tree.Descendants.OfType<BlockStatement>().First();
+            body.Add(new DeleteExpression { Expression = new IdentifierExpression("a").Member("b") });
+            body.Add(new InExpression { Left = new PrimitiveExpression("b"), Right = new IdentifierExpression("a") });
+            body.Add(new ObjectLiteralExpression(new[] { new NamedArgumentExpression("x", new ListLiteralExpression(new Expression[] { new IdentifierExpression("a"), new PrimitiveExpression(1) })), new NamedArgumentExpression("I.y", new NullReferenceExpression()) }));
+            body.Add(new RawTextExpression("{1}.f({0}) {x}", new Expression[] { new IdentifierExpression("a"), new BinaryOperatorExpression(new IdentifierExpression("a"), BinaryOperatorType.Add, new PrimitiveExpression(2)) }));
+            new RenameA().Run(tree);
+            Assert.Equal(@"public function M(): void {
+delete z.b;
+""b"" in z;
+{x: [z, 1], ""I.y"": null};
+(z + 2).f(z) {x};
+}", Body(Print(tree)));
+        }
+
+        class RenameA : DepthFirstAstTransform
+        {
+            public override object VisitIdentifierExpression(IdentifierExpression identifierExpression, object data)
+            {
+                identifierExpression.ReplaceWith(new IdentifierExpression("z"));
+                return null;
+            }
+        }
+    }
+}
