@@ -154,6 +154,8 @@ namespace ICSharpCode.Decompiler.Ast
 				return (p, c) => add.Invoke(property.GetValue(p), new object[] { c });
 			}
 			if (property != null && property.CanWrite) return (p, c) => property.SetValue(p, c);
+			// A name token whose text a string property already holds (GotoStatement.Label).
+			if (slot.EndsWith("Token") && type.GetProperty(slot.Substring(0, slot.Length - 5))?.PropertyType == typeof(string)) return (p, c) => { };
 			throw new NotSupportedException("No NRefactory role for " + type.Name + "." + slot);
 		}
 
@@ -174,6 +176,14 @@ namespace ICSharpCode.Decompiler.Ast
 					.Where(r => !r.IsEmpty).Select(r => new Old.ILRange { From = r.Start, To = r.InclusiveEnd }).ToList();
 				if (ranges.Count > 0) result.AddAnnotation(ranges);
 			}
+			if (result is N.Statement && result.Annotation<List<Old.ILRange>>() == null)
+			{
+				var inner = result.Descendants.Select(d => d.Annotation<List<Old.ILRange>>()).Where(r => r != null).SelectMany(r => r).ToList();
+				if (inner.Count > 0) result.AddAnnotation(inner);
+			}
+			// "var" carries no resolve result: it has the type of the variable it declares.
+			if (result is N.VariableDeclarationStatement declaration && declaration.Type.Annotation<C.TypeReference>() == null)
+				declaration.Type.AddOptional(declaration.Variables.FirstOrDefault()?.Annotation<Old.ILVariable>()?.Type);
 			var variable = node.Annotation<ILVariableResolveResult>() is ILVariableResolveResult v ? VariableFor(v.Variable) : null;
 			if (result is N.ParameterDeclaration)
 			{
@@ -215,6 +225,10 @@ namespace ICSharpCode.Decompiler.Ast
 				case N.ParenthesizedExpression parenthesized: return TypeOf(parenthesized.Expression);
 				case N.CastExpression cast: return cast.Type.Annotation<C.TypeReference>();
 				case N.AsExpression cast: return cast.Type.Annotation<C.TypeReference>();
+				case N.DefaultValueExpression value: return value.Type.Annotation<C.TypeReference>();
+				case N.ObjectCreateExpression creation: return creation.Type.Annotation<C.TypeReference>();
+				case N.CheckedExpression @checked: return TypeOf(@checked.Expression);
+				case N.UncheckedExpression @unchecked: return TypeOf(@unchecked.Expression);
 				case N.PrimitiveExpression primitive: return primitive.Value == null ? null : TypeReferenceFor(_decompiler.TypeSystem.FindType(primitive.Value.GetType()));
 				case N.AssignmentExpression assignment: return TypeOf(assignment.Left);
 				case N.ConditionalExpression conditional: return TypeOf(conditional.TrueExpression) ?? TypeOf(conditional.FalseExpression);
