@@ -1,11 +1,74 @@
+using System.Linq;
+using cil2as.Extensions;
 using ICSharpCode.NRefactory.CSharp;
+using Mono.Cecil;
 
 namespace cil2as.Decompiler.Transforms
 {
 	/// <summary>
-	/// TODO
+	/// Turns struct declarations into final classes. Each field without an initialiser starts at
+	/// its default value (0, false, null, T.$DefaultValue() for a struct), so that a new instance
+	/// equals C#'s zeroed struct even where ActionScript's own default differs (Number is NaN, a
+	/// struct field null); and a copy method returns a new instance with the instance fields
+	/// copied, struct fields copied in turn. PreserveValueTypeSemantics calls it through Copy.
 	/// </summary>
 	public class ConvertStructs : DepthFirstAstTransform
 	{
+		public const string CopyMethodName = "$Copy";
+
+		/// <summary>
+		/// value.$Copy(), typed as the struct.
+		/// </summary>
+		public static Expression Copy(Expression value, TypeReference structType)
+		{
+			return value.Invoke(CopyMethodName).WithTypeInformation(structType);
+		}
+
+		public override object VisitTypeDeclaration(TypeDeclaration typeDeclaration, object data)
+		{
+			base.VisitTypeDeclaration(typeDeclaration, data);
+			if (typeDeclaration.ClassType != ClassType.Struct) return null;
+			typeDeclaration.ClassType = ClassType.Class;
+			typeDeclaration.AddModifier(Modifiers.Sealed);
+			foreach (var field in typeDeclaration.Fields().Where(f => !f.IsConst()))
+			{
+				foreach (var variable in field.Variables.Where(v => v.Initializer.IsNull))
+				{
+					variable.Initializer = DefaultValueBuilder.DefaultValueFor(TypeOf(field));
+				}
+			}
+			typeDeclaration.Members.Add(CopyMethodFor(typeDeclaration));
+			return null;
+		}
+
+		private static MethodDeclaration CopyMethodFor(TypeDeclaration typeDeclaration)
+		{
+			const string copy = "copy";
+			var body = new BlockStatement
+			{
+				new VariableDeclarationStatement(typeDeclaration.Reference(), copy, new ObjectCreateExpression(typeDeclaration.Reference()))
+			};
+			foreach (var field in typeDeclaration.Fields().Where(f => !f.IsStatic() && !f.IsConst()))
+			{
+				var type = TypeOf(field);
+				Expression value = new ThisReferenceExpression().Member(field.FieldName()).WithOptionalAnnotation(field.Definition());
+				if (type.IsStruct()) value = Copy(value, type);
+				body.Add(copy.ToIdentifier().Member(field.FieldName()).WithOptionalAnnotation(field.Definition()).Assign(value));
+			}
+			body.Add(copy.ToIdentifier().Return());
+			return new MethodDeclaration
+			{
+				Name = CopyMethodName,
+				Modifiers = Modifiers.Public,
+				ReturnType = typeDeclaration.Reference(),
+				Body = body
+			};
+		}
+
+		private static TypeReference TypeOf(FieldDeclaration field)
+		{
+			var definition = field.Definition();
+			return definition != null ? definition.FieldType : field.ReturnType.MandatoryTypeReference();
+		}
 	}
 }

@@ -1,11 +1,143 @@
+using System.Linq;
+using cil2as.Extensions;
 using ICSharpCode.NRefactory.CSharp;
+using Mono.Cecil;
 
 namespace cil2as.Decompiler.Transforms
 {
 	/// <summary>
-	/// TODO
+	/// Erases generics, which ActionScript lacks. Generic types and methods lose their type
+	/// parameters and constraints and take NameErasure's "$N" names, in declarations and
+	/// references alike; type arguments go; a reference to a type parameter becomes its constraint,
+	/// or Object. A value that a generic member declares as a type parameter (T Get(), a T field)
+	/// is cast to the concrete type of its use, since ActionScript does not narrow Object
+	/// implicitly.
 	/// </summary>
 	public class EraseGenerics : DepthFirstAstTransform
 	{
+		private readonly TypeInference _typeInference;
+
+		public EraseGenerics(TypeInference typeInference)
+		{
+			_typeInference = typeInference;
+		}
+
+		public override object VisitTypeDeclaration(TypeDeclaration typeDeclaration, object data)
+		{
+			base.VisitTypeDeclaration(typeDeclaration, data);
+			var definition = typeDeclaration.Definition();
+			if (definition != null) typeDeclaration.Name = NameErasure.ErasedGenericNameFor(definition, typeDeclaration.Name);
+			typeDeclaration.TypeParameters.Clear();
+			typeDeclaration.Constraints.Clear();
+			return null;
+		}
+
+		public override object VisitMethodDeclaration(MethodDeclaration methodDeclaration, object data)
+		{
+			base.VisitMethodDeclaration(methodDeclaration, data);
+			var definition = methodDeclaration.Definition();
+			if (definition != null) methodDeclaration.Name = NameErasure.ErasedGenericNameFor(definition, methodDeclaration.Name);
+			methodDeclaration.TypeParameters.Clear();
+			methodDeclaration.Constraints.Clear();
+			return null;
+		}
+
+		public override object VisitSimpleType(SimpleType simpleType, object data)
+		{
+			base.VisitSimpleType(simpleType, data);
+			if (!EraseTypeParameter(simpleType)) simpleType.Identifier = ErasedName(simpleType, simpleType.Identifier, simpleType.TypeArguments);
+			return null;
+		}
+
+		public override object VisitMemberType(MemberType memberType, object data)
+		{
+			base.VisitMemberType(memberType, data);
+			memberType.MemberName = ErasedName(memberType, memberType.MemberName, memberType.TypeArguments);
+			return null;
+		}
+
+		private static string ErasedName(AstType type, string name, AstNodeCollection<AstType> typeArguments)
+		{
+			typeArguments.Clear();
+			var reference = type.OptionalTypeReference();
+			return reference == null || reference.IsGenericParameter ? name : NameErasure.ErasedGenericNameFor(reference.GetElementType(), name);
+		}
+
+		/// <summary>
+		/// T becomes its first constraint other than ValueType, else Object.
+		/// </summary>
+		private bool EraseTypeParameter(AstType type)
+		{
+			var parameter = type.Annotation<GenericParameter>();
+			if (parameter == null) return false;
+			var constraint = parameter.Constraints.FirstOrDefault(c => c.FullName != "System.ValueType");
+			var erased = ActionScriptAstNodeBuilder.AstTypeFor(constraint ?? parameter.Module.TypeSystem.Object);
+			type.ReplaceWith(erased);
+			erased.AcceptVisitor(this, null);
+			return true;
+		}
+
+		public override object VisitIdentifierExpression(IdentifierExpression identifier, object data)
+		{
+			base.VisitIdentifierExpression(identifier, data);
+			identifier.Identifier = ErasedMethodName(identifier, identifier.Identifier, identifier.TypeArguments);
+			CastErasedValue(identifier);
+			return null;
+		}
+
+		public override object VisitMemberReferenceExpression(MemberReferenceExpression memberReference, object data)
+		{
+			base.VisitMemberReferenceExpression(memberReference, data);
+			memberReference.MemberName = ErasedMethodName(memberReference, memberReference.MemberName, memberReference.TypeArguments);
+			CastErasedValue(memberReference);
+			return null;
+		}
+
+		public override object VisitInvocationExpression(InvocationExpression invocation, object data)
+		{
+			base.VisitInvocationExpression(invocation, data);
+			CastErasedValue(invocation);
+			return null;
+		}
+
+		/// <summary>
+		/// A generic method named in a call or as a method group: Map&lt;int&gt; becomes Map$1,
+		/// also where the decompiler left the type arguments implicit.
+		/// </summary>
+		private static string ErasedMethodName(Expression reference, string name, AstNodeCollection<AstType> typeArguments)
+		{
+			typeArguments.Clear();
+			var method = reference.Annotation<MethodReference>() ?? (reference.Role == Roles.TargetExpression && reference.Parent is InvocationExpression ? reference.Parent.Annotation<MethodReference>() : null);
+			if (method == null) return name;
+			var arity = method.IsGenericInstance ? ((GenericInstanceMethod) method).GenericArguments.Count : method.GenericParameters.Count;
+			return arity == 0 || name.EndsWith("$" + arity) ? name : name + "$" + arity;
+		}
+
+		private void CastErasedValue(Expression value)
+		{
+			if (value.Role == Roles.TargetExpression || value.Parent is ExpressionStatement || value.Parent is CastExpression || value.IsBeingAssignedTo()) return;
+			if (!IsDeclaredAsTypeParameter(value.Annotation<MemberReference>())) return;
+			var type = _typeInference.TypeOf(value);
+			if (type == null || type.IsGenericParameter || Corlib.IsSystemObject(type)) return;
+			value.ReplaceWith(erased => ((Expression) erased).CastTo(type));
+		}
+
+		private static bool IsDeclaredAsTypeParameter(MemberReference member)
+		{
+			var method = member as MethodReference;
+			if (method != null)
+			{
+				var definition = method.Resolve();
+				return definition != null && definition.ReturnType.IsGenericParameter;
+			}
+			var field = member as FieldReference;
+			if (field != null)
+			{
+				var definition = field.Resolve();
+				return definition != null && definition.FieldType.IsGenericParameter;
+			}
+			var property = member as PropertyDefinition;
+			return property != null && property.PropertyType.IsGenericParameter;
+		}
 	}
 }
