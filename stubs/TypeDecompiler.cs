@@ -182,6 +182,7 @@ namespace ICSharpCode.Decompiler.Ast
 				if (variable == null && parameter != null) variable = new Old.ILVariable { Name = parameter.Name, Type = parameter.ParameterType, OriginalParameter = parameter };
 			}
 			if (variable != null) result.AddAnnotation(variable);
+			if (result is N.ConstructorInitializer && symbol is IMethod chained) result.AddOptional(MethodReferenceFor(chained));
 			if (result is N.Expression expression)
 			{
 				if (symbol is IMethod method) result.AddOptional(MethodReferenceFor(method));
