@@ -36,6 +36,35 @@ namespace cil2as.Tests
             return string.Join("\n", lines.Skip(2).Take(lines.Count - 4));
         }
 
+        const string Library = @"namespace ns { public interface I { int M(int a); }
+public class X : I { int f = 1; public int M(int a) { while (a > 0) a--; return a * f; } } }
+public class G { }";
+
+        [Fact]
+        public void StartCommandWritesActionScript()
+        {
+            var conversion = new Conversion(Library).Run();
+            Assert.Equal(0, conversion.ExitCode);
+            var x = conversion.Read("ns/X.as");
+            Assert.StartsWith("package ns {", x);
+            Assert.Matches(@"public class X extends \w+ implements I \{", x);
+            Assert.Matches(@"public var \S*f\S*: int", x);
+            Assert.Matches(@"public function M\(a: int\): int \{\s+while \(a > 0\) \{\s+a--;", x);
+            Assert.Contains("function M(a: int): int;", conversion.Read("ns/I.as"));
+            Assert.Matches(@"^package \{\s+(import .*\s+)*public class G ", conversion.Read("G.as"));
+        }
+
+        [Fact]
+        public void StartCommandWritesJavaScript()
+        {
+            var conversion = new Conversion(Library).Run("--js");
+            var x = conversion.Read("ns/X.js");
+            Assert.StartsWith("$namespace('ns');", x);
+            Assert.Contains("ns.X = function () { return this; };", x);
+            Assert.Matches(@"ns.X.prototype.M = function \(a\) \{\s+while \(a > 0\) \{\s+a--;", x);
+            Assert.DoesNotContain(": int", x);
+        }
+
         [Fact]
         public void ParenthesesComeBackWhereThePrecedenceNeedsThem()
         {
@@ -76,7 +105,7 @@ do { x: n--; } while (n > 0);
 int[] v = new int[] { 1, 2 };
 return M(delegate(int k) { return k; });
 }");
-            Assert.Equal(@"public function C(a: int) {
+            Assert.Equal(@"function C(a: int) {
 super(a);
 x = a;
 }

@@ -858,14 +858,15 @@ namespace cil2as.Decompiler
 		}
 
 		/// <summary>
-		/// ActionScript constructors are public and have no return type; the base or this
-		/// constructor call becomes the body's first statement.
+		/// ActionScript constructors are public without saying so and have no return type, so the
+		/// declaration reads as a function in both languages; the base constructor call becomes
+		/// the body's first statement.
 		/// </summary>
 		public virtual object VisitConstructorDeclaration(ConstructorDeclaration constructorDeclaration, object data)
 		{
 			if (constructorDeclaration.HasModifier(Modifiers.Static)) return Unsupported(constructorDeclaration);
 			WriteLine();
-			Write("public function " + constructorDeclaration.Name);
+			Write("function " + constructorDeclaration.Name);
 			WriteParenthesizedCommaSeparatedListOf(constructorDeclaration.Parameters);
 			Write(" ");
 			BeginBlock();
