@@ -68,7 +68,16 @@ namespace ICSharpCode.Decompiler.Ast
 		N.SyntaxTree Run(C.TypeDefinition type)
 		{
 			var handle = (TypeDefinitionHandle)MetadataTokens.EntityHandle(type.MetadataToken.ToInt32());
-			var tree = _decompiler.DecompileType(_decompiler.TypeSystem.MainModule.GetDefinition(handle).FullTypeName);
+			var definition = _decompiler.TypeSystem.MainModule.GetDefinition(handle);
+			var tree = _decompiler.DecompileType(definition.FullTypeName);
+			// A nested type comes inside its declaring types: it takes the outermost one's place.
+			var declaration = tree.Descendants.OfType<D.TypeDeclaration>().First(t => definition.Equals(t.GetSymbol()));
+			var outermost = tree.Descendants.OfType<D.TypeDeclaration>().First();
+			if (declaration != outermost)
+			{
+				declaration.Remove();
+				outermost.ReplaceWith(declaration);
+			}
 			// C# using directives mean nothing to the target languages; the transforms add imports.
 			foreach (var usingDeclaration in tree.Children.OfType<D.UsingDeclaration>().ToList()) usingDeclaration.Remove();
 			_variables.Clear();
