@@ -24,21 +24,21 @@ namespace cil2as.Decompiler.Transforms
 
 		public override object VisitTypeDeclaration(TypeDeclaration typeDeclaration, object data)
 		{
+			typeDeclaration.Constraints.Clear();
 			base.VisitTypeDeclaration(typeDeclaration, data);
 			var definition = typeDeclaration.Definition();
 			if (definition != null) typeDeclaration.Name = NameErasure.ErasedGenericNameFor(definition, typeDeclaration.Name);
 			typeDeclaration.TypeParameters.Clear();
-			typeDeclaration.Constraints.Clear();
 			return null;
 		}
 
 		public override object VisitMethodDeclaration(MethodDeclaration methodDeclaration, object data)
 		{
+			methodDeclaration.Constraints.Clear();
 			base.VisitMethodDeclaration(methodDeclaration, data);
 			var definition = methodDeclaration.Definition();
 			if (definition != null) methodDeclaration.Name = NameErasure.ErasedGenericNameFor(definition, methodDeclaration.Name);
 			methodDeclaration.TypeParameters.Clear();
-			methodDeclaration.Constraints.Clear();
 			return null;
 		}
 
@@ -72,6 +72,11 @@ namespace cil2as.Decompiler.Transforms
 			if (parameter == null) return false;
 			var constraint = parameter.Constraints.FirstOrDefault(c => c.FullName != "System.ValueType");
 			var erased = ActionScriptAstNodeBuilder.AstTypeFor(constraint ?? parameter.Module.TypeSystem.Object);
+			// The constraint's type arguments go before it is visited, as they may name T again.
+			foreach (var argument in erased.Children.Where(c => c.Role == Roles.TypeArgument).ToList())
+			{
+				argument.Remove();
+			}
 			type.ReplaceWith(erased);
 			erased.AcceptVisitor(this, null);
 			return true;

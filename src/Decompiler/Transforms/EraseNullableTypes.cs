@@ -71,9 +71,21 @@ namespace cil2as.Decompiler.Transforms
 				case "GetValueOrDefault":
 					var arguments = ((InvocationExpression) access).Arguments;
 					var defaultValue = arguments.Count == 1 ? arguments.FirstOrNullObject().Detach() : DefaultValueBuilder.DefaultValueFor(underlying);
-					access.ReplaceWith(ValueOf(new BinaryOperatorExpression(target.Detach(), BinaryOperatorType.NullCoalescing, defaultValue), underlying));
+					access.ReplaceWith(ValueOf(new BinaryOperatorExpression(target.Detach(), BinaryOperatorType.NullCoalescing, defaultValue).WithTypeInformation(underlying), underlying));
 					break;
 			}
+		}
+
+		/// <summary>
+		/// The decompiler writes GetValueOrDefault(d) as "x ?? d": a primitive result is cast back.
+		/// </summary>
+		public override object VisitBinaryOperatorExpression(BinaryOperatorExpression binary, object data)
+		{
+			base.VisitBinaryOperatorExpression(binary, data);
+			var underlying = UnderlyingTypeOf(_typeInference.TypeOf(binary.Left));
+			if (binary.Operator == BinaryOperatorType.NullCoalescing && underlying != null && underlying.IsPrimitive && UnderlyingTypeOf(_typeInference.TypeOf(binary)) == null)
+				binary.ReplaceWith(coalescing => ValueOf((Expression) coalescing, underlying));
+			return null;
 		}
 
 		public override object VisitObjectCreateExpression(ObjectCreateExpression objectCreation, object data)
