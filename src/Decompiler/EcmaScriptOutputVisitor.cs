@@ -112,7 +112,11 @@ namespace cil2as.Decompiler
 				return unary.Operator == UnaryOperatorType.PostIncrement || unary.Operator == UnaryOperatorType.PostDecrement ? Postfix : Unary;
 			var binary = expression as BinaryOperatorExpression;
 			if (binary != null) return PrecedenceOf(binary.Operator);
-			if (expression is DeleteExpression || IsNegativeNumber(expression)) return Unary;
+			// A number as a member's target needs parentheses too: (1).toString().
+			var primitive = expression as PrimitiveExpression;
+			if (primitive != null && !(primitive.Value is string || primitive.Value is bool || primitive.Value == null))
+				return Literal(primitive.Value).StartsWith("-") ? Unary : Postfix;
+			if (expression is DeleteExpression) return Unary;
 			if (expression is IsExpression || expression is AsExpression || expression is InExpression) return Relational;
 			if (expression is ConditionalExpression) return Conditional;
 			if (expression is AssignmentExpression || expression is AnonymousMethodExpression) return Assignment;
@@ -158,12 +162,6 @@ namespace cil2as.Decompiler
 			if (parent is ConditionalExpression) return role == Roles.Condition ? Conditional + 1 : Conditional;
 			if (parent is IsExpression || parent is AsExpression) return Relational;
 			return 0;
-		}
-
-		static bool IsNegativeNumber(Expression expression)
-		{
-			var primitive = expression as PrimitiveExpression;
-			return primitive != null && Literal(primitive.Value).StartsWith("-");
 		}
 
 		static string Literal(object value)
@@ -269,10 +267,7 @@ namespace cil2as.Decompiler
 			return null;
 		}
 
-		public virtual object VisitUndocumentedExpression(UndocumentedExpression undocumentedExpression, object data)
-		{
-			return Unsupported(undocumentedExpression);
-		}
+		public virtual object VisitUndocumentedExpression(UndocumentedExpression node, object data) => Unsupported(node);
 
 		public virtual object VisitArrayCreateExpression(ArrayCreateExpression arrayCreateExpression, object data)
 		{
@@ -345,15 +340,8 @@ namespace cil2as.Decompiler
 			return null;
 		}
 
-		public virtual object VisitDefaultValueExpression(DefaultValueExpression defaultValueExpression, object data)
-		{
-			return Unsupported(defaultValueExpression);
-		}
-
-		public virtual object VisitDirectionExpression(DirectionExpression directionExpression, object data)
-		{
-			return Unsupported(directionExpression);
-		}
+		public virtual object VisitDefaultValueExpression(DefaultValueExpression node, object data) => Unsupported(node);
+		public virtual object VisitDirectionExpression(DirectionExpression node, object data) => Unsupported(node);
 
 		public virtual object VisitIdentifierExpression(IdentifierExpression identifierExpression, object data)
 		{
@@ -383,10 +371,7 @@ namespace cil2as.Decompiler
 			return null;
 		}
 
-		public virtual object VisitLambdaExpression(LambdaExpression lambdaExpression, object data)
-		{
-			return Unsupported(lambdaExpression);
-		}
+		public virtual object VisitLambdaExpression(LambdaExpression node, object data) => Unsupported(node);
 
 		public virtual object VisitMemberReferenceExpression(MemberReferenceExpression memberReferenceExpression, object data)
 		{
@@ -407,10 +392,7 @@ namespace cil2as.Decompiler
 			return null;
 		}
 
-		public virtual object VisitNamedExpression(NamedExpression namedExpression, object data)
-		{
-			return Unsupported(namedExpression);
-		}
+		public virtual object VisitNamedExpression(NamedExpression node, object data) => Unsupported(node);
 
 		public virtual object VisitNullReferenceExpression(NullReferenceExpression nullReferenceExpression, object data)
 		{
@@ -427,10 +409,7 @@ namespace cil2as.Decompiler
 			return null;
 		}
 
-		public virtual object VisitAnonymousTypeCreateExpression(AnonymousTypeCreateExpression anonymousTypeCreateExpression, object data)
-		{
-			return Unsupported(anonymousTypeCreateExpression);
-		}
+		public virtual object VisitAnonymousTypeCreateExpression(AnonymousTypeCreateExpression node, object data) => Unsupported(node);
 
 		public virtual object VisitParenthesizedExpression(ParenthesizedExpression parenthesizedExpression, object data)
 		{
@@ -440,10 +419,7 @@ namespace cil2as.Decompiler
 			return null;
 		}
 
-		public virtual object VisitPointerReferenceExpression(PointerReferenceExpression pointerReferenceExpression, object data)
-		{
-			return Unsupported(pointerReferenceExpression);
-		}
+		public virtual object VisitPointerReferenceExpression(PointerReferenceExpression node, object data) => Unsupported(node);
 
 		public virtual object VisitPrimitiveExpression(PrimitiveExpression primitiveExpression, object data)
 		{
@@ -451,15 +427,8 @@ namespace cil2as.Decompiler
 			return null;
 		}
 
-		public virtual object VisitSizeOfExpression(SizeOfExpression sizeOfExpression, object data)
-		{
-			return Unsupported(sizeOfExpression);
-		}
-
-		public virtual object VisitStackAllocExpression(StackAllocExpression stackAllocExpression, object data)
-		{
-			return Unsupported(stackAllocExpression);
-		}
+		public virtual object VisitSizeOfExpression(SizeOfExpression node, object data) => Unsupported(node);
+		public virtual object VisitStackAllocExpression(StackAllocExpression node, object data) => Unsupported(node);
 
 		public virtual object VisitThisReferenceExpression(ThisReferenceExpression thisReferenceExpression, object data)
 		{
@@ -510,70 +479,19 @@ namespace cil2as.Decompiler
 			return null;
 		}
 
-		public virtual object VisitQueryExpression(QueryExpression queryExpression, object data)
-		{
-			return Unsupported(queryExpression);
-		}
-
-		public virtual object VisitQueryContinuationClause(QueryContinuationClause queryContinuationClause, object data)
-		{
-			return Unsupported(queryContinuationClause);
-		}
-
-		public virtual object VisitQueryFromClause(QueryFromClause queryFromClause, object data)
-		{
-			return Unsupported(queryFromClause);
-		}
-
-		public virtual object VisitQueryLetClause(QueryLetClause queryLetClause, object data)
-		{
-			return Unsupported(queryLetClause);
-		}
-
-		public virtual object VisitQueryWhereClause(QueryWhereClause queryWhereClause, object data)
-		{
-			return Unsupported(queryWhereClause);
-		}
-
-		public virtual object VisitQueryJoinClause(QueryJoinClause queryJoinClause, object data)
-		{
-			return Unsupported(queryJoinClause);
-		}
-
-		public virtual object VisitQueryOrderClause(QueryOrderClause queryOrderClause, object data)
-		{
-			return Unsupported(queryOrderClause);
-		}
-
-		public virtual object VisitQueryOrdering(QueryOrdering queryOrdering, object data)
-		{
-			return Unsupported(queryOrdering);
-		}
-
-		public virtual object VisitQuerySelectClause(QuerySelectClause querySelectClause, object data)
-		{
-			return Unsupported(querySelectClause);
-		}
-
-		public virtual object VisitQueryGroupClause(QueryGroupClause queryGroupClause, object data)
-		{
-			return Unsupported(queryGroupClause);
-		}
-
-		public virtual object VisitAttribute(Attribute attribute, object data)
-		{
-			return Unsupported(attribute);
-		}
-
-		public virtual object VisitAttributeSection(AttributeSection attributeSection, object data)
-		{
-			return Unsupported(attributeSection);
-		}
-
-		public virtual object VisitDelegateDeclaration(DelegateDeclaration delegateDeclaration, object data)
-		{
-			return Unsupported(delegateDeclaration);
-		}
+		public virtual object VisitQueryExpression(QueryExpression node, object data) => Unsupported(node);
+		public virtual object VisitQueryContinuationClause(QueryContinuationClause node, object data) => Unsupported(node);
+		public virtual object VisitQueryFromClause(QueryFromClause node, object data) => Unsupported(node);
+		public virtual object VisitQueryLetClause(QueryLetClause node, object data) => Unsupported(node);
+		public virtual object VisitQueryWhereClause(QueryWhereClause node, object data) => Unsupported(node);
+		public virtual object VisitQueryJoinClause(QueryJoinClause node, object data) => Unsupported(node);
+		public virtual object VisitQueryOrderClause(QueryOrderClause node, object data) => Unsupported(node);
+		public virtual object VisitQueryOrdering(QueryOrdering node, object data) => Unsupported(node);
+		public virtual object VisitQuerySelectClause(QuerySelectClause node, object data) => Unsupported(node);
+		public virtual object VisitQueryGroupClause(QueryGroupClause node, object data) => Unsupported(node);
+		public virtual object VisitAttribute(Attribute node, object data) => Unsupported(node);
+		public virtual object VisitAttributeSection(AttributeSection node, object data) => Unsupported(node);
+		public virtual object VisitDelegateDeclaration(DelegateDeclaration node, object data) => Unsupported(node);
 
 		/// <summary>
 		/// The global namespace is the unnamed package.
@@ -585,15 +503,8 @@ namespace cil2as.Decompiler
 			return null;
 		}
 
-		public virtual object VisitTypeDeclaration(TypeDeclaration typeDeclaration, object data)
-		{
-			return Unsupported(typeDeclaration);
-		}
-
-		public virtual object VisitUsingAliasDeclaration(UsingAliasDeclaration usingAliasDeclaration, object data)
-		{
-			return Unsupported(usingAliasDeclaration);
-		}
+		public virtual object VisitTypeDeclaration(TypeDeclaration node, object data) => Unsupported(node);
+		public virtual object VisitUsingAliasDeclaration(UsingAliasDeclaration node, object data) => Unsupported(node);
 
 		public virtual object VisitUsingDeclaration(UsingDeclaration usingDeclaration, object data)
 		{
@@ -601,10 +512,7 @@ namespace cil2as.Decompiler
 			return null;
 		}
 
-		public virtual object VisitExternAliasDeclaration(ExternAliasDeclaration externAliasDeclaration, object data)
-		{
-			return Unsupported(externAliasDeclaration);
-		}
+		public virtual object VisitExternAliasDeclaration(ExternAliasDeclaration node, object data) => Unsupported(node);
 
 		public virtual object VisitBlockStatement(BlockStatement blockStatement, object data)
 		{
@@ -652,15 +560,8 @@ namespace cil2as.Decompiler
 			return null;
 		}
 
-		public virtual object VisitFixedStatement(FixedStatement fixedStatement, object data)
-		{
-			return Unsupported(fixedStatement);
-		}
-
-		public virtual object VisitForeachStatement(ForeachStatement foreachStatement, object data)
-		{
-			return Unsupported(foreachStatement);
-		}
+		public virtual object VisitFixedStatement(FixedStatement node, object data) => Unsupported(node);
+		public virtual object VisitForeachStatement(ForeachStatement node, object data) => Unsupported(node);
 
 		public virtual object VisitForStatement(ForStatement forStatement, object data)
 		{
@@ -675,20 +576,9 @@ namespace cil2as.Decompiler
 			return null;
 		}
 
-		public virtual object VisitGotoCaseStatement(GotoCaseStatement gotoCaseStatement, object data)
-		{
-			return Unsupported(gotoCaseStatement);
-		}
-
-		public virtual object VisitGotoDefaultStatement(GotoDefaultStatement gotoDefaultStatement, object data)
-		{
-			return Unsupported(gotoDefaultStatement);
-		}
-
-		public virtual object VisitGotoStatement(GotoStatement gotoStatement, object data)
-		{
-			return Unsupported(gotoStatement);
-		}
+		public virtual object VisitGotoCaseStatement(GotoCaseStatement node, object data) => Unsupported(node);
+		public virtual object VisitGotoDefaultStatement(GotoDefaultStatement node, object data) => Unsupported(node);
+		public virtual object VisitGotoStatement(GotoStatement node, object data) => Unsupported(node);
 
 		public virtual object VisitIfElseStatement(IfElseStatement ifElseStatement, object data)
 		{
@@ -717,10 +607,7 @@ namespace cil2as.Decompiler
 			return null;
 		}
 
-		public virtual object VisitLockStatement(LockStatement lockStatement, object data)
-		{
-			return Unsupported(lockStatement);
-		}
+		public virtual object VisitLockStatement(LockStatement node, object data) => Unsupported(node);
 
 		public virtual object VisitReturnStatement(ReturnStatement returnStatement, object data)
 		{
@@ -813,15 +700,8 @@ namespace cil2as.Decompiler
 			return null;
 		}
 
-		public virtual object VisitUnsafeStatement(UnsafeStatement unsafeStatement, object data)
-		{
-			return Unsupported(unsafeStatement);
-		}
-
-		public virtual object VisitUsingStatement(UsingStatement usingStatement, object data)
-		{
-			return Unsupported(usingStatement);
-		}
+		public virtual object VisitUnsafeStatement(UnsafeStatement node, object data) => Unsupported(node);
+		public virtual object VisitUsingStatement(UsingStatement node, object data) => Unsupported(node);
 
 		public virtual object VisitVariableDeclarationStatement(VariableDeclarationStatement variableDeclarationStatement, object data)
 		{
@@ -842,20 +722,9 @@ namespace cil2as.Decompiler
 			return null;
 		}
 
-		public virtual object VisitYieldBreakStatement(YieldBreakStatement yieldBreakStatement, object data)
-		{
-			return Unsupported(yieldBreakStatement);
-		}
-
-		public virtual object VisitYieldReturnStatement(YieldReturnStatement yieldReturnStatement, object data)
-		{
-			return Unsupported(yieldReturnStatement);
-		}
-
-		public virtual object VisitAccessor(Accessor accessor, object data)
-		{
-			return Unsupported(accessor);
-		}
+		public virtual object VisitYieldBreakStatement(YieldBreakStatement node, object data) => Unsupported(node);
+		public virtual object VisitYieldReturnStatement(YieldReturnStatement node, object data) => Unsupported(node);
+		public virtual object VisitAccessor(Accessor node, object data) => Unsupported(node);
 
 		/// <summary>
 		/// ActionScript constructors are public without saying so and have no return type, so the
@@ -884,35 +753,12 @@ namespace cil2as.Decompiler
 			return null;
 		}
 
-		public virtual object VisitDestructorDeclaration(DestructorDeclaration destructorDeclaration, object data)
-		{
-			return Unsupported(destructorDeclaration);
-		}
-
-		public virtual object VisitEnumMemberDeclaration(EnumMemberDeclaration enumMemberDeclaration, object data)
-		{
-			return Unsupported(enumMemberDeclaration);
-		}
-
-		public virtual object VisitEventDeclaration(EventDeclaration eventDeclaration, object data)
-		{
-			return Unsupported(eventDeclaration);
-		}
-
-		public virtual object VisitCustomEventDeclaration(CustomEventDeclaration customEventDeclaration, object data)
-		{
-			return Unsupported(customEventDeclaration);
-		}
-
-		public virtual object VisitFieldDeclaration(FieldDeclaration fieldDeclaration, object data)
-		{
-			return Unsupported(fieldDeclaration);
-		}
-
-		public virtual object VisitIndexerDeclaration(IndexerDeclaration indexerDeclaration, object data)
-		{
-			return Unsupported(indexerDeclaration);
-		}
+		public virtual object VisitDestructorDeclaration(DestructorDeclaration node, object data) => Unsupported(node);
+		public virtual object VisitEnumMemberDeclaration(EnumMemberDeclaration node, object data) => Unsupported(node);
+		public virtual object VisitEventDeclaration(EventDeclaration node, object data) => Unsupported(node);
+		public virtual object VisitCustomEventDeclaration(CustomEventDeclaration node, object data) => Unsupported(node);
+		public virtual object VisitFieldDeclaration(FieldDeclaration node, object data) => Unsupported(node);
+		public virtual object VisitIndexerDeclaration(IndexerDeclaration node, object data) => Unsupported(node);
 
 		public virtual object VisitMethodDeclaration(MethodDeclaration methodDeclaration, object data)
 		{
@@ -920,10 +766,7 @@ namespace cil2as.Decompiler
 			return null;
 		}
 
-		public virtual object VisitOperatorDeclaration(OperatorDeclaration operatorDeclaration, object data)
-		{
-			return Unsupported(operatorDeclaration);
-		}
+		public virtual object VisitOperatorDeclaration(OperatorDeclaration node, object data) => Unsupported(node);
 
 		public virtual object VisitParameterDeclaration(ParameterDeclaration parameterDeclaration, object data)
 		{
@@ -934,25 +777,10 @@ namespace cil2as.Decompiler
 			return null;
 		}
 
-		public virtual object VisitPropertyDeclaration(PropertyDeclaration propertyDeclaration, object data)
-		{
-			return Unsupported(propertyDeclaration);
-		}
-
-		public virtual object VisitVariableInitializer(VariableInitializer variableInitializer, object data)
-		{
-			return Unsupported(variableInitializer);
-		}
-
-		public virtual object VisitFixedFieldDeclaration(FixedFieldDeclaration fixedFieldDeclaration, object data)
-		{
-			return Unsupported(fixedFieldDeclaration);
-		}
-
-		public virtual object VisitFixedVariableInitializer(FixedVariableInitializer fixedVariableInitializer, object data)
-		{
-			return Unsupported(fixedVariableInitializer);
-		}
+		public virtual object VisitPropertyDeclaration(PropertyDeclaration node, object data) => Unsupported(node);
+		public virtual object VisitVariableInitializer(VariableInitializer node, object data) => Unsupported(node);
+		public virtual object VisitFixedFieldDeclaration(FixedFieldDeclaration node, object data) => Unsupported(node);
+		public virtual object VisitFixedVariableInitializer(FixedVariableInitializer node, object data) => Unsupported(node);
 
 		public virtual object VisitSyntaxTree(SyntaxTree syntaxTree, object data)
 		{
@@ -983,15 +811,8 @@ namespace cil2as.Decompiler
 			return null;
 		}
 
-		public virtual object VisitComposedType(ComposedType composedType, object data)
-		{
-			return Unsupported(composedType);
-		}
-
-		public virtual object VisitArraySpecifier(ArraySpecifier arraySpecifier, object data)
-		{
-			return Unsupported(arraySpecifier);
-		}
+		public virtual object VisitComposedType(ComposedType node, object data) => Unsupported(node);
+		public virtual object VisitArraySpecifier(ArraySpecifier node, object data) => Unsupported(node);
 
 		public virtual object VisitPrimitiveType(PrimitiveType primitiveType, object data)
 		{
@@ -999,50 +820,15 @@ namespace cil2as.Decompiler
 			return null;
 		}
 
-		public virtual object VisitComment(Comment comment, object data)
-		{
-			return null;
-		}
-
-		public virtual object VisitNewLine(NewLineNode newLineNode, object data)
-		{
-			return null;
-		}
-
-		public virtual object VisitWhitespace(WhitespaceNode whitespaceNode, object data)
-		{
-			return null;
-		}
-
-		public virtual object VisitText(TextNode textNode, object data)
-		{
-			return null;
-		}
-
-		public virtual object VisitPreProcessorDirective(PreProcessorDirective preProcessorDirective, object data)
-		{
-			return null;
-		}
-
-		public virtual object VisitDocumentationReference(DocumentationReference documentationReference, object data)
-		{
-			return null;
-		}
-
-		public virtual object VisitTypeParameterDeclaration(TypeParameterDeclaration typeParameterDeclaration, object data)
-		{
-			return Unsupported(typeParameterDeclaration);
-		}
-
-		public virtual object VisitConstraint(Constraint constraint, object data)
-		{
-			return Unsupported(constraint);
-		}
-
-		public virtual object VisitCSharpTokenNode(CSharpTokenNode cSharpTokenNode, object data)
-		{
-			return null;
-		}
+		public virtual object VisitComment(Comment node, object data) => null;
+		public virtual object VisitNewLine(NewLineNode node, object data) => null;
+		public virtual object VisitWhitespace(WhitespaceNode node, object data) => null;
+		public virtual object VisitText(TextNode node, object data) => null;
+		public virtual object VisitPreProcessorDirective(PreProcessorDirective node, object data) => null;
+		public virtual object VisitDocumentationReference(DocumentationReference node, object data) => null;
+		public virtual object VisitTypeParameterDeclaration(TypeParameterDeclaration node, object data) => Unsupported(node);
+		public virtual object VisitConstraint(Constraint node, object data) => Unsupported(node);
+		public virtual object VisitCSharpTokenNode(CSharpTokenNode node, object data) => null;
 
 		public virtual object VisitIdentifier(Identifier identifier, object data)
 		{
@@ -1050,10 +836,7 @@ namespace cil2as.Decompiler
 			return null;
 		}
 
-		public virtual object VisitPatternPlaceholder(AstNode placeholder, ICSharpCode.NRefactory.PatternMatching.Pattern pattern, object data)
-		{
-			return Unsupported(placeholder);
-		}
+		public virtual object VisitPatternPlaceholder(AstNode node, ICSharpCode.NRefactory.PatternMatching.Pattern pattern, object data) => Unsupported(node);
 
 		/// <summary>
 		/// Each {n} in the text is replaced by the n-th argument; other braces stay as written.
