@@ -55,7 +55,7 @@ namespace ICSharpCode.Decompiler.Ast
 				ThrowOnAssemblyResolveErrors = false, AlwaysQualifyMemberReferences = true, ExtensionMethods = false,
 				YieldReturn = false, UsingStatement = false, ForEachStatement = false, LockStatement = false,
 				ObjectOrCollectionInitializers = false, AutomaticProperties = false, QueryExpressions = false,
-				AnonymousMethods = true, ShowXmlDocumentation = false };
+				AnonymousMethods = true, AutomaticEvents = false, AnonymousTypes = false, ShowXmlDocumentation = false };
 			_decompiler = new CSharpDecompiler(file, resolver, settings);
 		}
 
@@ -70,10 +70,12 @@ namespace ICSharpCode.Decompiler.Ast
 			var handle = (TypeDefinitionHandle)MetadataTokens.EntityHandle(type.MetadataToken.ToInt32());
 			var definition = _decompiler.TypeSystem.MainModule.GetDefinition(handle);
 			var tree = _decompiler.DecompileType(definition.FullTypeName);
-			// A nested type comes inside its declaring types: it takes the outermost one's place.
-			var declaration = tree.Descendants.OfType<D.TypeDeclaration>().First(t => definition.Equals(t.GetSymbol()));
-			var outermost = tree.Descendants.OfType<D.TypeDeclaration>().First();
-			if (declaration != outermost)
+			// A nested type comes inside its declaring types: it takes the outermost one's place. A
+			// compiler-generated type the library hides (<PrivateImplementationDetails>) gives none.
+			var declaration = tree.Descendants.OfType<D.TypeDeclaration>().FirstOrDefault(t => definition.Equals(t.GetSymbol()));
+			var outermost = tree.Descendants.OfType<D.TypeDeclaration>().FirstOrDefault();
+			if (declaration == null) outermost?.Remove();
+			else if (declaration != outermost)
 			{
 				declaration.Remove();
 				outermost.ReplaceWith(declaration);
