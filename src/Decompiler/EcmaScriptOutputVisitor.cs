@@ -729,13 +729,13 @@ namespace cil2as.Decompiler
 		/// <summary>
 		/// ActionScript constructors are public without saying so and have no return type, so the
 		/// declaration reads as a function in both languages; the base constructor call becomes
-		/// the body's first statement.
+		/// the body's first statement. The name is the class's, which transforms may have renamed.
 		/// </summary>
 		public virtual object VisitConstructorDeclaration(ConstructorDeclaration constructorDeclaration, object data)
 		{
 			if (constructorDeclaration.HasModifier(Modifiers.Static)) return Unsupported(constructorDeclaration);
 			WriteLine();
-			Write("function " + constructorDeclaration.Name);
+			Write("function " + ((TypeDeclaration) constructorDeclaration.Parent).Name);
 			WriteParenthesizedCommaSeparatedListOf(constructorDeclaration.Parameters);
 			Write(" ");
 			BeginBlock();
