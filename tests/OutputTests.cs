@@ -14,13 +14,17 @@ namespace cil2as.Tests
     /// </summary>
     public class OutputTests
     {
-        static string Print(string members, bool keepParentheses = true)
+        static string Print(string members, System.Action<SyntaxTree> change = null)
         {
             var tree = new CSharpParser().Parse("namespace ns { class C : B { " + members + " } }");
-            if (!keepParentheses)
-                foreach (var parentheses in tree.Descendants.OfType<ParenthesizedExpression>().ToList())
-                    parentheses.ReplaceWith(parentheses.Expression.Detach());
+            if (change != null) change(tree);
             return Print(tree);
+        }
+
+        static void RemoveParentheses(SyntaxTree tree)
+        {
+            foreach (var parentheses in tree.Descendants.OfType<ParenthesizedExpression>().ToList())
+                parentheses.ReplaceWith(parentheses.Expression.Detach());
         }
 
         static string Print(SyntaxTree tree)
@@ -75,7 +79,7 @@ a = (b ? c : d) ? (e = f) : g;
 a = ((b + c).d)(-(-e), -(--f), (-1).ToString(), (2).ToString());
 a = !(b is D) && (c as D) == null || (d || e) && f;
 return (a = b) == (c == d);
-}", false);
+}", RemoveParentheses);
             Assert.Equal(@"public function M(): int {
 a = (b + c) * d - (e - f);
 a = b - c - d;
@@ -104,7 +108,7 @@ for (int i = 0, j = 1; i < n; i++, j--) if (i == j) continue; else if (i > j) br
 do { x: n--; } while (n > 0);
 int[] v = new int[] { 1, 2 };
 return M(delegate(int k) { return k; });
-}");
+}", tree => tree.Descendants.OfType<AnonymousMethodExpression>().Single().AddChild(new PrimitiveType("int"), Roles.Type));
             Assert.Equal(@"function C(a: int) {
 super(a);
 x = a;
@@ -141,7 +145,7 @@ x:
 n--;
 } while (n > 0);
 var v: Vector.<int> = Vector.<int>([1, 2]);
-return M(function (k: int) {
+return M(function (k: int): int {
 return k;
 });
 }".Replace("String", "string"), Body(text));

@@ -256,9 +256,9 @@ namespace cil2as.Decompiler
 		{
 			Write("function ");
 			WriteParenthesizedCommaSeparatedListOf(anonymousMethodExpression.Parameters);
-			// The return type, when a transform has given one, is an AstType annotation.
-			var returnType = anonymousMethodExpression.Annotation<AstType>();
-			if (returnType != null) WriteDeclaredType(returnType);
+			// The return type, when TypeAnonymousMethods has given one, is a Roles.Type child.
+			var returnType = anonymousMethodExpression.GetChildByRole(Roles.Type);
+			if (!returnType.IsNull) WriteDeclaredType(returnType);
 			Write(" ");
 			BeginBlock();
 			Visit(anonymousMethodExpression.Body.Statements);
@@ -839,7 +839,9 @@ namespace cil2as.Decompiler
 		public virtual object VisitPatternPlaceholder(AstNode node, ICSharpCode.NRefactory.PatternMatching.Pattern pattern, object data) => Unsupported(node);
 
 		/// <summary>
-		/// Each {n} in the text is replaced by the n-th argument; other braces stay as written.
+		/// Each {n} in the text is replaced by the n-th argument, in parentheses unless it is a
+		/// primary expression; other braces stay as written. The text itself is never put in
+		/// parentheses, so text that holds an operator brings its own.
 		/// </summary>
 		public virtual void VisitRawTextExpression(RawTextExpression rawTextExpression)
 		{
