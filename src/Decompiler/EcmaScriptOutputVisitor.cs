@@ -256,9 +256,9 @@ namespace cil2as.Decompiler
 		{
 			Write("function ");
 			WriteParenthesizedCommaSeparatedListOf(anonymousMethodExpression.Parameters);
-			// The return type, when a transform has given one, is an AstType annotation.
-			var returnType = anonymousMethodExpression.Annotation<AstType>();
-			if (returnType != null) WriteDeclaredType(returnType);
+			// The return type, when TypeAnonymousMethods has given one, is a Roles.Type child.
+			var returnType = anonymousMethodExpression.GetChildByRole(Roles.Type);
+			if (!returnType.IsNull) WriteDeclaredType(returnType);
 			Write(" ");
 			BeginBlock();
 			Visit(anonymousMethodExpression.Body.Statements);
@@ -729,13 +729,13 @@ namespace cil2as.Decompiler
 		/// <summary>
 		/// ActionScript constructors are public without saying so and have no return type, so the
 		/// declaration reads as a function in both languages; the base constructor call becomes
-		/// the body's first statement.
+		/// the body's first statement. The name is the class's, which transforms may have renamed.
 		/// </summary>
 		public virtual object VisitConstructorDeclaration(ConstructorDeclaration constructorDeclaration, object data)
 		{
 			if (constructorDeclaration.HasModifier(Modifiers.Static)) return Unsupported(constructorDeclaration);
 			WriteLine();
-			Write("function " + constructorDeclaration.Name);
+			Write("function " + ((TypeDeclaration) constructorDeclaration.Parent).Name);
 			WriteParenthesizedCommaSeparatedListOf(constructorDeclaration.Parameters);
 			Write(" ");
 			BeginBlock();
@@ -839,7 +839,9 @@ namespace cil2as.Decompiler
 		public virtual object VisitPatternPlaceholder(AstNode node, ICSharpCode.NRefactory.PatternMatching.Pattern pattern, object data) => Unsupported(node);
 
 		/// <summary>
-		/// Each {n} in the text is replaced by the n-th argument; other braces stay as written.
+		/// Each {n} in the text is replaced by the n-th argument, in parentheses unless it is a
+		/// primary expression; other braces stay as written. The text itself is never put in
+		/// parentheses, so text that holds an operator brings its own.
 		/// </summary>
 		public virtual void VisitRawTextExpression(RawTextExpression rawTextExpression)
 		{
