@@ -49,13 +49,16 @@ namespace ICSharpCode.Decompiler.Ast
 			resolver.AddSearchDirectory(Path.GetDirectoryName(Path.GetFullPath(file)));
 			if (module.AssemblyResolver is C.BaseAssemblyResolver cecilResolver)
 				foreach (var directory in cecilResolver.GetSearchDirectories()) resolver.AddSearchDirectory(directory);
-			// Only constructs the transforms erase or the printers write; lambdas and anonymous
-			// methods are taken by EraseLambdaExpressions and TypeAnonymousMethods.
+			// Only constructs the transforms erase or the printers write: lambdas and anonymous
+			// methods are taken by EraseLambdaExpressions and TypeAnonymousMethods, custom events by
+			// EraseEvents (field-like events, anonymous types, extension calls and expression trees
+			// come out as the members and calls they stand for), and member references are always
+			// qualified (this.x, Type.x) for RemoveEnclosingTypeReferences.
 			var settings = new DecompilerSettings(LanguageVersion.CSharp3) {
 				ThrowOnAssemblyResolveErrors = false, AlwaysQualifyMemberReferences = true, ExtensionMethods = false,
 				YieldReturn = false, UsingStatement = false, ForEachStatement = false, LockStatement = false,
 				ObjectOrCollectionInitializers = false, AutomaticProperties = false, QueryExpressions = false,
-				AnonymousMethods = true, AutomaticEvents = false, AnonymousTypes = false, ShowXmlDocumentation = false };
+				AnonymousMethods = true, AutomaticEvents = false, AnonymousTypes = false, ExpressionTrees = false, ShowXmlDocumentation = false };
 			_decompiler = new CSharpDecompiler(file, resolver, settings);
 		}
 
