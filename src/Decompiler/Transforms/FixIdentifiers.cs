@@ -19,7 +19,7 @@ namespace cil2as.Decompiler.Transforms
 			return null;
 		}
 
-		public static string ValidIdentifierFor(string name)
+		private static string ValidIdentifierFor(string name)
 		{
 			return Regex.Replace(name, @"[^\w$]", "_");
 		}
