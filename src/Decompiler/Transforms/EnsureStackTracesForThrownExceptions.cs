@@ -10,7 +10,7 @@ namespace cil2as.Decompiler.Transforms
 		/// Matches "new Error(...)" with zero or one argument; such errors are left unwrapped.
 		/// </summary>
 		static readonly INode PrimitiveErrorPattern = new ObjectCreateExpression(new PrimitiveType("Error"),
-                                                                    new OptionalNode(new AnyNode()).ToExpression());
+                                                                    (Expression) new OptionalNode(new AnyNode()));
 
 		public override object VisitThrowStatement(ThrowStatement throwStatement, object data)
 		{

@@ -23,11 +23,10 @@ namespace cil2as.Decompiler.Transforms
 		{
 			base.VisitBinaryOperatorExpression(binaryOperatorExpression, data);
 			var @operator = binaryOperatorExpression.Operator;
-			if (@operator != BinaryOperatorType.BitwiseAnd && @operator != BinaryOperatorType.BitwiseOr && @operator != BinaryOperatorType.ExclusiveOr
-				&& @operator != BinaryOperatorType.ShiftLeft && @operator != BinaryOperatorType.ShiftRight) return null;
+			if (!IsBitwise(@operator)) return null;
 
 			var type = _typeInference.TypeOf(binaryOperatorExpression) ?? _typeInference.TypeOf(binaryOperatorExpression.Left);
-			if (!IsUnsigned(type)) return null;
+			if (!IsUnsigned(type) || IsOperandOfUnsignedBitwiseOperator(binaryOperatorExpression)) return null;
 			if (@operator == BinaryOperatorType.ShiftRight)
 			{
 				var operands = new[] { binaryOperatorExpression.Left.Detach(), binaryOperatorExpression.Right.Detach() };
@@ -42,9 +41,25 @@ namespace cil2as.Decompiler.Transforms
 		{
 			base.VisitUnaryOperatorExpression(unaryOperatorExpression, data);
 			var type = _typeInference.TypeOf(unaryOperatorExpression.Expression);
-			if (unaryOperatorExpression.Operator == UnaryOperatorType.BitNot && IsUnsigned(type))
+			if (unaryOperatorExpression.Operator == UnaryOperatorType.BitNot && IsUnsigned(type) && !IsOperandOfUnsignedBitwiseOperator(unaryOperatorExpression))
 				unaryOperatorExpression.ReplaceWith(e => PreserveIntegerMathSemantics.ConversionTo(type, (Expression) e));
 			return null;
+		}
+
+		/// <summary>
+		/// The bits of a signed result are the same, and the enclosing operator converts the
+		/// final result anyway: uint(a &amp; b | c), not uint(uint(a &amp; b) | c).
+		/// </summary>
+		private bool IsOperandOfUnsignedBitwiseOperator(Expression expression)
+		{
+			var parent = expression.Parent as BinaryOperatorExpression;
+			return parent != null && IsBitwise(parent.Operator) && IsUnsigned(_typeInference.TypeOf(parent) ?? _typeInference.TypeOf(parent.Left));
+		}
+
+		private static bool IsBitwise(BinaryOperatorType @operator)
+		{
+			return @operator == BinaryOperatorType.BitwiseAnd || @operator == BinaryOperatorType.BitwiseOr || @operator == BinaryOperatorType.ExclusiveOr
+				|| @operator == BinaryOperatorType.ShiftLeft || @operator == BinaryOperatorType.ShiftRight;
 		}
 
 		private static bool IsUnsigned(TypeReference type)
