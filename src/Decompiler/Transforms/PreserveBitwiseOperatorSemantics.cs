@@ -52,7 +52,9 @@ namespace cil2as.Decompiler.Transforms
 		/// </summary>
 		private bool IsOperandOfUnsignedBitwiseOperator(Expression expression)
 		{
-			var parent = expression.Parent as BinaryOperatorExpression;
+			var node = expression.Parent;
+			while (node is ParenthesizedExpression) node = node.Parent;
+			var parent = node as BinaryOperatorExpression;
 			return parent != null && IsBitwise(parent.Operator) && IsUnsigned(_typeInference.TypeOf(parent) ?? _typeInference.TypeOf(parent.Left));
 		}
 

@@ -1,0 +1,180 @@
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using cil2as.Decompiler;
+using cil2as.Decompiler.Transforms;
+using ICSharpCode.NRefactory.CSharp;
+using Xunit;
+
+namespace cil2as.Tests
+{
+    /// <summary>
+    /// Gotos, ??, typeof, type mappings, integer and bitwise math, attributes, static constructors,
+    /// identifiers, enclosing type references, imports, collection adapters and stack traces, read
+    /// in the output of one library converted as a user would.
+    /// </summary>
+    public class TransformTests3
+    {
+        private const string Source = @"
+using System;
+using System.Collections.Generic;
+namespace Alpha {
+    [Obsolete(""old"")]
+    public class Shapes {
+        static int counter;
+        public int I; public uint U; public double D; public bool B; public string S;
+        public int Count { get; set; }
+        static Shapes() { counter = 3; }
+        public static int Find(int[][] grid, int target) {
+            int found = -1;
+            for (int i = 0; i < grid.Length; i++)
+                for (int j = 0; j < grid[i].Length; j++)
+                    if (grid[i][j] == target) { found = i; goto done; }
+            done:
+            return found + counter;
+        }
+        public string NameOr(string fallback) { return S ?? fallback; }
+        public string Other(Shapes o) { return o.Make().S ?? ""none""; }
+        Shapes Make() { return this; }
+        public Type Kind() { return typeof(Shapes); }
+        public Type IntKind() { return typeof(int); }
+        public int Math(int a, int b, uint c, double d) { int q = a / b; int m = a * b; uint u = c / 3u; return q + m + (int)u + (int)d; }
+        public uint Bits(uint x, int s) { uint a = x >> 3; uint b = x & 0xFF000000u; uint c = ~x; int f = s >> 2; return a ^ b ^ c ^ (x << s) ^ (uint)f; }
+        public Func<int, int> Adder(int n) { int k = n * 2; return x => x + k + Count; }
+        public Beta.Circle Circle() { return new Beta.Circle(this); }
+        public int Total(int[] values) { return Sum(values); }
+        static int Sum(IEnumerable<int> items) { return 0; }
+        public void Fail() { throw new InvalidOperationException(""no""); }
+    }
+    public abstract class Base { public abstract int Get(); }
+}
+namespace Beta {
+    public class Circle {
+        public Alpha.Shapes Owner;
+        public static int Zero;
+        static Circle() { Zero = Environment.TickCount > 0 ? 0 : 1; }
+        public Circle(Alpha.Shapes owner) { Owner = owner; }
+    }
+    public class User { public int Read() { return Circle.Zero + 1; } }
+}";
+
+        private static readonly Conversion Converted = new Conversion(Source).Run();
+        private static string Shapes { get { return Converted.Read("Alpha/Shapes.as"); } }
+        private static string Circle { get { return Converted.Read("Beta/Circle.as"); } }
+
+        [Fact]
+        public void TheLibraryConvertsWithoutFailedTypes()
+        {
+            Assert.Equal("", Converted.Errors);
+            Assert.Equal(0, Converted.ExitCode);
+        }
+
+        [Fact]
+        public void GotosBecomeLabelledBreaksAndAttributesGo()
+        {
+            Assert.DoesNotContain("goto", Shapes);
+            var label = Regex.Match(Shapes, @"(\w+):\s*\{").Groups[1].Value;
+            Assert.Contains("break " + label + ";", Shapes);
+            Assert.DoesNotContain("Obsolete", Shapes);
+        }
+
+        [Fact]
+        public void NullCoalescingEvaluatesItsLeftOperandOnce()
+        {
+            Assert.Matches(@"return this\.\S+ != null \? this\.\S+ : fallback;", Shapes);
+            Assert.Matches(@"var (\$\d+): String;\s+return \(\1 = o\.Make\(\)\.\S+\) != null \? \1 : ""none"";", Shapes);
+        }
+
+        [Fact]
+        public void TypeOfReadsTheTypeGetterUnqualifiedInsideItsClass()
+        {
+            Assert.Contains("return $Type;", Shapes);
+            Assert.Contains("return Int32.$Type;", Shapes);
+            Assert.Contains("return _$Type != null ? _$Type : (_$Type = new Type(", Circle);
+        }
+
+        [Fact]
+        public void CliTypesBecomeActionScriptBuiltins()
+        {
+            foreach (var type in new[] { "int", "uint", "Number", "Boolean", "String" })
+                Assert.Matches(@"public var \S+: " + type + ";", Shapes);
+            Assert.Contains("Math(a: int, b: int, c: uint, d: Number): int", Shapes);
+            Assert.Contains("int(d)", Shapes);
+        }
+
+        [Fact]
+        public void IntegerDivisionTruncatesAndProductsWrap()
+        {
+            Assert.Contains("int(a / b)", Shapes);
+            Assert.Contains("int(a * b)", Shapes);
+            Assert.Contains("uint(c / 3)", Shapes);
+        }
+
+        [Fact]
+        public void UnsignedBitwiseResultsStayUnsigned()
+        {
+            Assert.Matches(@"x >>> \(?3\)?", Shapes);
+            Assert.Contains("uint(x & 4278190080)", Shapes);
+            Assert.Contains("uint(~x)", Shapes);
+            Assert.Matches(@"var \S+: int = s >> 2;", Shapes);
+            Assert.Matches(@"return uint\(\w+ \^ \w+ \^ \w+ \^ \(?x << s\)? \^ uint\(\w+\)\);", Shapes);
+        }
+
+        [Fact]
+        public void StaticConstructorRunsOnceBeforeFirstUse()
+        {
+            Assert.Matches(@"static function \$cctor\(\): void \{\s+if \(\$cctorCalled\) \{\s+return;\s+\}\s+\$cctorCalled = true;", Circle);
+            Assert.Matches(@"Shapes\): Circle \{\s+\$cctor\(\);", Circle);
+            Assert.Matches(@"function Find\([^)]*\): int \{\s+\$cctor\(\);", Shapes);
+            Assert.Matches(@"Circle\.\$cctor\(\);\s+return Circle\.\S+ \+ 1;", Converted.Read("Beta/User.as"));
+        }
+
+        [Fact]
+        public void CompilerGeneratedNamesBecomeIdentifiers()
+        {
+            var output = string.Join("\n", Directory.GetFiles(Converted.OutputDir, "*.as", SearchOption.AllDirectories).Select(File.ReadAllText));
+            Assert.DoesNotMatch(@"[\w$]<|>[\w$]|`", output.Replace("Vector.<", ""));
+            Assert.Contains("k__BackingField", Shapes);
+        }
+
+        [Fact]
+        public void EachFileImportsTheTypesOfOtherPackagesItUses()
+        {
+            Assert.Contains("import Beta.Circle;", Shapes);
+            Assert.Contains("import System.Int32;", Shapes);
+            Assert.Contains("import Alpha.Shapes;", Circle);
+            Assert.DoesNotContain("import Alpha", Converted.Read("Beta/User.as"));
+            Assert.DoesNotContain("using", Shapes + Circle);
+        }
+
+        [Fact]
+        public void ArraysPassedAsEnumerablesAreAdaptedAndErrorsKeepTheirStack()
+        {
+            Assert.Contains("Sum(new VectorAdapter(values))", Shapes);
+            Assert.Contains("import System.Collections.VectorAdapter;", Shapes);
+            Assert.Contains(".WithStackTrace();", Shapes);
+            Assert.Contains("throw new Error(\"Abstract methods should never be called\");", Converted.Read("Alpha/Base.as"));
+        }
+
+        /// <summary>
+        /// The decompiler names every local of a function apart and jumps only forward, so these
+        /// two rules are tried on a parsed tree.
+        /// </summary>
+        [Fact]
+        public void RepeatedDeclarationsBecomeAssignmentsAndBackwardGotosLoops()
+        {
+            var tree = new CSharpParser().Parse(@"class C { int M(int n) {
+                for (int i = 0; i < n; i++) { int v = i; }
+                for (int i = n; i > 0; i--) { int w = i, v = w; int z; }
+                for (;;) { again: n++; if (n > 100) break; if (n < 10) goto again; return n; }
+                return 0; } }");
+            new EraseDuplicatedVariables().Run(tree);
+            new EraseGotos().Run(tree);
+            var writer = new StringWriter();
+            tree.Descendants.OfType<MethodDeclaration>().Single().Body.AcceptVisitor(new ActionScriptOutputVisitor(writer), null);
+            var text = Regex.Replace(writer.ToString(), @"\s+", " ");
+            Assert.Contains("for (i = n; i > 0; i--) { var w: int = i; v = w; var z: int; }", text);
+            Assert.Contains("$0: for (; ; ) { again: while (true) { n++; if (n > 100) { break $0; } if (n < 10) { continue again; } break; } return n; }", text);
+        }
+    }
+}
