@@ -9,8 +9,10 @@ namespace cil2as.Decompiler.Transforms
 	/// Turns struct declarations into final classes. Each field without an initialiser starts at
 	/// its default value (0, false, null, T.$DefaultValue() for a struct), so that a new instance
 	/// equals C#'s zeroed struct even where ActionScript's own default differs (Number is NaN, a
-	/// struct field null); and a copy method returns a new instance with the instance fields
-	/// copied, struct fields copied in turn. PreserveValueTypeSemantics calls it through Copy.
+	/// struct field null); a copy method returns a new instance with the instance fields copied,
+	/// struct fields copied in turn (PreserveValueTypeSemantics calls it through Copy); and
+	/// default(S), the decompiler's form of new S(), becomes S's default value, as does any other
+	/// default(T).
 	/// </summary>
 	public class ConvertStructs : DepthFirstAstTransform
 	{
@@ -38,6 +40,16 @@ namespace cil2as.Decompiler.Transforms
 				}
 			}
 			typeDeclaration.Members.Add(CopyMethodFor(typeDeclaration));
+			return null;
+		}
+
+		/// <summary>
+		/// default(S), the decompiler's form of new S() for a struct, and any other default(T).
+		/// </summary>
+		public override object VisitDefaultValueExpression(DefaultValueExpression defaultValue, object data)
+		{
+			var type = defaultValue.Type.OptionalTypeReference();
+			if (type != null) defaultValue.ReplaceWith(DefaultValueBuilder.DefaultValueFor(type));
 			return null;
 		}
 

@@ -46,10 +46,18 @@ namespace cil2as.Decompiler.Transforms
 			{
 				member.Remove();
 			}
-			var definition = nested.Definition();
-			if (definition != null) nested.Name = FlattenedNameFor(definition);
 			ownNamespace.Members.Add(nested.Detach());
 			enclosingNamespace.Parent.InsertChildAfter(enclosingNamespace, ownNamespace, NamespaceDeclaration.MemberRole);
+		}
+
+		/// <summary>
+		/// Renames nested types wherever they are: the decompiler may hand one over alone.
+		/// </summary>
+		public override object VisitTypeDeclaration(TypeDeclaration typeDeclaration, object data)
+		{
+			var definition = typeDeclaration.Definition();
+			if (definition != null && definition.DeclaringType != null) typeDeclaration.Name = FlattenedNameFor(definition);
+			return base.VisitTypeDeclaration(typeDeclaration, data);
 		}
 
 		public override object VisitSimpleType(SimpleType simpleType, object data)

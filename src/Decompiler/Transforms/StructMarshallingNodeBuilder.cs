@@ -16,7 +16,7 @@ namespace cil2as.Decompiler.Transforms
 
 		public static Expression SizeOf(AstType type)
 		{
-			return type.Member("SizeOf");
+			return type.Clone().Member("SizeOf");
 		}
 	}
 }

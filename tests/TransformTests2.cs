@@ -1,0 +1,146 @@
+using Xunit;
+
+namespace cil2as.Tests
+{
+    /// <summary>
+    /// The second part of the pipeline's transforms, through conversions of mcs-built libraries:
+    /// what each makes of a declaration and of its uses.
+    /// </summary>
+    public class TransformTests2
+    {
+        static Conversion Convert(string source)
+        {
+            var conversion = new Conversion("namespace N {\n" + source + "\n}").Run();
+            Assert.True(conversion.ExitCode == 0, conversion.Errors);
+            return conversion;
+        }
+
+        [Fact]
+        public void RefAndOutGoThroughHolders()
+        {
+            var text = Convert(@"public class C {
+    public int field; public int[] items = new int[1];
+    public static void Swap(ref int a, ref int b) { int t = a; a = b; b = t; }
+    public static bool Half(int v, out int half) { half = v / 2; return v % 2 == 0; }
+    public int Use() { int x = 1, y = 2; Swap(ref x, ref y); int h; if (Half(x, out h)) return h; return y; }
+    public void Fields() { Swap(ref field, ref items[0]); }
+    public static void Pass(ref int a) { Swap(ref a, ref a); } }").Read("N/C.as");
+            Assert.Contains("function Swap(a: CLIByRef, b: CLIByRef): void", text);
+            Assert.Contains("a.value = b.value;", text);
+            Assert.Contains("function Half(v: int, half: CLIByRef): Boolean", text);
+            // Locals passed by reference live in holders, so reads after the call see the writes.
+            Assert.Contains("var a: CLIByRef = new CLIByRef(1);", text);
+            Assert.Contains("var half: CLIByRef = new CLIByRef();", text);
+            Assert.Contains("Swap(a, b);", text);
+            Assert.Contains("return half.value;", text);
+            // Fields and elements go through temporaries written back after the call.
+            Assert.Matches(@"var \$0: CLIByRef = new CLIByRef\(this\.\S+\);", text);
+            Assert.Matches(@"Swap\(\$0, \$1\);\s+this\.\S+\[0\] = \$1\.value;\s+this\.\S+ = \$0\.value;", text);
+            // A holder parameter is passed on as it is.
+            Assert.Contains("Swap(a, a);", text);
+        }
+
+        [Fact]
+        public void NullablesAndMappedMembers()
+        {
+            var text = Convert(@"public class C {
+    public int? count; public Point? at;
+    public int Read() { if (count.HasValue) return count.Value; return at.HasValue ? 1 : 0; }
+    public double Lib(string s) { System.Console.WriteLine(s.ToUpper()); return s.Length + System.Math.Sqrt(s.IndexOf(""a"")); } }
+public struct Point { public int X; }").Read("N/C.as");
+            // int cannot hold null in ActionScript, a struct's class can.
+            Assert.Contains(": Object;", text);
+            Assert.Contains(": Point;", text);
+            Assert.Matches(@"if \(this\.\S+ != null\) \{\s+return int\(this\.\S+\);", text);
+            Assert.Contains("trace(s.toUpperCase());", text);
+            Assert.Contains("s.length", text);
+            Assert.Contains("Math.sqrt(s.indexOf(\"a\"))", text);
+        }
+
+        [Fact]
+        public void GenericsTakeErasedNamesAndCasts()
+        {
+            var conversion = Convert(@"public class Box<T> { T value; public Box(T v) { value = v; } public T Get() { return value; } }
+public class Ordered<T> where T : System.IComparable<T> { public T Max(T a, T b) { return a.CompareTo(b) > 0 ? a : b; } }
+public static class U { public static T Same<T>(T v) { return v; }
+    public static string Use() { Box<string> box = new Box<string>(""a""); int i = Same(3); return box.Get() + i; } }");
+            var box = conversion.Read("N/Box$1.as");
+            Assert.Contains("class Box$1 ", box);
+            Assert.Contains("function Get(): Object", box);
+            Assert.Contains("function Max(a: IComparable$1, b: IComparable$1): IComparable$1", conversion.Read("N/Ordered$1.as"));
+            var use = conversion.Read("N/U.as");
+            Assert.Contains("function Same$1(v: Object): Object", use);
+            Assert.Contains("var box: Box$1 = new Box$1()", use);
+            Assert.Contains("int(Same$1(3))", use);
+            Assert.Contains("String(box.Get())", use);
+        }
+
+        [Fact]
+        public void StructsAreCopiedWhereCSharpCopiesThem()
+        {
+            var conversion = Convert(@"public struct P { public double X; public Q Q; public P Self() { return this; } }
+public struct Q { public int Y; }
+public class C { public P p; public P[] all = new P[1];
+    public double Use(P a) { P b = a; b.X = 1; p = b; all[0] = p; P c = new P(); return Len(b) + c.X; }
+    static double Len(P v) { return v.X; } }");
+            var declaration = conversion.Read("N/P.as");
+            Assert.Contains("final class P ", declaration);
+            Assert.Contains("var X: Number = 0;", declaration);
+            Assert.Contains("var Q: Q = Q.$DefaultValue();", declaration);
+            Assert.Contains("return this.$Copy();", declaration);
+            Assert.Matches(@"function \$Copy\(\): P \{\s+var copy: P = new P\(\);\s+copy\.X = this\.X;\s+copy\.Q = this\.Q\.\$Copy\(\);\s+return copy;", declaration);
+            var use = conversion.Read("N/C.as");
+            Assert.Contains("var b: P = a.$Copy();", use);
+            Assert.Matches(@"this\.\S+ = b\.\$Copy\(\);", use);
+            Assert.Matches(@"\[0\] = this\.\S+\.\$Copy\(\);", use);
+            Assert.Contains("Len(b.$Copy())", use);
+            Assert.Contains("var c: P = new P();", use);
+        }
+
+        [Fact]
+        public void DelegatesBecomeFunctions()
+        {
+            var conversion = Convert(@"public delegate int F(int v);
+public class Counter { public int step = 2; public int Add(int v) { return v + step; } }
+public class C { F all;
+    public static int Twice(int v) { return v * 2; }
+    public int Use() { var c = new Counter(); F f = Twice; F f2 = new F(c.Add); all += f; all -= f2; return f(1) + f2.Invoke(2); } }");
+            Assert.False(conversion.Exists("N/F.as"));
+            var text = conversion.Read("N/C.as");
+            Assert.Contains(": Function;", text);
+            Assert.Contains("var f: Function = Twice;", text);
+            Assert.Matches(@"var f2: Function = counter\.\S*Add\S*;", text);
+            Assert.Matches(@"= CLIDelegate\.Combine\(this\.\S+, f\);", text);
+            Assert.Matches(@"= CLIDelegate\.Remove\(this\.\S+, f2\);", text);
+            Assert.Contains("return f(1) + f2(2);", text);
+        }
+
+        [Fact]
+        public void ConstructorsNestedAndStaticClasses()
+        {
+            var conversion = Convert(@"public class Shape { public string name;
+    public Shape(string n) { name = n; while (name.Length < 3) { if (name == ""a"") return; name += ""!""; } name = ""x""; }
+    public Shape() : this(""shape"") { } }
+public class Circle : Shape { public Circle(double r) : base(""circle"") { } public Circle() { } }
+public class Outer { public class Inner { public int v; } public Inner Make() { return new Inner(); } }
+public static class Util { public static Circle Make() { return new Circle(2.0); } }");
+            var shape = conversion.Read("N/Shape.as");
+            Assert.DoesNotContain("function Shape(", shape);
+            Assert.Contains("function Shape_Constructor_String(n: String): Shape", shape);
+            Assert.Matches(@"\{\s+return this;\s+\}", shape);
+            Assert.Matches(@"function Shape_Constructor\(\): Shape \{\s+this\.Shape_Constructor_String\(""shape""\);\s+return this;", shape);
+            var circle = conversion.Read("N/Circle.as");
+            Assert.Contains("super.Shape_Constructor_String(\"circle\");", circle);
+            // Without an initializer the base class's parameterless constructor is called.
+            Assert.Matches(@"function Circle_Constructor\(\): Circle \{\s+super\.Shape_Constructor\(\);", circle);
+            var util = conversion.Read("N/Util.as");
+            Assert.Contains("public final class Util ", util);
+            Assert.Contains("return new Circle().Circle_Constructor_Double(2);", util);
+            var inner = conversion.Read("N/Outer_Inner.as");
+            Assert.Contains("class Outer_Inner ", inner);
+            Assert.DoesNotContain("class Outer ", inner);
+            Assert.Contains("function Make(): Outer_Inner", conversion.Read("N/Outer.as"));
+            Assert.Contains("new Outer_Inner().Inner_Constructor()", conversion.Read("N/Outer.as"));
+        }
+    }
+}
