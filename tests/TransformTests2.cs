@@ -90,11 +90,11 @@ public class C { public P p; public P[] all = new P[1];
             Assert.Contains("return this.$Copy();", declaration);
             Assert.Matches(@"function \$Copy\(\): P \{\s+var copy: P = new P\(\);\s+copy\.X = this\.X;\s+copy\.Q = this\.Q\.\$Copy\(\);\s+return copy;", declaration);
             var use = conversion.Read("N/C.as");
-            Assert.Contains("var b: P = a.$Copy();", use);
-            Assert.Matches(@"this\.\S+ = b\.\$Copy\(\);", use);
+            Assert.Contains("var v: P = a.$Copy();", use);
+            Assert.Matches(@"this\.\S+ = v\.\$Copy\(\);", use);
             Assert.Matches(@"\[0\] = this\.\S+\.\$Copy\(\);", use);
-            Assert.Contains("Len(b.$Copy())", use);
-            Assert.Contains("var c: P = new P();", use);
+            // A value just made is not copied: new P() is read as default(P).
+            Assert.Contains("return Len(v.$Copy()) + P.$DefaultValue().X;", use);
         }
 
         [Fact]
