@@ -1,8 +1,10 @@
-using System;
 using Mono.Cecil;
 
 namespace cil2as.Configuration
 {
+	/// <summary>
+	/// Accepts everything; in auto mode it stands for a missing blacklist.
+	/// </summary>
 	public class AnyMemberDefinitionFilter : IMemberDefinitionFilter
 	{
 		public static readonly IMemberDefinitionFilter Default = new AnyMemberDefinitionFilter();
