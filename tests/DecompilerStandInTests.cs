@@ -96,7 +96,7 @@ public class Global { public int N; }";
         [Fact]
         public void BuilderSkipsDisabledTransformsAndPutsGlobalTypesInTheirPackage()
         {
-            var builder = new EcmaScriptAstBuilder(new Pipeline(), new DisabledTransforms("Disabled"), new PackageNameProvider(new GlobalPackage("global")));
+            var builder = new EcmaScriptAstBuilder(new Pipeline(), new DisabledTransforms("Disabled"), new PackageNameProvider(new GlobalPackage("global")), new FilteredDefinitionProvider(AnyMemberDefinitionFilter.Default, new[] {Module}));
 
             var tree = builder.AstFor(Module.GetType("Global"));
 

@@ -61,12 +61,12 @@ public class Top {}";
         {
             var c = new Conversion(Source);
             var blacklist = Path.Combine(c.Directory, "blacklist.txt");
-            File.WriteAllText(blacklist, "# left out\nNs.Plain::Dropped\nNs.Plain::Kept\n\nNs.Marked\n");
+            File.WriteAllText(blacklist, "# left out\nNs.Plain::Dropped\nNs.Plain::Kept\n\nNs.S\n");
             c.Run("--auto", "--blacklist=" + blacklist, "--filter=Ns.MarkerAttribute");
             var plain = c.Read("Ns/Plain.as");
             Assert.Contains("Kept", plain);
             Assert.DoesNotContain("Dropped", plain);
-            Assert.False(c.Exists("Ns/Marked.as"));
+            Assert.False(c.Exists("Ns/S.as"));
             Assert.Contains("Ignoring method 'System.Void Ns.Plain::Dropped()' because it is blacklisted.", c.Errors);
         }
 

@@ -17,9 +17,11 @@ namespace cil2as.Decompiler
 		private readonly ITransformationPipelineProvider _pipelineProvider;
 		private readonly DisabledTransforms _disabledTransforms;
 		private readonly PackageNameProvider _packageNameProvider;
+		private readonly FilteredDefinitionProvider _definitionProvider;
 
-		public EcmaScriptAstBuilder(ITransformationPipelineProvider pipelineProvider, DisabledTransforms disabledTransforms, PackageNameProvider packageNameProvider)
+		public EcmaScriptAstBuilder(ITransformationPipelineProvider pipelineProvider, DisabledTransforms disabledTransforms, PackageNameProvider packageNameProvider, FilteredDefinitionProvider definitionProvider)
 		{
+			_definitionProvider = definitionProvider;
 			_pipelineProvider = pipelineProvider;
 			_disabledTransforms = disabledTransforms;
 			_packageNameProvider = packageNameProvider;
@@ -28,6 +30,7 @@ namespace cil2as.Decompiler
 		public SyntaxTree AstFor(TypeDefinition type)
 		{
 			var syntaxTree = TypeDecompiler.Decompile(type);
+			_definitionProvider.RemoveRefusedMembersFrom(syntaxTree);
 			// A type of the global namespace gets the package its provider names, which may be empty.
 			foreach (var declaration in syntaxTree.Members.OfType<TypeDeclaration>().ToList())
 			{
