@@ -39,6 +39,7 @@ namespace Alpha {
         public Type Kind() { return typeof(Shapes); }
         public Type IntKind() { return typeof(int); }
         public int Math(int a, int b, uint c, double d) { int q = a / b; int m = a * b; uint u = c / 3u; return q + m + (int)u + (int)d; }
+        public int Narrow(int a) { return (byte)a + (short)a; }
         public uint Bits(uint x, int s) { uint a = x >> 3; uint b = x & 0xFF000000u; uint c = ~x; int f = s >> 2; return a ^ b ^ c ^ (x << s) ^ (uint)f; }
         public Func<int, int> Adder(int n) { int k = n * 2; return x => x + k + Count; }
         public Beta.Circle Circle() { return new Beta.Circle(this); }
@@ -103,11 +104,12 @@ namespace Beta {
         }
 
         [Fact]
-        public void IntegerDivisionTruncatesAndProductsWrap()
+        public void IntegerDivisionTruncatesAndResultsWrap()
         {
             Assert.Contains("int(a / b)", Shapes);
             Assert.Contains("int(a * b)", Shapes);
             Assert.Contains("uint(c / 3)", Shapes);
+            Assert.Matches(@"return uint\(\(?a & 255\)?\) \+ int\(\(?a << 16 >> 16\)?\);", Shapes);
         }
 
         [Fact]

@@ -9,7 +9,8 @@ namespace cil2as.Decompiler.Transforms
 	/// a product or a uint difference leaves the integer range. Divisions and multiplications of
 	/// 32-bit integers, and uint additions and subtractions, are wrapped in the conversion to their
 	/// result type, which truncates toward zero and wraps as C# does: a / b becomes int(a / b).
-	/// (Products beyond 2^53 lose their low bits before the conversion.)
+	/// (Products beyond 2^53 lose their low bits before the conversion.) Casts to the narrower integer
+	/// types keep their low bits.
 	/// </summary>
 	public class PreserveIntegerMathSemantics : DepthFirstAstTransform
 	{
@@ -26,6 +27,26 @@ namespace cil2as.Decompiler.Transforms
 			var type = _typeInference.TypeOf(binaryOperatorExpression) ?? _typeInference.TypeOf(binaryOperatorExpression.Left);
 			if (type == null || !NeedsConversion(binaryOperatorExpression.Operator, type.MetadataType)) return null;
 			binaryOperatorExpression.ReplaceWith(e => ConversionTo(type, (Expression) e));
+			return null;
+		}
+
+		/// <summary>
+		/// A cast to an integer type narrower than int keeps the low bits only, as C# does: the
+		/// operand of (byte)x becomes x &amp; 255, that of (short)x becomes x &lt;&lt; 16 &gt;&gt; 16.
+		/// </summary>
+		public override object VisitCastExpression(CastExpression castExpression, object data)
+		{
+			base.VisitCastExpression(castExpression, data);
+			var type = castExpression.Type.OptionalTypeReference();
+			var operandType = _typeInference.TypeOf(castExpression.Expression);
+			if (type == null || operandType == null || operandType.MetadataType == type.MetadataType || !operandType.IsPrimitiveNumber()) return null;
+			var bits = type.MetadataType == MetadataType.Byte || type.MetadataType == MetadataType.SByte ? 8
+				: type.MetadataType == MetadataType.Int16 || type.MetadataType == MetadataType.UInt16 || type.MetadataType == MetadataType.Char ? 16 : 0;
+			if (bits == 0) return null;
+			var signed = type.MetadataType == MetadataType.SByte || type.MetadataType == MetadataType.Int16;
+			castExpression.Expression.ReplaceWith(e => new ParenthesizedExpression(signed
+				? new BinaryOperatorExpression(new BinaryOperatorExpression((Expression) e, BinaryOperatorType.ShiftLeft, new PrimitiveExpression(32 - bits)), BinaryOperatorType.ShiftRight, new PrimitiveExpression(32 - bits))
+				: new BinaryOperatorExpression((Expression) e, BinaryOperatorType.BitwiseAnd, new PrimitiveExpression((1 << bits) - 1))).WithTypeInformation(operandType));
 			return null;
 		}
 
