@@ -41,7 +41,10 @@ namespace cil2as.Decompiler.Transforms
 			return null;
 		}
 
-		private static bool IsEvaluatedOnceAnyway(Expression expression)
+		/// <summary>
+		/// Variables, literals and field reads: evaluating them twice reads the same value.
+		/// </summary>
+		internal static bool IsEvaluatedOnceAnyway(Expression expression)
 		{
 			var member = expression as MemberReferenceExpression;
 			if (member != null) return IsEvaluatedOnceAnyway(member.Target);

@@ -7,8 +7,9 @@ namespace cil2as.Decompiler.Transforms
 	/// <summary>
 	/// "typeof(T)" becomes "T.$Type", the static getter of the runtime type object that
 	/// IntroduceReflectionType gives every class. A primitive keyword (typeof(int)) names its CLI
-	/// class instead (System.Int32), since the ActionScript built-in types have no such getter;
-	/// ApplyTypeMappings leaves the target of "$Type" alone.
+	/// class instead (Int32), since the ActionScript built-in types have no such getter, qualified
+	/// where the class has the name of a built-in one (System.String); ApplyTypeMappings leaves the
+	/// target of "$Type" alone.
 	/// </summary>
 	public class EraseTypeOfExpressions : DepthFirstAstTransform
 	{
@@ -19,7 +20,9 @@ namespace cil2as.Decompiler.Transforms
 			var type = typeOfExpression.Type.Detach();
 			var typeReference = type.OptionalTypeReference();
 			if (type is PrimitiveType && typeReference != null)
-				type = new SimpleType(typeReference.Name).WithAnnotations(type);
+				type = (ActionScriptIdentifiers.IsBuiltinTypeName(typeReference.Name)
+					? new MemberType(new SimpleType(typeReference.Namespace), typeReference.Name)
+					: (AstType) new SimpleType(typeReference.Name)).WithAnnotations(type);
 			typeOfExpression.ReplaceWith(new TypeReferenceExpression(type).Member(TypeGetter).WithAnnotations(typeOfExpression));
 			return null;
 		}

@@ -8,7 +8,9 @@ namespace cil2as.Decompiler.Transforms
 	/// <summary>
 	/// ActionScript's bitwise operators give signed 32-bit results. On uint operands, "&amp;", "|",
 	/// "^", "&lt;&lt;" and "~" are wrapped in uint(...) so that a set top bit stays positive, and
-	/// "&gt;&gt;" becomes the unsigned shift "&gt;&gt;&gt;", which does not copy the top bit.
+	/// "&gt;&gt;" becomes the unsigned shift "&gt;&gt;&gt;", which does not copy the top bit. Shifts of
+	/// longs, which ActionScript would cut to 32 bits, become a * Math.pow(2, s) and
+	/// Math.floor(a / Math.pow(2, s)), exact below 2^53.
 	/// </summary>
 	public class PreserveBitwiseOperatorSemantics : DepthFirstAstTransform
 	{
@@ -26,6 +28,15 @@ namespace cil2as.Decompiler.Transforms
 			if (!IsBitwise(@operator)) return null;
 
 			var type = _typeInference.TypeOf(binaryOperatorExpression) ?? _typeInference.TypeOf(binaryOperatorExpression.Left);
+			if (type != null && PreserveIntegerMathSemantics.IsLong(type) && (@operator == BinaryOperatorType.ShiftLeft || @operator == BinaryOperatorType.ShiftRight))
+			{
+				var power = new TypeReferenceExpression(new PrimitiveType("Math")).Invoke("pow", new PrimitiveExpression(2), binaryOperatorExpression.Right.Detach());
+				var left = binaryOperatorExpression.Left.Detach();
+				binaryOperatorExpression.ReplaceWith(@operator == BinaryOperatorType.ShiftLeft
+					? left.Times(power)
+					: new TypeReferenceExpression(new PrimitiveType("Math")).Invoke("floor", new BinaryOperatorExpression(left, BinaryOperatorType.Divide, power)).WithTypeInformation(type));
+				return null;
+			}
 			if (!IsUnsigned(type) || IsOperandOfUnsignedBitwiseOperator(binaryOperatorExpression)) return null;
 			if (@operator == BinaryOperatorType.ShiftRight)
 			{

@@ -10,7 +10,8 @@ namespace cil2as.Decompiler.Transforms
 	/// 32-bit integers, and uint additions and subtractions, are wrapped in the conversion to their
 	/// result type, which truncates toward zero and wraps as C# does: a / b becomes int(a / b).
 	/// (Products beyond 2^53 lose their low bits before the conversion.) Casts to the narrower integer
-	/// types keep their low bits.
+	/// types keep their low bits. A long division of variables or literals drops the remainder
+	/// first, which is exact below 2^53: a / b becomes (a - a % b) / b.
 	/// </summary>
 	public class PreserveIntegerMathSemantics : DepthFirstAstTransform
 	{
@@ -25,6 +26,15 @@ namespace cil2as.Decompiler.Transforms
 		{
 			base.VisitBinaryOperatorExpression(binaryOperatorExpression, data);
 			var type = _typeInference.TypeOf(binaryOperatorExpression) ?? _typeInference.TypeOf(binaryOperatorExpression.Left);
+			if (type != null && IsLong(type) && binaryOperatorExpression.Operator == BinaryOperatorType.Divide
+				&& EraseNullCoalescingOperators.IsEvaluatedOnceAnyway(binaryOperatorExpression.Left) && EraseNullCoalescingOperators.IsEvaluatedOnceAnyway(binaryOperatorExpression.Right))
+			{
+				var left = binaryOperatorExpression.Left;
+				var right = binaryOperatorExpression.Right;
+				var remainder = new BinaryOperatorExpression(left.Clone(), BinaryOperatorType.Modulus, right.Clone());
+				left.ReplaceWith(new ParenthesizedExpression(left.Clone().Minus(remainder)));
+				return null;
+			}
 			if (type == null || !NeedsConversion(binaryOperatorExpression.Operator, type.MetadataType)) return null;
 			binaryOperatorExpression.ReplaceWith(e => ConversionTo(type, (Expression) e));
 			return null;
@@ -62,6 +72,11 @@ namespace cil2as.Decompiler.Transforms
 					return type == MetadataType.UInt32;
 			}
 			return false;
+		}
+
+		internal static bool IsLong(TypeReference type)
+		{
+			return type.MetadataType == MetadataType.Int64 || type.MetadataType == MetadataType.UInt64;
 		}
 
 		/// <summary>
