@@ -141,5 +141,58 @@ public class Own : I { public void M() {} public int P { get { return 2; } } }";
             Assert.Equal("", Forwarders("MoreDerived"));
             Assert.Equal("", Forwarders("Own"));
         }
+
+        [Fact]
+        public void ALibraryOfTheCommonConstructsConvertsThroughTheHelpers()
+        {
+            var c = new Conversion(@"
+using System; using System.Runtime.InteropServices;
+namespace Sample {
+    public enum Color { Red, Green }
+    [Flags] public enum Access { None = 0, Read = 1, Write = 2 }
+    public class Arrays {
+        public int Sum(int n) { var a = new int[n]; var b = new[] { 1, 2 }; a[0] = b[1]; return a[0]; }
+        public Access Both() { return Access.Read | Access.Write; }
+    }
+    public class Button { public event EventHandler Clicked; }
+    public class Listener { public void Listen(Button b) { b.Clicked += OnClicked; } void OnClicked(object s, EventArgs e) {} }
+    [Serializable] public class Settings { public int Width; public string Name; }
+    public class Native { [DllImport(""native"")] public static extern int Beep(int times); }
+    public interface IRunner { void Run(int times); }
+    public class RunnerBase { public void Run(int times) {} }
+    public class Runner : RunnerBase, IRunner {}
+}").Run();
+            Assert.Equal("", c.Errors);
+            Assert.Equal(0, c.ExitCode);
+            Assert.Contains("public final class Color extends Enum {", c.Read("Sample/Color.as"));
+            Assert.Contains("public static function ValueOf($value: int): Color {", c.Read("Sample/Color.as"));
+            var arrays = c.Read("Sample/Arrays.as");
+            Assert.Contains("CLIArrayFactory.NewArrayOfPrimitive(", arrays);
+            Assert.Contains("CLIArrayFactory.NewArrayWithElements(", arrays);
+            Assert.Contains("return Access.ValueOf(Access.Read.value | Access.Write.value);", arrays);
+            Assert.Contains("b.add_Clicked(", c.Read("Sample/Listener.as"));
+            Assert.Contains("public static function $DefaultValue(): Settings {", c.Read("Sample/Settings.as"));
+            Assert.Contains("UnityNative.", c.Read("Sample/Native.as"));
+            Assert.Contains("super.Run(times);", c.Read("Sample/Runner.as"));
+            Assert.Contains("public static function get $Type(): Type {", c.Read("Sample/Runner.as"));
+        }
+
+        [Fact]
+        public void ClassAndFieldNamesFollowActionScriptRules()
+        {
+            var c = new Conversion(@"
+namespace Ns {
+    public class Outer { public class Inner {} }
+    public class Box<T> { public T Value; }
+    public sealed class Sealed { public int Count; public int Object; public int Sum() { return Count + Object; } }
+}").Run("--classindex");
+            Assert.Equal(0, c.ExitCode);
+            Assert.True(c.Exists("Ns/Outer_Inner.as"));
+            var index = c.Read("SampleClassIndex.as");
+            Assert.Contains("import Ns.Box$1;", index);
+            Assert.Contains("import Ns.Outer;", index);
+            // A field of a sealed class keeps its name unless it would hide an ActionScript class.
+            Assert.Contains("return this.Count + this.Sealed$Object$;", c.Read("Ns/Sealed.as"));
+        }
     }
 }
