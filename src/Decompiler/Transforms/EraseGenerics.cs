@@ -1,5 +1,6 @@
 using System.Linq;
 using cil2as.Extensions;
+using ICSharpCode.Decompiler.Ast;
 using ICSharpCode.NRefactory.CSharp;
 using Mono.Cecil;
 
@@ -70,8 +71,7 @@ namespace cil2as.Decompiler.Transforms
 		{
 			var parameter = type.Annotation<GenericParameter>();
 			if (parameter == null) return false;
-			var constraint = parameter.Constraints.FirstOrDefault(c => c.FullName != "System.ValueType");
-			var erased = ActionScriptAstNodeBuilder.AstTypeFor(constraint ?? parameter.Module.TypeSystem.Object);
+			var erased = ActionScriptAstNodeBuilder.AstTypeFor(ErasureOf(parameter));
 			// The constraint's type arguments go before it is visited, as they may name T again.
 			foreach (var argument in erased.Children.Where(c => c.Role == Roles.TypeArgument).ToList())
 			{
@@ -80,6 +80,37 @@ namespace cil2as.Decompiler.Transforms
 			type.ReplaceWith(erased);
 			erased.AcceptVisitor(this, null);
 			return true;
+		}
+
+		private static TypeReference ErasureOf(GenericParameter parameter)
+		{
+			return parameter.Constraints.FirstOrDefault(c => c.FullName != "System.ValueType") ?? parameter.Module.TypeSystem.Object;
+		}
+
+		/// <summary>
+		/// Last, the types inferred for expressions (T, T[]) are erased too, so that the transforms
+		/// after this one do not bring T back.
+		/// </summary>
+		public override object VisitSyntaxTree(SyntaxTree syntaxTree, object data)
+		{
+			base.VisitSyntaxTree(syntaxTree, data);
+			foreach (var expression in syntaxTree.Descendants<Expression>())
+			{
+				var type = _typeInference.TypeOf(expression);
+				var erased = type == null ? null : ErasedType(type);
+				if (erased == type) continue;
+				expression.RemoveAnnotations<TypeInformation>();
+				expression.AddAnnotation(new TypeInformation(erased));
+			}
+			return null;
+		}
+
+		private static TypeReference ErasedType(TypeReference type)
+		{
+			var array = type as ArrayType;
+			var element = array == null ? null : ErasedType(array.ElementType);
+			if (element != null && element != array.ElementType) return new ArrayType(element, array.Rank);
+			return type.IsGenericParameter ? ErasedType(ErasureOf((GenericParameter) type)) : type;
 		}
 
 		public override object VisitIdentifierExpression(IdentifierExpression identifier, object data)
