@@ -1,5 +1,5 @@
 using System;
-using System.Linq;
+using System.Text.RegularExpressions;
 using ICSharpCode.NRefactory.CSharp;
 
 namespace cil2as.Decompiler.Core
@@ -10,11 +10,13 @@ namespace cil2as.Decompiler.Core
 	public static class Errors
 	{
 		/// <summary>
-		/// Without a message, the node's first line of C# text names the refused construct.
+		/// Without a message, the node's C# text on one line (cut after 60 characters) names the
+		/// refused construct.
 		/// </summary>
 		public static Exception NotSupported(AstNode node, string message = null)
 		{
-			return new InvalidNodeException(node, "Not supported: " + (message ?? node.ToString().Split('\n').First().Trim()));
+			var text = Regex.Replace(node.ToString(), @"\s+", " ").Trim();
+			return new InvalidNodeException(node, "Not supported: " + (message ?? (text.Length > 60 ? text.Substring(0, 57) + "..." : text)));
 		}
 
 		public static Exception Unexpected(AstNode node, string message)
