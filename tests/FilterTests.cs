@@ -74,9 +74,8 @@ public class Top {}";
         public void SpecificTypesAreNamedLikeReflectionNames()
         {
             var c = Convert("--type=Ns.Plain+Nested", "--type=Top");
-            Assert.True(c.Exists("Top.as"));
+            Assert.True(c.Exists("Top.as") && c.Exists("Ns/Plain_Nested.as"));
             Assert.False(c.Exists("Ns/Plain.as"));
-            Assert.Contains("Nested", string.Join(" ", Directory.GetFiles(c.OutputDir, "*.as", SearchOption.AllDirectories)));
         }
 
         [Fact]

@@ -31,6 +31,8 @@ namespace cil2as.Decompiler.Transforms
 
 		public override object VisitSyntaxTree(SyntaxTree syntaxTree, object data)
 		{
+			// A nested type converted without its owner (picked alone) takes its flattened name too.
+			foreach (var alone in syntaxTree.Descendants<TypeDeclaration>().Where(t => !(t.Parent is TypeDeclaration) && t.Definition() != null && t.Definition().DeclaringType != null)) alone.Name = FlattenedNameFor(alone.Definition());
 			foreach (var nested in syntaxTree.Descendants<TypeDeclaration>().Where(t => t.Parent is TypeDeclaration).ToList())
 			{
 				MoveToNamespace(nested);
