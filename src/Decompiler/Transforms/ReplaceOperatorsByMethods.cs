@@ -9,9 +9,10 @@ namespace cil2as.Decompiler.Transforms
 	/// <summary>
 	/// ActionScript has no operator overloading: operator declarations become static methods named
 	/// after their op_ method (op_Addition, op_Implicit, ...), and each use of a user-defined operator
-	/// (binary, unary, ++/-- as a statement, or a cast with a user-defined conversion) becomes a
-	/// call of that method on its declaring type. The operator is the one C# picks for the operand
-	/// types; operators of string and decimal stay, as ActionScript has them natively.
+	/// (binary, unary, prefix ++/--, postfix ones as statements, or a cast with a user-defined
+	/// conversion) becomes a call of that method on its declaring type: `++x` is
+	/// `x = T.op_Increment(x)`. The operator is the one whose parameters accept the operand types;
+	/// operators of string and decimal stay, as ActionScript has them natively.
 	/// </summary>
 	public class ReplaceOperatorsByMethods : DepthFirstAstTransform
 	{
@@ -73,10 +74,11 @@ namespace cil2as.Decompiler.Transforms
 			if (!_unaryOperators.TryGetValue(expression.Operator, out name)) return null;
 			var method = OperatorMethod(name, null, expression.Expression);
 			if (method == null) return null;
+			var postfix = expression.Operator == UnaryOperatorType.PostIncrement || expression.Operator == UnaryOperatorType.PostDecrement;
 			if (!name.EndsWith("crement"))
 				ReplaceByCall(expression, method, expression.Expression);
-			else if (expression.Parent is ExpressionStatement)
-				// x++ as a statement is x = T.op_Increment(x).
+			else if (!postfix || expression.Parent is ExpressionStatement)
+				// ++x, and x++ as a statement, is x = T.op_Increment(x).
 				expression.ReplaceWith(expression.Expression.Clone().Assign(Call(method, expression.Expression.Detach())));
 			return null;
 		}
