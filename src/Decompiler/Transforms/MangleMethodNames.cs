@@ -125,7 +125,7 @@ namespace cil2as.Decompiler.Transforms
 		{
 			var sb = new System.Text.StringBuilder()
 				.Append(method.IsConstructor ? "Constructor" : NameErasure.ErasedGenericNameFor(method, OriginalNameOf(method)));
-			if (method.HasParameters)
+			if (method.HasParameters && !method.IsSimpleSetter()) // a setter keeps its getter's name
 			{
 				var parameterTypes = method.ParameterTypes();
 				if (IsExtensionMethod(method))
