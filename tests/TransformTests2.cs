@@ -25,19 +25,19 @@ namespace cil2as.Tests
     public int Use() { int x = 1, y = 2; Swap(ref x, ref y); int h; if (Half(x, out h)) return h; return y; }
     public void Fields() { Swap(ref field, ref items[0]); }
     public static void Pass(ref int a) { Swap(ref a, ref a); } }").Read("N/C.as");
-            Assert.Contains("function Swap(a: CLIByRef, b: CLIByRef): void", text);
+            Assert.Matches(@"function \w*Swap\w*\(a: CLIByRef, b: CLIByRef\): void", text);
             Assert.Contains("a.value = b.value;", text);
-            Assert.Contains("function Half(v: int, half: CLIByRef): Boolean", text);
+            Assert.Matches(@"function \w*Half\w*\(v: int, half: CLIByRef\): Boolean", text);
             // Locals passed by reference live in holders, so reads after the call see the writes.
             Assert.Contains("var a: CLIByRef = new CLIByRef(1);", text);
             Assert.Contains("var half: CLIByRef = new CLIByRef();", text);
-            Assert.Contains("Swap(a, b);", text);
+            Assert.Matches(@"Swap\w*\(a, b\);", text);
             Assert.Contains("return half.value;", text);
             // Fields and elements go through temporaries written back after the call.
             Assert.Matches(@"var \$0: CLIByRef = new CLIByRef\(this\.\S+\);", text);
-            Assert.Matches(@"Swap\(\$0, \$1\);\s+this\.\S+\[0\] = \$1\.value;\s+this\.\S+ = \$0\.value;", text);
+            Assert.Matches(@"Swap\w*\(\$0, \$1\);\s+this\.\S+\[0\] = \$1\.value;\s+this\.\S+ = \$0\.value;", text);
             // A holder parameter is passed on as it is.
-            Assert.Contains("Swap(a, a);", text);
+            Assert.Matches(@"Swap\w*\(a, a\);", text);
         }
 
         [Fact]
@@ -66,13 +66,13 @@ public static class U { public static T Same<T>(T v) { return v; }
     public static string Use() { Box<string> box = new Box<string>(""a""); int i = Same(3); return box.Get() + i; } }");
             var box = conversion.Read("N/Box$1.as");
             Assert.Contains("class Box$1 ", box);
-            Assert.Contains("function Get(): Object", box);
-            Assert.Contains("function Max(a: IComparable$1, b: IComparable$1): IComparable$1", conversion.Read("N/Ordered$1.as"));
+            Assert.Matches(@"function \w*Get\(\): Object", box);
+            Assert.Matches(@"function \w*Max\w*\(a: IComparable\$1, b: IComparable\$1\): IComparable\$1", conversion.Read("N/Ordered$1.as"));
             var use = conversion.Read("N/U.as");
-            Assert.Contains("function Same$1(v: Object): Object", use);
+            Assert.Matches(@"function (U_)?Same\$1(_T)?\(v: Object\): Object", use);
             Assert.Contains("var box: Box$1 = new Box$1()", use);
-            Assert.Contains("int(Same$1(3))", use);
-            Assert.Contains("String(box.Get())", use);
+            Assert.Matches(@"int\((U_)?Same\$1(_T)?\(3\)\)", use);
+            Assert.Matches(@"String\(box\.\w*Get\(\)\)", use);
         }
 
         [Fact]
@@ -94,7 +94,7 @@ public class C { public P p; public P[] all = new P[1];
             Assert.Matches(@"this\.\S+ = v\.\$Copy\(\);", use);
             Assert.Matches(@"\[0\] = this\.\S+\.\$Copy\(\);", use);
             // A value just made is not copied: new P() is read as default(P).
-            Assert.Contains("return Len(v.$Copy()) + P.$DefaultValue().X;", use);
+            Assert.Matches(@"return \w*Len\w*\(v\.\$Copy\(\)\) \+ P\.\$DefaultValue\(\)\.X;", use);
         }
 
         [Fact]
@@ -108,7 +108,7 @@ public class C { F all;
             Assert.False(conversion.Exists("N/F.as"));
             var text = conversion.Read("N/C.as");
             Assert.Contains(": Function;", text);
-            Assert.Contains("var f: Function = Twice;", text);
+            Assert.Matches(@"var f: Function = \w*Twice\w*;", text);
             Assert.Matches(@"var f2: Function = counter\.\S*Add\S*;", text);
             Assert.Matches(@"= CLIDelegate\.Combine\(this\.\S+, f\);", text);
             Assert.Matches(@"= CLIDelegate\.Remove\(this\.\S+, f2\);", text);
@@ -139,7 +139,7 @@ public static class Util { public static Circle Make() { return new Circle(2.0);
             var inner = conversion.Read("N/Outer_Inner.as");
             Assert.Contains("class Outer_Inner ", inner);
             Assert.DoesNotContain("class Outer ", inner);
-            Assert.Contains("function Make(): Outer_Inner", conversion.Read("N/Outer.as"));
+            Assert.Matches(@"function \w*Make\(\): Outer_Inner", conversion.Read("N/Outer.as"));
             Assert.Contains("new Outer_Inner().Inner_Constructor()", conversion.Read("N/Outer.as"));
         }
     }

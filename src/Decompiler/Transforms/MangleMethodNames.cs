@@ -167,7 +167,7 @@ namespace cil2as.Decompiler.Transforms
 
 		private static string OriginalNameOf(MethodDefinition method)
 		{
-			return method.IsSimplePropertyAccessor() ? method.PropertyName() : NameErasure.ErasedGenericNameFor(method);
+			return method.IsSimplePropertyAccessor() ? method.PropertyName() : method.Name;
 		}
 	}
 }
