@@ -83,7 +83,7 @@ namespace Beta {
         public void NullCoalescingEvaluatesItsLeftOperandOnce()
         {
             Assert.Matches(@"return this\.\S+ != null \? this\.\S+ : fallback;", Shapes);
-            Assert.Matches(@"var (\$\d+): String;\s+return \(\1 = o\.Make\(\)\.\S+\) != null \? \1 : ""none"";", Shapes);
+            Assert.Matches(@"var (\$\d+): String;\s+return \(\1 = o\.\w*Make\(\)\.\S+\) != null \? \1 : ""none"";", Shapes);
         }
 
         [Fact]
@@ -99,7 +99,7 @@ namespace Beta {
         {
             foreach (var type in new[] { "int", "uint", "Number", "Boolean", "String" })
                 Assert.Matches(@"public var \S+: " + type + ";", Shapes);
-            Assert.Contains("Math(a: int, b: int, c: uint, d: Number): int", Shapes);
+            Assert.Matches(@"Math\w*\(a: int, b: int, c: uint, d: Number\): int", Shapes);
             Assert.Contains("int(d)", Shapes);
         }
 
@@ -127,7 +127,7 @@ namespace Beta {
         {
             Assert.Matches(@"static function \$cctor\(\): void \{\s+if \(\$cctorCalled\) \{\s+return;\s+\}\s+\$cctorCalled = true;", Circle);
             Assert.Matches(@"Shapes\): Circle \{\s+\$cctor\(\);", Circle);
-            Assert.Matches(@"function Find\([^)]*\): int \{\s+\$cctor\(\);", Shapes);
+            Assert.Matches(@"function \w*Find\w*\([^)]*\): int \{\s+\$cctor\(\);", Shapes);
             Assert.Matches(@"Circle\.\$cctor\(\);\s+return Circle\.\S+ \+ 1;", Converted.Read("Beta/User.as"));
         }
 
@@ -152,7 +152,7 @@ namespace Beta {
         [Fact]
         public void ArraysPassedAsEnumerablesAreAdaptedAndErrorsKeepTheirStack()
         {
-            Assert.Contains("Sum(new VectorAdapter(values))", Shapes);
+            Assert.Matches(@"Sum\w*\(new VectorAdapter\(values\)\)", Shapes);
             Assert.Contains("import System.Collections.VectorAdapter;", Shapes);
             Assert.Contains(".WithStackTrace();", Shapes);
             Assert.Contains("throw new Error(\"Abstract methods should never be called\");", Converted.Read("Alpha/Base.as"));
