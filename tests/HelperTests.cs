@@ -170,10 +170,10 @@ namespace Sample {
             Assert.Contains("CLIArrayFactory.NewArrayOfPrimitive(", arrays);
             Assert.Contains("CLIArrayFactory.NewArrayWithElements(", arrays);
             Assert.Contains("return Access.ValueOf(Access.Read.value | Access.Write.value);", arrays);
-            Assert.Contains("b.add_Clicked(", c.Read("Sample/Listener.as"));
+            Assert.Contains("b.Button_add_Clicked_EventHandler(", c.Read("Sample/Listener.as"));
             Assert.Contains("public static function $DefaultValue(): Settings {", c.Read("Sample/Settings.as"));
             Assert.Contains("UnityNative.", c.Read("Sample/Native.as"));
-            Assert.Contains("super.Run(times);", c.Read("Sample/Runner.as"));
+            Assert.Contains("public function IRunner_Run_Int32(times: int): void {\n\t\t\tsuper.RunnerBase_Run_Int32(times);", c.Read("Sample/Runner.as"));
             Assert.Contains("public static function get $Type(): Type {", c.Read("Sample/Runner.as"));
         }
 
