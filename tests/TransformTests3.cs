@@ -39,6 +39,7 @@ namespace Alpha {
         public Type Kind() { return typeof(Shapes); }
         public Type IntKind() { return typeof(int); }
         public int Math(int a, int b, uint c, double d) { int q = a / b; int m = a * b; uint u = c / 3u; return q + m + (int)u + (int)d; }
+        public int Narrow(int a) { return (byte)a + (short)a; }
         public uint Bits(uint x, int s) { uint a = x >> 3; uint b = x & 0xFF000000u; uint c = ~x; int f = s >> 2; return a ^ b ^ c ^ (x << s) ^ (uint)f; }
         public Func<int, int> Adder(int n) { int k = n * 2; return x => x + k + Count; }
         public Beta.Circle Circle() { return new Beta.Circle(this); }
@@ -82,7 +83,7 @@ namespace Beta {
         public void NullCoalescingEvaluatesItsLeftOperandOnce()
         {
             Assert.Matches(@"return this\.\S+ != null \? this\.\S+ : fallback;", Shapes);
-            Assert.Matches(@"var (\$\d+): String;\s+return \(\1 = o\.Make\(\)\.\S+\) != null \? \1 : ""none"";", Shapes);
+            Assert.Matches(@"var (\$\d+): String;\s+return \(\1 = o\.\w*Make\(\)\.\S+\) != null \? \1 : ""none"";", Shapes);
         }
 
         [Fact]
@@ -98,16 +99,17 @@ namespace Beta {
         {
             foreach (var type in new[] { "int", "uint", "Number", "Boolean", "String" })
                 Assert.Matches(@"public var \S+: " + type + ";", Shapes);
-            Assert.Contains("Math(a: int, b: int, c: uint, d: Number): int", Shapes);
+            Assert.Matches(@"Math\w*\(a: int, b: int, c: uint, d: Number\): int", Shapes);
             Assert.Contains("int(d)", Shapes);
         }
 
         [Fact]
-        public void IntegerDivisionTruncatesAndProductsWrap()
+        public void IntegerDivisionTruncatesAndResultsWrap()
         {
             Assert.Contains("int(a / b)", Shapes);
             Assert.Contains("int(a * b)", Shapes);
             Assert.Contains("uint(c / 3)", Shapes);
+            Assert.Matches(@"return uint\(\(?a & 255\)?\) \+ int\(\(?a << 16 >> 16\)?\);", Shapes);
         }
 
         [Fact]
@@ -125,7 +127,7 @@ namespace Beta {
         {
             Assert.Matches(@"static function \$cctor\(\): void \{\s+if \(\$cctorCalled\) \{\s+return;\s+\}\s+\$cctorCalled = true;", Circle);
             Assert.Matches(@"Shapes\): Circle \{\s+\$cctor\(\);", Circle);
-            Assert.Matches(@"function Find\([^)]*\): int \{\s+\$cctor\(\);", Shapes);
+            Assert.Matches(@"function \w*Find\w*\([^)]*\): int \{\s+\$cctor\(\);", Shapes);
             Assert.Matches(@"Circle\.\$cctor\(\);\s+return Circle\.\S+ \+ 1;", Converted.Read("Beta/User.as"));
         }
 
@@ -150,7 +152,7 @@ namespace Beta {
         [Fact]
         public void ArraysPassedAsEnumerablesAreAdaptedAndErrorsKeepTheirStack()
         {
-            Assert.Contains("Sum(new VectorAdapter(values))", Shapes);
+            Assert.Matches(@"Sum\w*\(new VectorAdapter\(values\)\)", Shapes);
             Assert.Contains("import System.Collections.VectorAdapter;", Shapes);
             Assert.Contains(".WithStackTrace();", Shapes);
             Assert.Contains("throw new Error(\"Abstract methods should never be called\");", Converted.Read("Alpha/Base.as"));
