@@ -53,8 +53,8 @@ public class G { }";
             Assert.StartsWith("package ns {", x);
             Assert.Matches(@"public class X extends \w+ implements I \{", x);
             Assert.Matches(@"public var \S*f\S*: int", x);
-            Assert.Matches(@"public function M\(a: int\): int \{\s+while \(a > 0\) \{\s+a--;", x);
-            Assert.Contains("function M(a: int): int;", conversion.Read("ns/I.as"));
+            Assert.Matches(@"public function I_M_Int32\(a: int\): int \{\s+while \(a > 0\) \{\s+a--;", x);
+            Assert.Contains("function I_M_Int32(a: int): int;", conversion.Read("ns/I.as"));
             Assert.Matches(@"^package \{\s+(import .*\s+)*public class G ", conversion.Read("G.as"));
         }
 
@@ -65,7 +65,7 @@ public class G { }";
             var x = conversion.Read("ns/X.js");
             Assert.StartsWith("$namespace('ns');", x);
             Assert.Contains("ns.X = function () { return this; };", x);
-            Assert.Matches(@"ns.X.prototype.M = function \(a\) \{\s+while \(a > 0\) \{\s+a--;", x);
+            Assert.Matches(@"ns.X.prototype.I_M_Int32 = function \(a\) \{\s+while \(a > 0\) \{\s+a--;", x);
             Assert.DoesNotContain(": int", x);
         }
 
