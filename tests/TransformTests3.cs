@@ -160,10 +160,10 @@ namespace Beta {
 
         /// <summary>
         /// The decompiler names every local of a function apart and jumps only forward, so these
-        /// two rules are tried on a parsed tree.
+        /// rules are tried on parsed trees.
         /// </summary>
         [Fact]
-        public void RepeatedDeclarationsBecomeAssignmentsAndBackwardGotosLoops()
+        public void RepeatedDeclarationsBecomeAssignmentsAndBackwardGotosLoopsOrFail()
         {
             var tree = new CSharpParser().Parse(@"class C { int M(int n) {
                 for (int i = 0; i < n; i++) { int v = i; }
@@ -177,6 +177,9 @@ namespace Beta {
             var text = Regex.Replace(writer.ToString(), @"\s+", " ");
             Assert.Contains("for (i = n; i > 0; i--) { var w: int = i; v = w; var z: int; }", text);
             Assert.Contains("$0: for (; ; ) { again: while (true) { n++; if (n > 100) { break $0; } if (n < 10) { continue again; } break; } return n; }", text);
+
+            var tangled = new CSharpParser().Parse("class C { void M(int n) { if (n > 0) goto L; n++; L: n--; if (n > 5) goto L; } }");
+            Assert.Throws<InvalidNodeException>(() => new EraseGotos().Run(tangled));
         }
     }
 }
