@@ -176,7 +176,8 @@ namespace ICSharpCode.Decompiler.Ast
 		void Annotate(D.AstNode node, N.AstNode result)
 		{
 			var resolveResult = node.GetResolveResult();
-			var symbol = node.GetSymbol();
+			// A field's declarator shares its declaration's field.
+			var symbol = node.GetSymbol() ?? (node is D.VariableInitializer && node.Parent is D.FieldDeclaration ? node.Parent.GetSymbol() : null);
 			if (result is N.AstType)
 			{
 				var code = (node as D.PrimitiveType)?.KnownTypeCode ?? KnownTypeCode.None;
@@ -206,6 +207,10 @@ namespace ICSharpCode.Decompiler.Ast
 				if (variable == null && parameter != null) variable = new Old.ILVariable { Name = parameter.Name, Type = parameter.ParameterType, OriginalParameter = parameter };
 			}
 			if (variable != null) result.AddAnnotation(variable);
+			// Fields keep their metadata names, which the library changes where C# would clash
+			// (the field behind an event).
+			if (symbol is IField named && result is N.VariableInitializer declarator) declarator.Name = named.Name;
+			if (symbol is IField referenced && result is N.MemberReferenceExpression reference) reference.MemberName = referenced.Name;
 			if (result is N.ConstructorInitializer && symbol is IMethod chained) result.AddOptional(MethodReferenceFor(chained));
 			if (result is N.Expression expression)
 			{
