@@ -57,8 +57,9 @@ public class C : Base, IShape {
         {
             var c = Read("N/C.as");
             Assert.Matches(@"C_Apply_Func_2_Int32\(function \(x: int\): int \{\s+return int\(x \* 2\);\s+\}, v\)", c);
-            // A parameterless anonymous method still takes the delegate's arguments.
-            Assert.Matches(@"return function \(\$0: String\): void \{\s+this\.C_Hidden\(\);", c);
+            // A parameterless anonymous method still takes the delegate's arguments, and reaches the
+            // instance through a local, as `this` in a function expression is not the instance.
+            Assert.Matches(@"var \$this: C = this;\s+return function \(\$0: String\): void \{\s+\$this\.C_Hidden\(\);", c);
         }
 
         [Fact]
