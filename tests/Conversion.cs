@@ -2,6 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Xunit;
+
+// Program.Main writes to the process-wide Console.Error, so conversions run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace cil2as.Tests
 {
@@ -44,17 +48,14 @@ namespace cil2as.Tests
             var args = new[] { Assembly, "--out=" + OutputDir, "--bcl=" + BaseClassLibraries }.Concat(options).ToArray();
             var stderr = new StringWriter();
             var old = Console.Error;
-            lock (typeof(Conversion))
+            Console.SetError(stderr);
+            try
             {
-                Console.SetError(stderr);
-                try
-                {
-                    ExitCode = Program.Main(args);
-                }
-                finally
-                {
-                    Console.SetError(old);
-                }
+                ExitCode = Program.Main(args);
+            }
+            finally
+            {
+                Console.SetError(old);
             }
             Errors = stderr.ToString();
             return this;
