@@ -38,7 +38,7 @@ namespace cil2as
 
             // The IL range comes from the nearest node, at the node itself or above, that carries
             // a range annotation.
-            var ilRange = node.Ancestors.Select(n => n.Annotation<System.Collections.Generic.List<ILRange>>()).FirstOrDefault(r => r != null);
+            var ilRange = node.AncestorsAndSelf.Select(n => n.Annotation<System.Collections.Generic.List<ILRange>>()).FirstOrDefault(r => r != null);
             if (ilRange != null)
             {
                 var instructionSymbol = methodSymbols.Instructions.FirstOrDefault(i => ilRange.Any((range) => range.Contains(i.Offset)));
