@@ -31,6 +31,8 @@ namespace cil2as.Decompiler.Transforms
 
 		public override object VisitSyntaxTree(SyntaxTree syntaxTree, object data)
 		{
+			// A nested type converted without its owner (picked alone) takes its flattened name too.
+			foreach (var alone in syntaxTree.Descendants<TypeDeclaration>().Where(t => !(t.Parent is TypeDeclaration) && t.Definition() != null && t.Definition().DeclaringType != null)) alone.Name = FlattenedNameFor(alone.Definition());
 			foreach (var nested in syntaxTree.Descendants<TypeDeclaration>().Where(t => t.Parent is TypeDeclaration).ToList())
 			{
 				MoveToNamespace(nested);
@@ -46,10 +48,18 @@ namespace cil2as.Decompiler.Transforms
 			{
 				member.Remove();
 			}
-			var definition = nested.Definition();
-			if (definition != null) nested.Name = FlattenedNameFor(definition);
 			ownNamespace.Members.Add(nested.Detach());
 			enclosingNamespace.Parent.InsertChildAfter(enclosingNamespace, ownNamespace, NamespaceDeclaration.MemberRole);
+		}
+
+		/// <summary>
+		/// Renames nested types wherever they are: the decompiler may hand one over alone.
+		/// </summary>
+		public override object VisitTypeDeclaration(TypeDeclaration typeDeclaration, object data)
+		{
+			var definition = typeDeclaration.Definition();
+			if (definition != null && definition.DeclaringType != null) typeDeclaration.Name = FlattenedNameFor(definition);
+			return base.VisitTypeDeclaration(typeDeclaration, data);
 		}
 
 		public override object VisitSimpleType(SimpleType simpleType, object data)
