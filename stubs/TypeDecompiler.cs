@@ -49,13 +49,16 @@ namespace ICSharpCode.Decompiler.Ast
 			resolver.AddSearchDirectory(Path.GetDirectoryName(Path.GetFullPath(file)));
 			if (module.AssemblyResolver is C.BaseAssemblyResolver cecilResolver)
 				foreach (var directory in cecilResolver.GetSearchDirectories()) resolver.AddSearchDirectory(directory);
-			// Only constructs the transforms erase or the printers write; lambdas and anonymous
-			// methods are taken by EraseLambdaExpressions and TypeAnonymousMethods.
+			// Only constructs the transforms erase or the printers write: lambdas and anonymous
+			// methods are taken by EraseLambdaExpressions and TypeAnonymousMethods, custom events by
+			// EraseEvents (field-like events, anonymous types, extension calls and expression trees
+			// come out as the members and calls they stand for), and member references are always
+			// qualified (this.x, Type.x) for RemoveEnclosingTypeReferences.
 			var settings = new DecompilerSettings(LanguageVersion.CSharp3) {
 				ThrowOnAssemblyResolveErrors = false, AlwaysQualifyMemberReferences = true, ExtensionMethods = false,
 				YieldReturn = false, UsingStatement = false, ForEachStatement = false, LockStatement = false,
 				ObjectOrCollectionInitializers = false, AutomaticProperties = false, QueryExpressions = false,
-				AnonymousMethods = true, AutomaticEvents = false, AnonymousTypes = false, ShowXmlDocumentation = false };
+				AnonymousMethods = true, AutomaticEvents = false, AnonymousTypes = false, ExpressionTrees = false, ShowXmlDocumentation = false };
 			_decompiler = new CSharpDecompiler(file, resolver, settings);
 		}
 
@@ -173,7 +176,8 @@ namespace ICSharpCode.Decompiler.Ast
 		void Annotate(D.AstNode node, N.AstNode result)
 		{
 			var resolveResult = node.GetResolveResult();
-			var symbol = node.GetSymbol();
+			// A field's declarator shares its declaration's field.
+			var symbol = node.GetSymbol() ?? (node is D.VariableInitializer && node.Parent is D.FieldDeclaration ? node.Parent.GetSymbol() : null);
 			if (result is N.AstType)
 			{
 				var code = (node as D.PrimitiveType)?.KnownTypeCode ?? KnownTypeCode.None;
@@ -203,6 +207,10 @@ namespace ICSharpCode.Decompiler.Ast
 				if (variable == null && parameter != null) variable = new Old.ILVariable { Name = parameter.Name, Type = parameter.ParameterType, OriginalParameter = parameter };
 			}
 			if (variable != null) result.AddAnnotation(variable);
+			// Fields keep their metadata names, which the library changes where C# would clash
+			// (the field behind an event).
+			if (symbol is IField named && result is N.VariableInitializer declarator) declarator.Name = named.Name;
+			if (symbol is IField referenced && result is N.MemberReferenceExpression reference) reference.MemberName = referenced.Name;
 			if (result is N.ConstructorInitializer && symbol is IMethod chained) result.AddOptional(MethodReferenceFor(chained));
 			if (result is N.Expression expression)
 			{

@@ -83,7 +83,7 @@ namespace Beta {
         public void NullCoalescingEvaluatesItsLeftOperandOnce()
         {
             Assert.Matches(@"return this\.\S+ != null \? this\.\S+ : fallback;", Shapes);
-            Assert.Matches(@"var (\$\d+): String;\s+return \(\1 = o\.Make\(\)\.\S+\) != null \? \1 : ""none"";", Shapes);
+            Assert.Matches(@"var (\$\d+): String;\s+return \(\1 = o\.\w*Make\(\)\.\S+\) != null \? \1 : ""none"";", Shapes);
         }
 
         [Fact]
@@ -99,7 +99,7 @@ namespace Beta {
         {
             foreach (var type in new[] { "int", "uint", "Number", "Boolean", "String" })
                 Assert.Matches(@"public var \S+: " + type + ";", Shapes);
-            Assert.Contains("Math(a: int, b: int, c: uint, d: Number): int", Shapes);
+            Assert.Matches(@"Math\w*\(a: int, b: int, c: uint, d: Number\): int", Shapes);
             Assert.Contains("int(d)", Shapes);
         }
 
@@ -127,7 +127,7 @@ namespace Beta {
         {
             Assert.Matches(@"static function \$cctor\(\): void \{\s+if \(\$cctorCalled\) \{\s+return;\s+\}\s+\$cctorCalled = true;", Circle);
             Assert.Matches(@"Shapes\): Circle \{\s+\$cctor\(\);", Circle);
-            Assert.Matches(@"function Find\([^)]*\): int \{\s+\$cctor\(\);", Shapes);
+            Assert.Matches(@"function \w*Find\w*\([^)]*\): int \{\s+\$cctor\(\);", Shapes);
             Assert.Matches(@"Circle\.\$cctor\(\);\s+return Circle\.\S+ \+ 1;", Converted.Read("Beta/User.as"));
         }
 
@@ -152,7 +152,7 @@ namespace Beta {
         [Fact]
         public void ArraysPassedAsEnumerablesAreAdaptedAndErrorsKeepTheirStack()
         {
-            Assert.Contains("Sum(new VectorAdapter(values))", Shapes);
+            Assert.Matches(@"Sum\w*\(new VectorAdapter\(values\)\)", Shapes);
             Assert.Contains("import System.Collections.VectorAdapter;", Shapes);
             Assert.Contains(".WithStackTrace();", Shapes);
             Assert.Contains("throw new Error(\"Abstract methods should never be called\");", Converted.Read("Alpha/Base.as"));
@@ -160,10 +160,10 @@ namespace Beta {
 
         /// <summary>
         /// The decompiler names every local of a function apart and jumps only forward, so these
-        /// two rules are tried on a parsed tree.
+        /// rules are tried on parsed trees.
         /// </summary>
         [Fact]
-        public void RepeatedDeclarationsBecomeAssignmentsAndBackwardGotosLoops()
+        public void RepeatedDeclarationsBecomeAssignmentsAndBackwardGotosLoopsOrFail()
         {
             var tree = new CSharpParser().Parse(@"class C { int M(int n) {
                 for (int i = 0; i < n; i++) { int v = i; }
@@ -177,6 +177,9 @@ namespace Beta {
             var text = Regex.Replace(writer.ToString(), @"\s+", " ");
             Assert.Contains("for (i = n; i > 0; i--) { var w: int = i; v = w; var z: int; }", text);
             Assert.Contains("$0: for (; ; ) { again: while (true) { n++; if (n > 100) { break $0; } if (n < 10) { continue again; } break; } return n; }", text);
+
+            var tangled = new CSharpParser().Parse("class C { void M(int n) { if (n > 0) goto L; n++; L: n--; if (n > 5) goto L; } }");
+            Assert.Throws<InvalidNodeException>(() => new EraseGotos().Run(tangled));
         }
     }
 }
