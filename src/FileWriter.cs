@@ -18,7 +18,9 @@ namespace cil2as
         /// </summary>
         static void EnsureDirectoryExists(string directory)
         {
-            if (Directory.Exists(directory)) return;
+            // A relative path runs out of parents at the empty name, which stands for the current
+            // directory.
+            if (string.IsNullOrEmpty(directory) || Directory.Exists(directory)) return;
             EnsureParentDirectoryExists(directory);
             Directory.CreateDirectory(directory);
         }

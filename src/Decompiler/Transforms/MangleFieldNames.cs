@@ -22,6 +22,15 @@ namespace cil2as.Decompiler.Transforms
 			return null;
 		}
 
+		public override object VisitVariableInitializer(VariableInitializer variableInitializer, object data)
+		{
+			// The declaration takes the same name as the references to it.
+			base.VisitVariableInitializer(variableInitializer, data);
+			if (variableInitializer.Parent is FieldDeclaration)
+				MangleFieldName(variableInitializer.Parent, mangled => variableInitializer.Name = mangled);
+			return null;
+		}
+
 		private static void MangleFieldName(AbstractAnnotatable fieldRef, Action<string> renameTo)
 		{
 			var fieldDef = PotentiallyConflictingFieldFor(fieldRef);
