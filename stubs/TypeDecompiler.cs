@@ -86,7 +86,25 @@ namespace ICSharpCode.Decompiler.Ast
 			// C# using directives mean nothing to the target languages; the transforms add imports.
 			foreach (var usingDeclaration in tree.Children.OfType<D.UsingDeclaration>().ToList()) usingDeclaration.Remove();
 			_variables.Clear();
-			return (N.SyntaxTree)Convert(tree);
+			var result = (N.SyntaxTree)Convert(tree);
+			TrimNops(result);
+			return result;
+		}
+
+		/// <summary>
+		/// The library folds a nop's offset into the range of the instruction after it; the old API
+		/// kept nops out of ranges, and SourceLocator takes the first instruction of a range as its line.
+		/// </summary>
+		static void TrimNops(N.SyntaxTree tree)
+		{
+			foreach (var member in tree.Descendants.OfType<N.EntityDeclaration>())
+			{
+				var method = member.Annotation<C.MethodDefinition>();
+				if (method == null || !method.HasBody) continue;
+				var nops = new HashSet<int>(method.Body.Instructions.Where(i => i.OpCode.Code == C.Cil.Code.Nop).Select(i => i.Offset));
+				foreach (var range in member.Descendants.Select(d => d.Annotation<List<Old.ILRange>>()).Where(r => r != null).SelectMany(r => r))
+					while (range.From < range.To && nops.Contains(range.From)) range.From++;
+			}
 		}
 
 		N.AstNode Convert(D.AstNode node)
