@@ -53,10 +53,12 @@ namespace Beta {
     public class Circle {
         public Alpha.Shapes Owner;
         public static int Zero;
+        public static List<string> Names = new List<string>();
         static Circle() { Zero = Environment.TickCount > 0 ? 0 : 1; }
         public Circle(Alpha.Shapes owner) { Owner = owner; }
     }
-    public class User { public int Read() { return Circle.Zero + 1; } }
+    public class User { public int Read() { return Circle.Zero + 1; } public int Count() { return Registry.Names.Count + Registry.Size; } }
+    public class Registry { public static List<string> Names = new List<string>(); public static int Size = 5; }
 }";
 
         private static readonly Conversion Converted = new Conversion(Source).Run();
@@ -129,6 +131,21 @@ namespace Beta {
             Assert.Matches(@"Shapes\): Circle \{\s+\$cctor\(\);", Circle);
             Assert.Matches(@"function \w*Find\w*\([^)]*\): int \{\s+\$cctor\(\);", Shapes);
             Assert.Matches(@"Circle\.\$cctor\(\);\s+return Circle\.\S+ \+ 1;", Converted.Read("Beta/User.as"));
+        }
+
+        /// <summary>
+        /// Field initializers alone (beforefieldinit) stay on their fields, where reference-type
+        /// ones are deferred; beside an explicit static constructor they run in $cctor, in order.
+        /// </summary>
+        [Fact]
+        public void OnlyExplicitStaticConstructorsKeepTheirTiming()
+        {
+            var registry = Converted.Read("Beta/Registry.as");
+            Assert.DoesNotContain("$cctor", registry + Regex.Match(Converted.Read("Beta/User.as"), @"function \w*Count[^}]*").Value);
+            Assert.Matches(@"static var \S*Size\S*: int = 5;", registry);
+            Assert.Matches(@"static function get (\S*Names\S*)\(\): List\$1 \{\s+return _\1 != null \? _\1 : \(_\1 = new List\$1\(\)", registry);
+            Assert.Matches(@"\$cctorCalled = true;\s+\S*Names\S* = new List\$1\(\)\S*;\s+\S*Zero\S* = ", Circle);
+            Assert.DoesNotMatch("get \\S*Names", Circle);
         }
 
         [Fact]

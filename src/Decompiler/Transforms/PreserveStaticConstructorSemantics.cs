@@ -11,12 +11,17 @@ namespace cil2as.Decompiler.Transforms
 	/// would run class-level code when it loads the class. The static constructor becomes a static
 	/// method "$cctor" that runs its body the first time only (a static "$cctorCalled" flag), called
 	/// at the start of every constructor and static method of the class, and before each statement
-	/// that reads or writes a static field of another type that has a static constructor.
+	/// that reads or writes a static field of another type that has a static constructor. A
+	/// beforefieldinit type has no static constructor in its source, only static field initializers
+	/// that the CLI may run any time before the first field access: the leading assignments to its
+	/// own static fields go back on their declarations, as ActionScript static initializers that
+	/// DeferStaticFieldInitializers defers for reference types, and $cctor keeps only what is left.
 	/// </summary>
 	public class PreserveStaticConstructorSemantics : DepthFirstAstTransform
 	{
 		private const string Initializer = "$cctor";
 		private const string Flag = "$cctorCalled";
+		private static readonly ExpressionStatement FieldInitializer = new ExpressionStatement(new AssignmentExpression(new AnyNode("field"), new AnyNode("value")));
 
 		public override object VisitTypeDeclaration(TypeDeclaration typeDeclaration, object data)
 		{
@@ -24,7 +29,22 @@ namespace cil2as.Decompiler.Transforms
 			var staticConstructor = typeDeclaration.Members.FirstOrDefault(m => IsConstructor(m, true));
 			if (staticConstructor == null) return null;
 
-			var body = staticConstructor.GetChildByRole(Roles.Body).Detach();
+			var body = staticConstructor.GetChildByRole(Roles.Body);
+			foreach (var statement in typeDeclaration.Definition().IsBeforeFieldInit ? body.Statements.ToList() : Enumerable.Empty<Statement>())
+			{
+				var match = FieldInitializer.Match(statement);
+				var reference = match.Success ? match.Get<Expression>("field").Single().Annotation<FieldReference>() : null;
+				var field = reference == null ? null : typeDeclaration.Fields().FirstOrDefault(f => f.IsStatic() && f.Definition() == reference.Resolve());
+				if (field == null) break;
+				field.Variables.Single().Initializer = match.Get<Expression>("value").Single().Detach();
+				statement.Remove();
+			}
+			if (!body.Statements.Any())
+			{
+				staticConstructor.Remove();
+				return null;
+			}
+			body.Remove();
 			body.InsertFirst(Flag.ToIdentifier().Assign(new PrimitiveExpression(true)));
 			body.InsertFirst(new IfElseStatement(Flag.ToIdentifier(), new ReturnStatement()));
 			staticConstructor.ReplaceWith(new MethodDeclaration
