@@ -55,7 +55,11 @@ namespace cil2as.Decompiler.Transforms
 			{
 				var valueType = holders[identifier.Identifier];
 				if (identifier.Parent is DirectionExpression)
-					identifier.Parent.ReplaceWith(identifier.Detach());
+				{
+					// The holder itself is passed: typed as the holder, it is not copied as a struct.
+					identifier.RemoveAnnotations<ICSharpCode.Decompiler.Ast.TypeInformation>();
+					identifier.Parent.ReplaceWith(identifier.Detach().WithTypeInformation(HolderType().OptionalTypeReference()));
+				}
 				else
 					identifier.ReplaceWith(holder => ByRefMemberReferenceBuilder.Value((Expression) holder).WithOptionalAnnotation(TypeInformationFor(valueType)));
 			}

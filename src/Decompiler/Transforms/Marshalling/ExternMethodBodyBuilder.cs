@@ -95,7 +95,7 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 				PostInvocationSegment(ReturnValueDeclaration(DefaultValueBuilder.DefaultValueOf(ReturnType)));
 				// Passed as out, so the struct is not marshalled in but unmarshalled from its
 				// storage after the call.
-				DeclarationAndDataForStruct(ReturnValueVariableName, ReturnType, true);
+				DeclarationAndDataForStruct(ReturnValueVariableName, ReturnType, true, ReturnValueVariableName.ToIdentifier());
 			}	
 			if (!_method.IsStatic())
 			{
@@ -510,20 +510,25 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 
 		private void DeclarationAndDataForStruct(ParameterDeclaration parameter)
 		{
-			DeclarationAndDataForStruct(parameter.Name, parameter.Type, parameter.IsOut());
+			// PreserveByRefSemantics made the parameter a holder: the struct is its value, a new one
+			// for out.
+			var value = ByRefMemberReferenceBuilder.Value(parameter.Reference());
+			var isOut = parameter.MandatoryDefinition().IsOut;
+			if (isOut) PostInvocationSegment(value.Clone().Assign(DefaultValueBuilder.DefaultValueOf(AstTypeFor(TypeOf(parameter)))));
+			DeclarationAndDataForStruct(parameter.Name, AstTypeFor(TypeOf(parameter)), isOut, value);
 		}
 
-		private void DeclarationAndDataForStruct(string identifier, AstType type, bool isOut)
+		private void DeclarationAndDataForStruct(string identifier, AstType type, bool isOut, Expression value)
 		{
 			DeclarationSegment(LengthVariableDeclarationFor(identifier, StructMarshallingNodeBuilder.SizeOf(type)));
 			DataSegment(DataPtrDeclarationFor(identifier));
 			if(!isOut)
 			{
-				DataSegment(StructMarshallingOf(identifier));	
+				DataSegment(StructMarshallingOf(value, identifier));	
 			}
 			else
 			{
-				PostInvocationSegment(StructUnmarshallingOf(identifier));
+				PostInvocationSegment(StructUnmarshallingOf(value, identifier));
 			}
 			DataSegment(IncrementCurrentDataPtrBy(LengthVariableFor(identifier)));
 		}
@@ -536,19 +541,19 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 			DataSegment(IncrementCurrentDataPtrBy(LengthVariableFor(parameter)));
 		}
 
-		private static Statement StructMarshallingOf(string identifier)
+		private static Statement StructMarshallingOf(Expression value, string identifier)
 		{
-			return MarshallingInvocationFor(identifier, "MarshalTo").ToStatement();
+			return MarshallingInvocationFor(value, identifier, "MarshalTo").ToStatement();
 		}
 
-		private static InvocationExpression StructUnmarshallingOf(string identifier)
+		private static InvocationExpression StructUnmarshallingOf(Expression value, string identifier)
 		{
-			return MarshallingInvocationFor(identifier, "UnmarshalFrom");
+			return MarshallingInvocationFor(value, identifier, "UnmarshalFrom");
 		}
 
-		private static InvocationExpression MarshallingInvocationFor(string identifier, string methodName)
+		private static InvocationExpression MarshallingInvocationFor(Expression value, string identifier, string methodName)
 		{
-			return identifier.ToIdentifier().Invoke(methodName, DataPtrFor(identifier));
+			return value.Clone().Invoke(methodName, DataPtrFor(identifier));
 		}
 
 		private static Expression LengthVariableFor(ParameterDeclaration parameter)
