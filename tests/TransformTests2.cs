@@ -24,7 +24,10 @@ namespace cil2as.Tests
     public static bool Half(int v, out int half) { half = v / 2; return v % 2 == 0; }
     public int Use() { int x = 1, y = 2; Swap(ref x, ref y); int h; if (Half(x, out h)) return h; return y; }
     public void Fields() { Swap(ref field, ref items[0]); }
-    public static void Pass(ref int a) { Swap(ref a, ref a); } }").Read("N/C.as");
+    public static void Pass(ref int a) { Swap(ref a, ref a); }
+    [System.Runtime.InteropServices.DllImport(""native"")] static extern void Move(ref Pt p);
+    public void Ext() { Pt q = new Pt(); Move(ref q); } }
+public struct Pt { public int X; }").Read("N/C.as");
             Assert.Matches(@"function \w*Swap\w*\(a: CLIByRef, b: CLIByRef\): void", text);
             Assert.Contains("a.value = b.value;", text);
             Assert.Matches(@"function \w*Half\w*\(v: int, half: CLIByRef\): Boolean", text);
@@ -38,6 +41,9 @@ namespace cil2as.Tests
             Assert.Matches(@"Swap\w*\(\$0, \$1\);\s+this\.\S+\[0\] = \$1\.value;\s+this\.\S+ = \$0\.value;", text);
             // A holder parameter is passed on as it is.
             Assert.Matches(@"Swap\w*\(a, a\);", text);
+            // An extern method marshals the struct in its holder; the caller passes the holder uncopied.
+            Assert.Matches(@"= Pt\.SizeOf;[\s\S]*p\.value\.MarshalTo\(p_ptr\);", text);
+            Assert.Matches(@"Move\w*\(\w+\);", text);
         }
 
         [Fact]
@@ -87,6 +93,8 @@ public class C { public P p; public P[] all = new P[1];
             Assert.Contains("final class P ", declaration);
             Assert.Contains("var X: Number = 0;", declaration);
             Assert.Contains("var Q: Q = Q.$DefaultValue();", declaration);
+            // ActionScript's own default of an int is already 0 (ActionScriptDefaultValueProvider).
+            Assert.Contains("var Y: int;", conversion.Read("N/Q.as"));
             Assert.Contains("return this.$Copy();", declaration);
             Assert.Matches(@"function \$Copy\(\): P \{\s+var copy: P = new P\(\);\s+copy\.X = this\.X;\s+copy\.Q = this\.Q\.\$Copy\(\);\s+return copy;", declaration);
             var use = conversion.Read("N/C.as");

@@ -1,4 +1,5 @@
 using System.Linq;
+using cil2as.Decompiler.Services;
 using cil2as.Extensions;
 using ICSharpCode.NRefactory.CSharp;
 using Mono.Cecil;
@@ -6,10 +7,10 @@ using Mono.Cecil;
 namespace cil2as.Decompiler.Transforms
 {
 	/// <summary>
-	/// Turns struct declarations into final classes. Each field without an initialiser starts at
-	/// its default value (0, false, null, T.$DefaultValue() for a struct), so that a new instance
-	/// equals C#'s zeroed struct even where ActionScript's own default differs (Number is NaN, a
-	/// struct field null); a copy method returns a new instance with the instance fields copied,
+	/// Turns struct declarations into final classes. Each field without an initialiser gets the
+	/// one the output language's IDefaultValueProvider gives (T.$DefaultValue() for a struct, 0 for
+	/// an ActionScript Number; every default in JavaScript, where a field starts undefined), so that a new instance equals C#'s zeroed
+	/// struct; a copy method returns a new instance with the instance fields copied,
 	/// struct fields copied in turn (PreserveValueTypeSemantics calls it through Copy); and
 	/// default(S), the decompiler's form of new S(), becomes S's default value, as does any other
 	/// default(T).
@@ -17,6 +18,13 @@ namespace cil2as.Decompiler.Transforms
 	public class ConvertStructs : DepthFirstAstTransform
 	{
 		public const string CopyMethodName = "$Copy";
+
+		private readonly IDefaultValueProvider _defaultValueProvider;
+
+		public ConvertStructs(IDefaultValueProvider defaultValueProvider)
+		{
+			_defaultValueProvider = defaultValueProvider;
+		}
 
 		/// <summary>
 		/// value.$Copy(), typed as the struct.
@@ -36,7 +44,7 @@ namespace cil2as.Decompiler.Transforms
 			{
 				foreach (var variable in field.Variables.Where(v => v.Initializer.IsNull))
 				{
-					variable.Initializer = DefaultValueBuilder.DefaultValueFor(TypeOf(field));
+					variable.Initializer = _defaultValueProvider.DefaultValueFor(TypeOf(field));
 				}
 			}
 			typeDeclaration.Members.Add(CopyMethodFor(typeDeclaration));
