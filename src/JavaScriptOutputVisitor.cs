@@ -181,6 +181,29 @@ namespace cil2as
         {
         }
 
+        /// <summary>
+        /// JavaScript has no casts, so a cast or an "as" passes its value through unchanged.
+        /// </summary>
+        public override object VisitCastExpression(CastExpression castExpression, object data)
+        {
+            Visit(castExpression.Expression);
+            return null;
+        }
+
+        public override object VisitAsExpression(AsExpression asExpression, object data)
+        {
+            Visit(asExpression.Expression);
+            return null;
+        }
+
+        public override object VisitIsExpression(IsExpression isExpression, object data)
+        {
+            Visit(isExpression.Expression);
+            Write(" instanceof ");
+            WriteType(isExpression.Type);
+            return null;
+        }
+
         public override object VisitIdentifierExpression(IdentifierExpression identifierExpression, object data)
         {
             Write(identifierExpression.Identifier);
