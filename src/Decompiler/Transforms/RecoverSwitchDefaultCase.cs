@@ -20,7 +20,7 @@ namespace cil2as.Decompiler.Transforms
 
 			var label = switchStatement.NextSibling as LabelStatement;
 			var defaultSection = switchStatement.SwitchSections.SingleOrDefault(s => s.CaseLabels.Any(l => l.Expression.IsNull));
-			if (defaultSection != null && !(defaultSection.CaseLabels.Count == 1 && IsJumpPast(defaultSection.Statements.SingleOrDefault(), label)))
+			if (defaultSection != null && !(defaultSection.CaseLabels.Count == 1 && defaultSection.Statements.Count == 1 && IsJumpPast(defaultSection.Statements.First(), label)))
 				return null;
 
 			// The moved statements must not hold labels, nor breaks that the switch would catch.
