@@ -6,9 +6,8 @@ namespace cil2as.Decompiler.Ast
 {
 	/// <summary>
 	/// ActionScript's "delete expression": removes a dynamic property.
-	/// Visitors that implement Visitor print it; any other visitor walks its children.
 	/// </summary>
-	public class DeleteExpression : Expression
+	public class DeleteExpression : ActionScriptExpression
 	{
 		public interface Visitor
 		{
@@ -21,24 +20,7 @@ namespace cil2as.Decompiler.Ast
 			set { SetChildByRole(Roles.Expression, value); }
 		}
 
-		public override void AcceptVisitor(IAstVisitor visitor)
-		{
-			if (!Accept(visitor)) foreach (var child in Children) child.AcceptVisitor(visitor);
-		}
-
-		public override T AcceptVisitor<T>(IAstVisitor<T> visitor)
-		{
-			if (!Accept(visitor)) foreach (var child in Children) child.AcceptVisitor(visitor);
-			return default(T);
-		}
-
-		public override S AcceptVisitor<T, S>(IAstVisitor<T, S> visitor, T data)
-		{
-			if (!Accept(visitor)) foreach (var child in Children) child.AcceptVisitor(visitor, data);
-			return default(S);
-		}
-
-		bool Accept(object visitor)
+		protected override bool Accept(object visitor)
 		{
 			var v = visitor as Visitor;
 			if (v != null) v.VisitDeleteExpression(this);

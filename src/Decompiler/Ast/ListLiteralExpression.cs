@@ -6,9 +6,8 @@ namespace cil2as.Decompiler.Ast
 {
 	/// <summary>
 	/// An array literal, [a, b].
-	/// Visitors that implement Visitor print it; any other visitor walks its children.
 	/// </summary>
-	public class ListLiteralExpression : Expression
+	public class ListLiteralExpression : ActionScriptExpression
 	{
 		public interface Visitor
 		{
@@ -25,24 +24,7 @@ namespace cil2as.Decompiler.Ast
 			get { return GetChildrenByRole(Roles.Expression); }
 		}
 
-		public override void AcceptVisitor(IAstVisitor visitor)
-		{
-			if (!Accept(visitor)) foreach (var child in Children) child.AcceptVisitor(visitor);
-		}
-
-		public override T AcceptVisitor<T>(IAstVisitor<T> visitor)
-		{
-			if (!Accept(visitor)) foreach (var child in Children) child.AcceptVisitor(visitor);
-			return default(T);
-		}
-
-		public override S AcceptVisitor<T, S>(IAstVisitor<T, S> visitor, T data)
-		{
-			if (!Accept(visitor)) foreach (var child in Children) child.AcceptVisitor(visitor, data);
-			return default(S);
-		}
-
-		bool Accept(object visitor)
+		protected override bool Accept(object visitor)
 		{
 			var v = visitor as Visitor;
 			if (v != null) v.VisitListLiteralExpression(this);
