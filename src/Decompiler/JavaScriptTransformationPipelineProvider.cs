@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using cil2as.Configuration;
 using cil2as.Decompiler.Transforms;
 using ICSharpCode.Decompiler.Ast.Transforms;
@@ -20,60 +22,15 @@ namespace cil2as.Decompiler
 		{
 		}
 
+		static readonly Type[] ActionScriptOnly =
+		{
+			typeof(FixOverrideModifiers), typeof(ApplyTypeMappings), typeof(PreserveIntegerMathSemantics), typeof(OptimizeCasts),
+			typeof(PreserveBitwiseOperatorSemantics), typeof(EraseDuplicatedVariables), typeof(RemoveEnclosingTypeReferences), typeof(OrganizeImports)
+		};
+
 		public override IAstTransform[] ActivateTransformationPipeline()
 		{
-			return new IAstTransform[]
-				   {
-					   Activate<EraseCompoundAssignmentOperators>(),
-					   Activate<AnnotatePrimitiveTypes>(),
-					   Activate<AnnotateGenericParameterReferences>(),
-					   Activate<RecoverSwitchDefaultCase>(),
-					   Activate<EraseLambdaExpressions>(),
-					   Activate<TypeAnonymousMethods>(),
-					   Activate<ReplaceOperatorsByMethods>(),
-					   Activate<ReplaceStringIndexer>(),
-					   Activate<IntroduceMissingInterfaceImplementations>(),
-					   Activate<ConvertPropertyAccessors>(),
-					   Activate<EraseEvents>(),
-					   Activate<UniquifyLocalVariables>(),
-					   Activate<RenameReservedNames>(),
-					   Activate<RawActionScriptRewriter>(),
-					   Activate<AnnotateOriginalMethodReferences>(),
-					   Activate<AnnotatePropertyDispatcherWithMethodSemantic>(),
-					   Activate<PreserveByRefSemantics>(),
-					   Activate<EraseNullableTypes>(),
-					   Activate<EraseGenerics>(),
-					   Activate<ImplementExternMethods>(),
-					   Activate<IntroduceUninitializedObjectSupport>(),
-					   Activate<EraseEnums>(),
-					   Activate<ApplyMemberMappings>(),
-					   Activate<PreserveValueTypeSemantics>(),
-					   Activate<ConvertStructs>(),
-					   Activate<ImplementDeserializationSupport>(),
-					   Activate<ImplementSequentialLayoutMarshalling>(),
-					   Activate<IntroduceCollectionAdapters>(),
-					   Activate<EraseArrays>(),
-					   Activate<EraseDelegates>(),
-					   Activate<EraseConstructors>(),
-					   Activate<EraseNestedTypes>(),
-					   Activate<ConvertStaticClasses>(),
-					   Activate<IntroduceCLIObjectBaseType>(),
-					   Activate<EraseGotos>(),
-					   Activate<EraseNullCoalescingOperators>(),
-					   Activate<EraseTypeOfExpressions>(),
-					   Activate<PushNegation>(),
-					   Activate<EraseTypeAttributeSupport>(),
-					   Activate<EraseASOperatorsCalls>(),
-					   Activate<EraseAbstractMethods>(),
-					   Activate<PreserveStaticConstructorSemantics>(),
-					   Activate<EraseCheckedExpressions>(),
-					   Activate<MangleFieldNames>(),
-					   Activate<MangleMethodNames>(),
-					   Activate<FixIdentifiers>(),
-					   Activate<IntroduceReflectionType>(),
-					   Activate<EnsureStackTracesForThrownExceptions>(),
-					   Activate<DeferStaticFieldInitializers>()
-				   };
+			return base.ActivateTransformationPipeline().Where(transform => !ActionScriptOnly.Contains(transform.GetType())).ToArray();
 		}
 	}
 }
