@@ -41,7 +41,8 @@ namespace cil2as.Tests
         }
 
         const string Library = @"namespace ns { public interface I { int M(int a); }
-public class X : I { int f = 1; public int M(int a) { while (a > 0) a--; return a * f; } } }
+public class X : I { int f = 1; public int M(int a) { while (a > 0) a--; return a * f; }
+public int N(object o) { return o is X ? ((I)o).M(1) : 0; } } }
 public class G { }";
 
         [Fact]
@@ -67,6 +68,7 @@ public class G { }";
             Assert.Contains("ns.X = function () { return this; };", x);
             Assert.Matches(@"ns.X.prototype.I_M_Int32 = function \(a\) \{\s+while \(a > 0\) \{\s+a--;", x);
             Assert.DoesNotContain(": int", x);
+            Assert.Matches(@"o instanceof \S*X\) \? \(?o\)?\.I_M_Int32\(1\)", x);
         }
 
         [Fact]
