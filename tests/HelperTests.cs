@@ -193,6 +193,7 @@ namespace Ns {
             Assert.Contains("import Ns.Outer;", index);
             // A field of a sealed class keeps its name unless it would hide an ActionScript class.
             Assert.Contains("return this.Count + this.Sealed$Object$;", c.Read("Ns/Sealed.as"));
+            Assert.Contains("public var Sealed$Object$: int;", c.Read("Ns/Sealed.as"));
         }
     }
 }
