@@ -46,8 +46,10 @@ namespace Alpha {
         public int Total(int[] values) { return Sum(values); }
         static int Sum(IEnumerable<int> items) { return 0; }
         public void Fail() { throw new InvalidOperationException(""no""); }
+        public void Retry() { try { Fail(); } catch { throw; } }
     }
     public abstract class Base { public abstract int Get(); }
+    public class Circle { public int Z() { return Beta.Circle.Zero; } }
 }
 namespace Beta {
     public class Circle {
@@ -59,6 +61,7 @@ namespace Beta {
     }
     public class User { public int Read() { return Circle.Zero + 1; } public int Count() { return Registry.Names.Count + Registry.Size; } }
     public class Registry { public static List<string> Names = new List<string>(); public static int Size = 5; }
+    public class Pool<T> { public static int Size = 4, Next = Size + 1; public class Slot { public static int Id = 1, Next = Id + 1; } }
 }";
 
         private static readonly Conversion Converted = new Conversion(Source).Run();
@@ -94,6 +97,9 @@ namespace Beta {
             Assert.Contains("return $Type;", Shapes);
             Assert.Contains("return Int32.$Type;", Shapes);
             Assert.Contains("return _$Type != null ? _$Type : (_$Type = new Type(", Circle);
+            var pool = Converted.Read("Beta/Pool$1.as") + Converted.Read("Beta/Pool$1_Slot$1.as");
+            Assert.Matches(@"Next\S*: int = [\w$]*Size[\w$]* \+ 1;", pool);
+            Assert.Matches(@"Next\S*: int = [\w$]*Id[\w$]* \+ 1;", pool);
         }
 
         [Fact]
@@ -131,6 +137,7 @@ namespace Beta {
             Assert.Matches(@"Shapes\): Circle \{\s+\$cctor\(\);", Circle);
             Assert.Matches(@"function \w*Find\w*\([^)]*\): int \{\s+\$cctor\(\);", Shapes);
             Assert.Matches(@"Circle\.\$cctor\(\);\s+return Circle\.\S+ \+ 1;", Converted.Read("Beta/User.as"));
+            Assert.Matches(@"Beta\.Circle\.\$cctor\(\);\s+return Beta\.Circle\.\S+;", Converted.Read("Alpha/Circle.as"));
         }
 
         /// <summary>
@@ -172,6 +179,7 @@ namespace Beta {
             Assert.Matches(@"Sum\w*\(new VectorAdapter\(values\)\)", Shapes);
             Assert.Contains("import System.Collections.VectorAdapter;", Shapes);
             Assert.Contains(".WithStackTrace();", Shapes);
+            Assert.Matches(@"catch \((\S+)\) \{\s+throw \1;", Shapes);
             Assert.Contains("throw new Error(\"Abstract methods should never be called\");", Converted.Read("Alpha/Base.as"));
         }
 

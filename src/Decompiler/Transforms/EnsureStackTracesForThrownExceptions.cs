@@ -17,7 +17,7 @@ namespace cil2as.Decompiler.Transforms
 		    // Inner nodes are visited first so nested throws are handled before this expression is
 		    // replaced.
 		    base.VisitThrowStatement(throwStatement, data);
-            if (PrimitiveErrorPattern.IsMatch(throwStatement.Expression))
+            if (throwStatement.Expression.IsNull || PrimitiveErrorPattern.IsMatch(throwStatement.Expression))
                 return null;
             // Any other thrown value is wrapped as value.WithStackTrace().
             throwStatement.Expression.ReplaceWith(throwStatement.Expression.Clone().Invoke("WithStackTrace"));

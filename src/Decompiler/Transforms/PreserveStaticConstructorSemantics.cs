@@ -85,7 +85,9 @@ namespace cil2as.Decompiler.Transforms
 			if (definition == null || !definition.IsStatic || statement == null || declaration == null || declaration.Definition() == definition.DeclaringType
 				|| definition.DeclaringType.IsBeforeFieldInit || !definition.DeclaringType.Methods.Any(m => m.IsConstructor && m.IsStatic)) return null;
 
-			var trigger = new TypeReferenceExpression(ActionScriptAstNodeBuilder.AstTypeFor(definition.DeclaringType)).Invoke(Initializer).ToStatement();
+			// The field's own target names the class as the decompiler qualified it (A.S beside B.S).
+			var target = memberReferenceExpression.Target as TypeReferenceExpression;
+			var trigger = (target != null ? target.Clone() : new TypeReferenceExpression(ActionScriptAstNodeBuilder.AstTypeFor(definition.DeclaringType))).Invoke(Initializer).ToStatement();
 			var previous = statement.PrevSibling as Statement;
 			if (previous == null || !previous.IsMatch(trigger))
 				statement.Parent.InsertChildBefore(statement, trigger, BlockStatement.StatementRole);
