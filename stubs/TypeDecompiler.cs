@@ -126,6 +126,14 @@ namespace ICSharpCode.Decompiler.Ast
 			}
 			foreach (var child in node.Children) Attach(result, child.Slot.Name, Convert(child));
 			Annotate(node, result);
+			// The library leaves out an implicit user-defined conversion; the old API wrote it as a cast.
+			if (node.Annotation<ImplicitConversionAnnotation>()?.TargetType is IType target && TypeReferenceFor(target) is C.TypeReference targetType)
+			{
+				var cast = new N.CastExpression(new N.SimpleType(target.Name), (N.Expression)result);
+				cast.Type.AddAnnotation(targetType);
+				cast.AddAnnotation(new TypeInformation(targetType));
+				result = cast;
+			}
 			return result;
 		}
 

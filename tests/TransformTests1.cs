@@ -21,6 +21,7 @@ public struct V { public int X; public V(int x) { X = x; }
     public static V operator +(V a, V b) { return new V(a.X + b.X); }
     public static V operator ++(V a) { return new V(a.X + 1); }
     public static explicit operator V(int x) { return new V(x); }
+    public static implicit operator V(long x) { return new V((int) x); }
     public override int GetHashCode() { return X; } }
 public interface IShape { int Area(); string Name { get; } }
 public class Base { public virtual int Size() { return 1; } public int Hidden() { return 1; } }
@@ -33,11 +34,12 @@ public class C : Base, IShape {
     public override int Size() { return 2; }
     public new int Hidden() { return 2; }
     public int Area() { return Count + this[1]; }
-    public void Use(IShape s) { Count = s.Area(); this[2] = Auto; Auto++; }
+    public void Use(IShape s) { Count = s.Area(); this[2] = Auto; Auto++; this[3]++; }
     public static int Apply(Func<int, int> f, int v) { return f(v); }
     public int Twice(int v) { return Apply(x => x * 2, v); }
     public Action<string> Ignore() { return delegate { Hidden(); }; }
     public V Add(V a, V b, int c) { V d = (V)c; return ++d + a + b; }
+    public V Grow(V a, long n) { return a + n; }
     public int First(string s) { return s[0]; }
     public object Raw(string s) { return Flash.ActionScript.Expression(""{0}.length"", s); }
     public int Keyword(int @function, int @var) { return @function + @var; }
@@ -68,6 +70,8 @@ public class C : Base, IShape {
             var c = Read("N/C.as");
             Assert.Contains("var v: V = V.op_Explicit_Int32_V(c);", c);
             Assert.Matches(@"V\.op_Addition_V_V\(V\.op_Addition_V_V\(v = V\.op_Increment_V\(v\S*\), a\S*\), b\S*\)", c);
+            // An implicit conversion, which C# leaves unwritten, is a call too.
+            Assert.Matches(@"return V\.op_Addition_V_V\(a\S*, V\.op_Implicit_Int64_V\(n\)\);", c);
             Assert.Contains("return s.charCodeAt(0);", c);
             Assert.Contains("return s.length;", c);
             var v = Read("N/V.as");
@@ -88,6 +92,7 @@ public class C : Base, IShape {
             Assert.Contains("this.C_Count = s.IShape_Area();", c);
             Assert.Contains("this.C_set_Item_Int32_Int32(2, this.C_Auto);", c);
             Assert.Contains("this.C_Auto++;", c);
+            Assert.Contains("this.C_set_Item_Int32_Int32(3, this.C_get_Item_Int32(3) + 1);", c);
         }
 
         [Fact]

@@ -88,7 +88,7 @@ namespace cil2as.Decompiler.Transforms
 			base.VisitCastExpression(castExpression, data);
 			var target = castExpression.Type.OptionalTypeReference();
 			if (target != null)
-				ReplaceByCall(castExpression, OperatorMethod("op_Explicit", target, castExpression.Expression) ?? OperatorMethod("op_Implicit", target, castExpression.Expression), castExpression.Expression);
+				ReplaceByCall(castExpression, OperatorMethod("op_Explicit", target, castExpression.Expression), castExpression.Expression);
 			return null;
 		}
 
@@ -106,8 +106,9 @@ namespace cil2as.Decompiler.Transforms
 		}
 
 		/// <summary>
-		/// The operator declared by one of the operand types (or, for a conversion, the target type)
-		/// whose parameters accept the operands.
+		/// The operator declared by one of the operand types (or, for a conversion, the target type,
+		/// where op_Implicit serves too) whose parameters accept the operands; as in C#, one that
+		/// takes the operands' own types comes first.
 		/// </summary>
 		MethodDefinition OperatorMethod(string name, TypeReference returnType, params Expression[] operands)
 		{
@@ -115,9 +116,11 @@ namespace cil2as.Decompiler.Transforms
 			return types.Concat(new[] { returnType })
 				.Where(IsUserDefinedOperatorHolder)
 				.SelectMany(t => t.CheckedResolve().Methods)
-				.FirstOrDefault(m => m.IsStatic && m.IsSpecialName && m.Name == name && m.Parameters.Count == operands.Length
+				.Where(m => m.IsStatic && m.IsSpecialName && (m.Name == name || returnType != null && m.Name == "op_Implicit") && m.Parameters.Count == operands.Length
 									 && (returnType == null || m.ReturnType.FullName == returnType.FullName)
-									 && operands.Select((o, i) => Accepts(m.Parameters[i].ParameterType, o, types[i])).All(a => a));
+									 && operands.Select((o, i) => Accepts(m.Parameters[i].ParameterType, o, types[i])).All(a => a))
+				.OrderBy(m => m.Parameters.Where((p, i) => types[i] == null || p.ParameterType.FullName != types[i].FullName).Count())
+				.FirstOrDefault();
 		}
 
 		static bool IsUserDefinedOperatorHolder(TypeReference type)
