@@ -73,6 +73,22 @@ namespace cil2as.Decompiler.Transforms
 			return null;
 		}
 
+		/// <summary>
+		/// An indexer's value has no location to step: `a[i]++` is `a[i] = a[i] + 1`, whose
+		/// assignment becomes the setter's call.
+		/// </summary>
+		public override object VisitUnaryOperatorExpression(UnaryOperatorExpression unaryOperatorExpression, object data)
+		{
+			var op = unaryOperatorExpression.Operator;
+			var indexer = unaryOperatorExpression.Expression as IndexerExpression;
+			var increment = op == UnaryOperatorType.Increment || op == UnaryOperatorType.PostIncrement;
+			if (indexer == null || PropertyOf(indexer) == null || !increment && op != UnaryOperatorType.Decrement && op != UnaryOperatorType.PostDecrement)
+				return base.VisitUnaryOperatorExpression(unaryOperatorExpression, data);
+			var assignment = indexer.Clone().Assign(increment ? indexer.Clone().Plus(1) : indexer.Clone().Minus(1));
+			unaryOperatorExpression.ReplaceWith(assignment);
+			return assignment.AcceptVisitor(this, data);
+		}
+
 		void Convert(EntityDeclaration property, Accessor getter, Accessor setter, IEnumerable<ParameterDeclaration> parameters)
 		{
 			var definition = property.Annotation<PropertyDefinition>();
