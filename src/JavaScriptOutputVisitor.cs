@@ -204,6 +204,19 @@ namespace cil2as
             return null;
         }
 
+        /// <summary>
+        /// A function expression has no super: base.M(a) calls the base prototype's M on this.
+        /// </summary>
+        public override object VisitInvocationExpression(InvocationExpression invocationExpression, object data)
+        {
+            var member = invocationExpression.Target as MemberReferenceExpression;
+            if (member == null || !(member.Target is BaseReferenceExpression))
+                return base.VisitInvocationExpression(invocationExpression, data);
+            Write("{0}.base.{1}.call", PrototypeOf(invocationExpression.Ancestors.OfType<TypeDeclaration>().First()), member.MemberName);
+            WriteParenthesizedCommaSeparatedListOf(new AstNode[] { new ThisReferenceExpression() }.Concat(invocationExpression.Arguments));
+            return null;
+        }
+
         public override object VisitIdentifierExpression(IdentifierExpression identifierExpression, object data)
         {
             Write(identifierExpression.Identifier);

@@ -42,7 +42,8 @@ namespace cil2as.Tests
 
         const string Library = @"namespace ns { public interface I { int M(int a); }
 public class X : I { int f = 1; public int M(int a) { while (a > 0) a--; return a * f; }
-public int N(object o) { return o is X ? ((I)o).M(1) : 0; } } }
+public int N(object o) { return o is X ? ((I)o).M(1) : 0; } }
+public class Y : X { } }
 public class G { }";
 
         [Fact]
@@ -69,6 +70,8 @@ public class G { }";
             Assert.Matches(@"ns.X.prototype.I_M_Int32 = function \(a\) \{\s+while \(a > 0\) \{\s+a--;", x);
             Assert.DoesNotContain(": int", x);
             Assert.Matches(@"o instanceof \S*X\) \? \(?o\)?\.I_M_Int32\(1\)", x);
+            // A function expression has no super: a base call goes through the base prototype.
+            Assert.Matches(@"ns\.Y\.prototype\.base\.X_Constructor\.call\(this\);", conversion.Read("ns/Y.js"));
         }
 
         [Fact]
