@@ -115,7 +115,7 @@ namespace Beta {
         public void IntegerDivisionTruncatesAndResultsWrap()
         {
             Assert.Contains("int(a / b)", Shapes);
-            Assert.Contains("int(a * b)", Shapes);
+            Assert.Contains("int((a * (b >> 16) << 16) + a * (b & 65535))", Shapes);
             Assert.Contains("uint(c / 3)", Shapes);
             Assert.Matches(@"return uint\(\(?a & 255\)?\) \+ int\(\(?a << 16 >> 16\)?\);", Shapes);
         }

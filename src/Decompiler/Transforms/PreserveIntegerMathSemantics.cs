@@ -9,7 +9,9 @@ namespace cil2as.Decompiler.Transforms
 	/// a product or a uint difference leaves the integer range. Divisions and multiplications of
 	/// 32-bit integers, and uint additions and subtractions, are wrapped in the conversion to their
 	/// result type, which truncates toward zero and wraps as C# does: a / b becomes int(a / b).
-	/// (Products beyond 2^53 lose their low bits before the conversion.) Casts to the narrower integer
+	/// A product that can pass 2^53 is split so that no low bit is lost: a * b becomes
+	/// int((a * (b &gt;&gt; 16) &lt;&lt; 16) + a * (b &amp; 65535)), where a and b are variables,
+	/// literals or field reads (other operands are left as they are). Casts to the narrower integer
 	/// types keep their low bits. A long division of variables or literals drops the remainder
 	/// first, which is exact below 2^53: a / b becomes (a - a % b) / b.
 	/// </summary>
@@ -36,8 +38,26 @@ namespace cil2as.Decompiler.Transforms
 				return null;
 			}
 			if (type == null || !NeedsConversion(binaryOperatorExpression.Operator, type.MetadataType)) return null;
-			binaryOperatorExpression.ReplaceWith(e => ConversionTo(type, (Expression) e));
+			var result = binaryOperatorExpression.Operator == BinaryOperatorType.Multiply ? ExactProduct(binaryOperatorExpression) : binaryOperatorExpression;
+			result.ReplaceWith(e => ConversionTo(type, (Expression) e));
 			return null;
+		}
+
+		/// <summary>
+		/// A literal factor is split at compile time; one below 2^21 needs no split at all.
+		/// </summary>
+		private static Expression ExactProduct(BinaryOperatorExpression product)
+		{
+			var literal = product.Left as PrimitiveExpression ?? product.Right as PrimitiveExpression;
+			var factor = literal ?? product.Right;
+			var other = factor == product.Left ? product.Right : product.Left;
+			var value = literal == null ? 0 : System.Convert.ToInt64(literal.Value);
+			if (literal != null && System.Math.Abs(value) < 1 << 21 || !EraseNullCoalescingOperators.IsEvaluatedOnceAnyway(other) || !EraseNullCoalescingOperators.IsEvaluatedOnceAnyway(factor)) return product;
+			var high = literal != null ? (Expression) new PrimitiveExpression((int) value >> 16) : new BinaryOperatorExpression(factor.Clone(), BinaryOperatorType.ShiftRight, new PrimitiveExpression(16));
+			var low = literal != null ? (Expression) new PrimitiveExpression(value & 65535) : new BinaryOperatorExpression(factor.Clone(), BinaryOperatorType.BitwiseAnd, new PrimitiveExpression(65535));
+			var exact = new BinaryOperatorExpression(other.Clone().Times(high), BinaryOperatorType.ShiftLeft, new PrimitiveExpression(16)).Plus(other.Clone().Times(low));
+			product.ReplaceWith(exact);
+			return exact;
 		}
 
 		/// <summary>
