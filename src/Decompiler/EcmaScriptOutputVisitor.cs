@@ -18,7 +18,7 @@ namespace cil2as.Decompiler
 	/// fails their type. Parentheses come from operator precedence, so a transform may nest
 	/// expressions without adding parenthesized nodes.
 	/// </summary>
-	public class EcmaScriptOutputVisitor : CodeGenerator, IAstVisitor<object, object>, RawTextExpression.Visitor,
+	public abstract class EcmaScriptOutputVisitor : CodeGenerator, IAstVisitor<object, object>, RawTextExpression.Visitor,
 		ObjectLiteralExpression.Visitor, ListLiteralExpression.Visitor, InExpression.Visitor, DeleteExpression.Visitor
 	{
 		const int Assignment = 3, Conditional = 4, Relational = 12, Unary = 17, Postfix = 18, Primary = 20;
@@ -343,11 +343,7 @@ namespace cil2as.Decompiler
 		public virtual object VisitDefaultValueExpression(DefaultValueExpression node, object data) => Unsupported(node);
 		public virtual object VisitDirectionExpression(DirectionExpression node, object data) => Unsupported(node);
 
-		public virtual object VisitIdentifierExpression(IdentifierExpression identifierExpression, object data)
-		{
-			Write(identifierExpression.Identifier);
-			return null;
-		}
+		public abstract object VisitIdentifierExpression(IdentifierExpression identifierExpression, object data);
 
 		public virtual object VisitIndexerExpression(IndexerExpression indexerExpression, object data)
 		{
@@ -373,12 +369,7 @@ namespace cil2as.Decompiler
 
 		public virtual object VisitLambdaExpression(LambdaExpression node, object data) => Unsupported(node);
 
-		public virtual object VisitMemberReferenceExpression(MemberReferenceExpression memberReferenceExpression, object data)
-		{
-			Visit(memberReferenceExpression.Target);
-			Write("." + memberReferenceExpression.MemberName);
-			return null;
-		}
+		public abstract object VisitMemberReferenceExpression(MemberReferenceExpression memberReferenceExpression, object data);
 
 		/// <summary>
 		/// A name that is no identifier (an explicit interface member's dotted name) is quoted.

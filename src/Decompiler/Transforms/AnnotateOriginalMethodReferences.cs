@@ -121,7 +121,7 @@ namespace cil2as.Decompiler.Transforms
 				   && candidate.Parameters.Select((p, i) => p.ParameterType.Bind(candidateType).FullName == method.Parameters[i].ParameterType.FullName).All(same => same);
 		}
 
-		static T Safely<T>(Func<T> resolve) where T : class
+		internal static T Safely<T>(Func<T> resolve) where T : class
 		{
 			try
 			{

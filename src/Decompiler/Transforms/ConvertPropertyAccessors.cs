@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using cil2as.Decompiler.Services;
@@ -129,15 +128,7 @@ namespace cil2as.Decompiler.Transforms
 		static PropertyDefinition PropertyOf(AstNode node)
 		{
 			var property = node.Annotation<PropertyReference>();
-			if (property == null) return null;
-			try
-			{
-				return property.Resolve();
-			}
-			catch (Exception)
-			{
-				return null;
-			}
+			return property == null ? null : AnnotateOriginalMethodReferences.Safely(property.Resolve);
 		}
 	}
 }
