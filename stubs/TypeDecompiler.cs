@@ -104,6 +104,10 @@ namespace ICSharpCode.Decompiler.Ast
 				var nops = new HashSet<int>(method.Body.Instructions.Where(i => i.OpCode.Code == C.Cil.Code.Nop).Select(i => i.Offset));
 				foreach (var range in member.Descendants.Select(d => d.Annotation<List<Old.ILRange>>()).Where(r => r != null).SelectMany(r => r))
 					while (range.From < range.To && nops.Contains(range.From)) range.From++;
+				// A statement the library rebuilt (an array initializer) keeps no range: it starts after the one before it.
+				foreach (var statement in member.Descendants.OfType<N.Statement>().Where(s => s.Annotation<List<Old.ILRange>>() == null))
+					if (statement.PrevSibling?.Annotation<List<Old.ILRange>>() is List<Old.ILRange> before)
+						statement.AddAnnotation(new List<Old.ILRange> { new Old.ILRange { From = before.Max(r => r.To) + 1, To = int.MaxValue } });
 			}
 		}
 

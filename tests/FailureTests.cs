@@ -10,8 +10,8 @@ namespace cil2as.Tests
     public class Good1 { public int One() { return 1; } }
     public class Bad
     {
-        public int Grid()
-        {
+        public int Grid() {
+            System.Console.WriteLine(""grid"");
             var grid = new int[,] {{1, 2}, {3, 4}};
             return grid[1, 1];
         }
