@@ -151,7 +151,7 @@ namespace Sample {
     public enum Color { Red, Green }
     [Flags] public enum Access { None = 0, Read = 1, Write = 2 }
     public class Arrays {
-        public int Sum(int n) { var a = new int[n]; var b = new[] { 1, 2 }; a[0] = b[1]; return a[0]; }
+        public int Sum(int n) { var a = new int[n]; var b = new[] { 1, 2 }; a[0] = b[1]; var j = new[] { a, b }; return j[1][0]; }
         public Access Both() { return Access.Read | Access.Write; }
     }
     public class Button { public event EventHandler Clicked; }
@@ -169,6 +169,8 @@ namespace Sample {
             var arrays = c.Read("Sample/Arrays.as");
             Assert.Contains("CLIArrayFactory.NewArrayOfPrimitive(", arrays);
             Assert.Contains("CLIArrayFactory.NewArrayWithElements(", arrays);
+            // A jagged array's elements are arrays, of the runtime's array class.
+            Assert.Contains("CLIArrayFactory.NewArrayWithElements(CLIObjectArray.$Type, ", arrays);
             Assert.Contains("return Access.ValueOf(Access.Read.value | Access.Write.value);", arrays);
             Assert.Contains("b.Button_add_Clicked_EventHandler(", c.Read("Sample/Listener.as"));
             Assert.Contains("public static function $DefaultValue(): Settings {", c.Read("Sample/Settings.as"));

@@ -26,7 +26,8 @@ namespace cil2as.Tests
     public void Fields() { Swap(ref field, ref items[0]); }
     public static void Pass(ref int a) { Swap(ref a, ref a); }
     [System.Runtime.InteropServices.DllImport(""native"")] static extern void Move(ref Pt p);
-    public void Ext() { Pt q = new Pt(); Move(ref q); } }
+    public void Ext() { Pt q = new Pt(); Move(ref q); }
+    public bool Tested() { return Half(7, out field); } }
 public struct Pt { public int X; }").Read("N/C.as");
             Assert.Matches(@"function \w*Swap\w*\(a: CLIByRef, b: CLIByRef\): void", text);
             Assert.Contains("a.value = b.value;", text);
@@ -39,6 +40,8 @@ public struct Pt { public int X; }").Read("N/C.as");
             // Fields and elements go through temporaries written back after the call.
             Assert.Matches(@"var \$0: CLIByRef = new CLIByRef\(this\.\S+\);", text);
             Assert.Matches(@"Swap\w*\(\$0, \$1\);\s+this\.\S+\[0\] = \$1\.value;\s+this\.\S+ = \$0\.value;", text);
+            // Where the call's value is used, the field is written back right after the call.
+            Assert.Matches(@"return \[\w*Half\w*\(7, (\$\d) = new CLIByRef\(\)\), this\.\S+ = \1\.value\]\[0\];", text);
             // A holder parameter is passed on as it is.
             Assert.Matches(@"Swap\w*\(a, a\);", text);
             // An extern method marshals the struct in its holder; the caller passes the holder uncopied.
@@ -84,13 +87,18 @@ public static class U { public static T Same<T>(T v) { return v; }
         [Fact]
         public void StructsAreCopiedWhereCSharpCopiesThem()
         {
-            var conversion = Convert(@"public struct P { public double X; public Q Q; public P Self() { return this; } }
-public struct Q { public int Y; }
+            var conversion = Convert(@"public struct P { public double X; public Q Q; public P Self() { return this; } public P(double x) : this() { X = x; } }
+public struct Q { public int Y; public bool B; public override string ToString() { return ""q""; } }
 public class C { public P p; public P[] all = new P[1];
     public double Use(P a) { P b = a; b.X = 1; p = b; all[0] = p; P c = new P(); return Len(b) + c.X; }
+    public P Unbox(object o) { P d = (P) o; d.X = 2; return d; }
     static double Len(P v) { return v.X; } }");
             var declaration = conversion.Read("N/P.as");
             Assert.Contains("final class P ", declaration);
+            // A struct's class extends ValueType, whose members it overrides; this() leaves the default instance.
+            Assert.Contains("final class P extends ValueType ", declaration);
+            Assert.Contains("override public function toString(): String", conversion.Read("N/Q.as"));
+            Assert.DoesNotContain("this = ", declaration);
             Assert.Contains("var X: Number = 0;", declaration);
             Assert.Contains("var Q: Q = Q.$DefaultValue();", declaration);
             // ActionScript's own default of an int is already 0 (ActionScriptDefaultValueProvider).
@@ -99,6 +107,9 @@ public class C { public P p; public P[] all = new P[1];
             Assert.Matches(@"function \$Copy\(\): P \{\s+var copy: P = new P\(\);\s+copy\.X = this\.X;\s+copy\.Q = this\.Q\.\$Copy\(\);\s+return copy;", declaration);
             var use = conversion.Read("N/C.as");
             Assert.Contains("var v: P = a.$Copy();", use);
+            // A struct field of a class starts as the default struct; unboxing copies.
+            Assert.Matches(@"var \S+: P = P\.\$DefaultValue\(\);", use);
+            Assert.Matches(@"= P\(\w+\)\.\$Copy\(\);", use);
             Assert.Matches(@"this\.\S+ = v\.\$Copy\(\);", use);
             Assert.Matches(@"\[0\] = this\.\S+\.\$Copy\(\);", use);
             // A value just made is not copied: new P() is read as default(P).

@@ -51,13 +51,14 @@ namespace cil2as.Extensions
         }
 
         /// <summary>
-        /// A value type that is neither primitive nor an enum.
+        /// A value type that is neither primitive nor an enum, nor Nullable (which EraseNullableTypes
+        /// makes a reference that may be null).
         /// </summary>
         public static bool IsStruct(this TypeReference type)
         {
             if (type.IsPrimitive || type.MetadataType == MetadataType.Void) return false;
             var definition = SafeResolve(type);
-            return definition != null && definition.IsValueType && !definition.IsEnum && !definition.IsPrimitive;
+            return definition != null && definition.IsValueType && !definition.IsEnum && !definition.IsPrimitive && definition.FullName != "System.Nullable`1";
         }
 
         /// <summary>

@@ -7,11 +7,12 @@ using Mono.Cecil;
 namespace cil2as.Decompiler.Transforms
 {
 	/// <summary>
-	/// Turns struct declarations into final classes. Each field without an initialiser gets the
-	/// one the output language's IDefaultValueProvider gives (T.$DefaultValue() for a struct, 0 for
-	/// an ActionScript Number; every default in JavaScript, where a field starts undefined), so that a new instance equals C#'s zeroed
-	/// struct; a copy method returns a new instance with the instance fields copied,
-	/// struct fields copied in turn (PreserveValueTypeSemantics calls it through Copy); and
+	/// Turns struct declarations into final classes extending System.ValueType. Each field of a
+	/// struct, and each struct or enum field of a class, without an initialiser gets the one the
+	/// output language's IDefaultValueProvider gives (T.$DefaultValue() for a struct or enum, 0 for
+	/// an ActionScript Number; every default in JavaScript, where a field starts undefined), so
+	/// that a new instance equals C#'s zeroed one; a copy method returns a new instance with the
+	/// instance fields copied, struct fields copied in turn (PreserveValueTypeSemantics calls it through Copy); and
 	/// default(S), the decompiler's form of new S(), becomes S's default value, as does any other
 	/// default(T).
 	/// </summary>
@@ -37,25 +38,34 @@ namespace cil2as.Decompiler.Transforms
 		public override object VisitTypeDeclaration(TypeDeclaration typeDeclaration, object data)
 		{
 			base.VisitTypeDeclaration(typeDeclaration, data);
-			if (typeDeclaration.ClassType != ClassType.Struct) return null;
-			typeDeclaration.ClassType = ClassType.Class;
-			typeDeclaration.AddModifier(Modifiers.Sealed);
-			foreach (var field in typeDeclaration.Fields().Where(f => !f.IsConst()))
+			var isStruct = typeDeclaration.ClassType == ClassType.Struct;
+			foreach (var field in typeDeclaration.Fields().Where(f => !f.IsConst() && (isStruct || TypeOf(f).IsStruct() || TypeOf(f).IsEnum())))
 			{
 				foreach (var variable in field.Variables.Where(v => v.Initializer.IsNull))
 				{
 					variable.Initializer = _defaultValueProvider.DefaultValueFor(TypeOf(field));
 				}
 			}
+			if (!isStruct) return null;
+			typeDeclaration.ClassType = ClassType.Class;
+			typeDeclaration.AddModifier(Modifiers.Sealed);
+			typeDeclaration.BaseTypes.InsertBefore(typeDeclaration.BaseTypes.FirstOrDefault(), ActionScriptAstNodeBuilder.AstTypeFor(typeDeclaration.Definition().BaseType));
 			typeDeclaration.Members.Add(CopyMethodFor(typeDeclaration));
 			return null;
 		}
 
 		/// <summary>
-		/// default(S), the decompiler's form of new S() for a struct, and any other default(T).
+		/// default(S), the decompiler's form of new S() for a struct, and any other default(T);
+		/// "this = default(S)", a struct constructor's this(), goes, as the new instance is default.
 		/// </summary>
 		public override object VisitDefaultValueExpression(DefaultValueExpression defaultValue, object data)
 		{
+			var assignment = defaultValue.Parent as AssignmentExpression;
+			if (assignment != null && assignment.Left is ThisReferenceExpression && assignment.Parent is ExpressionStatement && assignment.EnclosingOrDefault<ConstructorDeclaration>() != null)
+			{
+				assignment.Parent.Remove();
+				return null;
+			}
 			var type = defaultValue.Type.OptionalTypeReference();
 			if (type != null) defaultValue.ReplaceWith(DefaultValueBuilder.DefaultValueFor(type));
 			return null;

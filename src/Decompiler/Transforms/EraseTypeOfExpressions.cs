@@ -8,8 +8,9 @@ namespace cil2as.Decompiler.Transforms
 	/// "typeof(T)" becomes "T.$Type", the static getter of the runtime type object that
 	/// IntroduceReflectionType gives every class. A primitive keyword (typeof(int)) names its CLI
 	/// class instead (Int32), since the ActionScript built-in types have no such getter, qualified
-	/// where the class has the name of a built-in one (System.String); ApplyTypeMappings leaves the
-	/// target of "$Type" alone.
+	/// where the class has the name of a built-in one (System.String), and an array type names
+	/// the runtime array class that EraseArrays gives it; ApplyTypeMappings leaves the target of
+	/// "$Type" alone.
 	/// </summary>
 	public class EraseTypeOfExpressions : DepthFirstAstTransform
 	{
@@ -23,6 +24,9 @@ namespace cil2as.Decompiler.Transforms
 				type = (ActionScriptIdentifiers.IsBuiltinTypeName(typeReference.Name)
 					? new MemberType(new SimpleType(typeReference.Namespace), typeReference.Name)
 					: (AstType) new SimpleType(typeReference.Name)).WithAnnotations(type);
+			var array = type as ComposedType;
+			if (array != null && array.ArraySpecifiers.Count > 0)
+				type = array.ArraySpecifiers.Count == 1 && array.BaseType.OptionalTypeReference()?.MetadataType == MetadataType.Byte ? ActionScriptAstNodeBuilder.CLIByteArray() : ActionScriptAstNodeBuilder.CLIObjectArray();
 			typeOfExpression.ReplaceWith(new TypeReferenceExpression(type).Member(TypeGetter).WithAnnotations(typeOfExpression));
 			return null;
 		}

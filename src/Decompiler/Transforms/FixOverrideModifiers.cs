@@ -9,7 +9,7 @@ namespace cil2as.Decompiler.Transforms
 	/// Puts `override` exactly on the class methods (accessors included) that ActionScript sees as
 	/// overriding: those for which a base class has an instance method of the same OriginalMethod,
 	/// hence of the same ActionScript name. Interface implementations that override nothing lose
-	/// it, as do static methods and the members of structs (whose classes extend nothing). `new`
+	/// it, as do static methods (a struct's class extends System.ValueType, ConvertStructs). `new`
 	/// goes: a hiding member has an OriginalMethod of its own, so MangleMethodNames gives it a name
 	/// of its own.
 	/// </summary>
@@ -30,8 +30,7 @@ namespace cil2as.Decompiler.Transforms
 			if (original == null) return;
 			methodDeclaration.RemoveModifier(Modifiers.New | Modifiers.Override);
 			var definition = methodDeclaration.Definition();
-			// A struct's class has no base class whose members it could override.
-			if (methodDeclaration.IsStatic() || type.IsValueType) return;
+			if (methodDeclaration.IsStatic()) return;
 			var overrides = AnnotateOriginalMethodReferences.BaseClassesOf(type)
 				.SelectMany(b => b.Item2.Methods)
 				.Any(m => !m.IsStatic && m != definition && m.Name == original.Name && AnnotateOriginalMethodReferences.OriginalOf(m) == original);

@@ -76,7 +76,9 @@ namespace cil2as.Decompiler.Transforms
 		}
 
 		/// <summary>
-		/// f(ref this.x) becomes "var $0 = new Holder(this.x); f($0); this.x = $0.value;".
+		/// f(ref this.x) becomes "var $0 = new Holder(this.x); f($0); this.x = $0.value;"; where the
+		/// statement goes on after the call (return, if, while), the holder is made and read back
+		/// around the call: "[f($0 = new Holder(this.x)), this.x = $0.value][0]".
 		/// </summary>
 		private static void PassThroughTemporaryHolder(EntityDeclaration function, DirectionExpression direction)
 		{
@@ -84,10 +86,20 @@ namespace cil2as.Decompiler.Transforms
 			var block = (BlockStatement) statement.Parent;
 			var name = function.UniqueName();
 			var argument = direction.Expression;
-			var initial = direction.FieldDirection == FieldDirection.Out ? null : argument.Clone();
-			block.Statements.InsertBefore(statement, new VariableDeclarationStatement(HolderType(), name, NewHolder(initial)));
-			block.Statements.InsertAfter(statement, argument.Detach().Assign(ByRefMemberReferenceBuilder.Value(name.ToIdentifier())).ToStatement());
-			direction.ReplaceWith(name.ToIdentifier());
+			var holder = NewHolder(direction.FieldDirection == FieldDirection.Out ? null : argument.Clone());
+			var writeBack = argument.Detach().Assign(ByRefMemberReferenceBuilder.Value(name.ToIdentifier()));
+			var call = direction.Parent;
+			if (statement is ExpressionStatement || statement is VariableDeclarationStatement)
+			{
+				block.Statements.InsertBefore(statement, new VariableDeclarationStatement(HolderType(), name, holder));
+				block.Statements.InsertAfter(statement, writeBack.ToStatement());
+				direction.ReplaceWith(name.ToIdentifier());
+				return;
+			}
+			block.Statements.InsertBefore(statement, new VariableDeclarationStatement(HolderType(), name));
+			direction.ReplaceWith(name.ToIdentifier().Assign(holder));
+			call.ReplaceWith(value => new IndexerExpression(ActionScriptAstNodeBuilder.ArrayLiteralWith(new[] {(Expression) value, writeBack}), 0.ToExpression())
+				.WithOptionalAnnotation(value.Annotation<ICSharpCode.Decompiler.Ast.TypeInformation>() ?? TypeInformationFor(value.Annotation<MethodReference>()?.ReturnType)));
 		}
 
 		/// <summary>

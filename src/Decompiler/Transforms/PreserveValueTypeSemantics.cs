@@ -6,7 +6,8 @@ namespace cil2as.Decompiler.Transforms
 	/// <summary>
 	/// Keeps the value semantics of structs, which ConvertStructs (run after this, as it needs the
 	/// original struct types) turns into classes: a struct read from a variable, parameter, field,
-	/// array element or this is copied through ConvertStructs.Copy wherever C# copies it, that is
+	/// array element or this, or cast out of an object or of a value declared as a type parameter
+	/// (EraseGenerics' casts), is copied through ConvertStructs.Copy wherever C# copies it, that is
 	/// when it is assigned, initialises a variable, is passed as an argument, is returned or fills
 	/// an array. Values just made (calls, new) are not copied.
 	/// </summary>
@@ -42,11 +43,17 @@ namespace cil2as.Decompiler.Transforms
 			return CopyIfCopied(thisReferenceExpression);
 		}
 
+		public override object VisitCastExpression(CastExpression castExpression, object data)
+		{
+			base.VisitCastExpression(castExpression, data);
+			return CopyIfCopied(castExpression);
+		}
+
 		private object CopyIfCopied(Expression value)
 		{
 			if (!IsCopiedByCSharp(value)) return null;
 			var type = _typeInference.TypeOf(value);
-			if (type == null || !type.IsStruct() || type.GetElementType().FullName == "System.Nullable`1") return null;
+			if (type == null || !type.IsStruct()) return null;
 			value.ReplaceWith(storage => ConvertStructs.Copy((Expression) storage, type));
 			return null;
 		}
