@@ -40,6 +40,7 @@ namespace Alpha {
         public Type IntKind() { return typeof(int); }
         public int Math(int a, int b, uint c, double d) { int q = a / b; int m = a * b; uint u = c / 3u; return q + m + (int)u + (int)d; }
         public int Narrow(int a) { return (byte)a + (short)a; }
+        public long Wide(long a, long b) { return (a & b) + ~a; }
         public uint Bits(uint x, int s) { uint a = x >> 3; uint b = x & 0xFF000000u; uint c = ~x; int f = s >> 2; return a ^ b ^ c ^ (x << s) ^ (uint)f; }
         public Func<int, int> Adder(int n) { int k = n * 2; return x => x + k + Count; }
         public Beta.Circle Circle() { return new Beta.Circle(this); }
@@ -128,6 +129,7 @@ namespace Beta {
             Assert.Contains("uint(~x)", Shapes);
             Assert.Matches(@"var \S+: int = s >> 2;", Shapes);
             Assert.Matches(@"return uint\(\w+ \^ \w+ \^ \w+ \^ \(?x << s\)? \^ uint\(\w+\)\);", Shapes);
+            Assert.Contains("return ((Math.floor(a / 4294967296) & Math.floor(b / 4294967296)) * 4294967296 + uint(a & b)) + (-a - 1);", Shapes);
         }
 
         [Fact]

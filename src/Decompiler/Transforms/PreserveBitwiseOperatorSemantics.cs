@@ -10,7 +10,9 @@ namespace cil2as.Decompiler.Transforms
 	/// "^", "&lt;&lt;" and "~" are wrapped in uint(...) so that a set top bit stays positive, and
 	/// "&gt;&gt;" becomes the unsigned shift "&gt;&gt;&gt;", which does not copy the top bit. Shifts of
 	/// longs, which ActionScript would cut to 32 bits, become a * Math.pow(2, s) and
-	/// Math.floor(a / Math.pow(2, s)), exact below 2^53.
+	/// Math.floor(a / Math.pow(2, s)), exact below 2^53. "&amp;", "|" and "^" of longs that are
+	/// variables, literals or field reads work on the high and the low 32 bits apart:
+	/// (Math.floor(a / 2^32) &amp; Math.floor(b / 2^32)) * 2^32 + uint(a &amp; b); ~a of a long is -a - 1.
 	/// </summary>
 	public class PreserveBitwiseOperatorSemantics : DepthFirstAstTransform
 	{
@@ -37,6 +39,13 @@ namespace cil2as.Decompiler.Transforms
 					: new TypeReferenceExpression(new PrimitiveType("Math")).Invoke("floor", new BinaryOperatorExpression(left, BinaryOperatorType.Divide, power)).WithTypeInformation(type));
 				return null;
 			}
+			if (type != null && PreserveIntegerMathSemantics.IsLong(type) && EraseNullCoalescingOperators.IsEvaluatedOnceAnyway(binaryOperatorExpression.Left) && EraseNullCoalescingOperators.IsEvaluatedOnceAnyway(binaryOperatorExpression.Right))
+			{
+				var low = "uint".ToIdentifier().Invoke(new BinaryOperatorExpression(binaryOperatorExpression.Left.Clone(), @operator, binaryOperatorExpression.Right.Clone()));
+				var high = new BinaryOperatorExpression(HighWord(binaryOperatorExpression.Left.Detach()), @operator, HighWord(binaryOperatorExpression.Right.Detach()));
+				binaryOperatorExpression.ReplaceWith(high.Times(new PrimitiveExpression(4294967296)).Plus(low).WithTypeInformation(type));
+				return null;
+			}
 			if (!IsUnsigned(type) || IsOperandOfUnsignedBitwiseOperator(binaryOperatorExpression)) return null;
 			if (@operator == BinaryOperatorType.ShiftRight)
 			{
@@ -54,7 +63,14 @@ namespace cil2as.Decompiler.Transforms
 			var type = _typeInference.TypeOf(unaryOperatorExpression.Expression);
 			if (unaryOperatorExpression.Operator == UnaryOperatorType.BitNot && IsUnsigned(type) && !IsOperandOfUnsignedBitwiseOperator(unaryOperatorExpression))
 				unaryOperatorExpression.ReplaceWith(e => PreserveIntegerMathSemantics.ConversionTo(type, (Expression) e));
+			else if (unaryOperatorExpression.Operator == UnaryOperatorType.BitNot && type != null && type.MetadataType == MetadataType.Int64)
+				unaryOperatorExpression.ReplaceWith(new UnaryOperatorExpression(UnaryOperatorType.Minus, unaryOperatorExpression.Expression.Detach()).Minus(1).WithTypeInformation(type));
 			return null;
+		}
+
+		private static Expression HighWord(Expression expression)
+		{
+			return new TypeReferenceExpression(new PrimitiveType("Math")).Invoke("floor", new BinaryOperatorExpression(expression, BinaryOperatorType.Divide, new PrimitiveExpression(4294967296)));
 		}
 
 		/// <summary>
