@@ -22,7 +22,7 @@ namespace cil2as.Decompiler.Transforms
 		{
 			var function = body.Parent;
 			var declared = new HashSet<string>();
-			var declarations = body.Descendants.OfType<VariableDeclarationStatement>().Where(d => FunctionOf(d) == function).ToList();
+			var declarations = body.Descendants.OfType<VariableDeclarationStatement>().Where(d => UniquifyLocalVariables.FunctionOf(d) == function).ToList();
 			foreach (var declaration in declarations)
 			{
 				var duplicates = declaration.Variables.Where(v => !declared.Add(v.Name)).ToList();
@@ -40,11 +40,6 @@ namespace cil2as.Decompiler.Transforms
 				}
 				declaration.Remove();
 			}
-		}
-
-		private static AstNode FunctionOf(AstNode node)
-		{
-			return node.Ancestors.First(n => n is EntityDeclaration || n is AnonymousMethodExpression || n is LambdaExpression);
 		}
 	}
 }

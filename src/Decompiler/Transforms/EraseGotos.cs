@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using cil2as.Decompiler.Ast;
 using cil2as.Decompiler.Core;
@@ -27,8 +26,8 @@ namespace cil2as.Decompiler.Transforms
 
 		private static void Erase(LabelStatement label)
 		{
-			var function = FunctionOf(label);
-			var gotos = function.Descendants.OfType<GotoStatement>().Where(g => g.Label == label.Label && FunctionOf(g) == function).ToList();
+			var function = UniquifyLocalVariables.FunctionOf(label);
+			var gotos = function.Descendants.OfType<GotoStatement>().Where(g => g.Label == label.Label && UniquifyLocalVariables.FunctionOf(g) == function).ToList();
 			var role = (Role<Statement>) label.Role;
 			var parent = label.Parent;
 			var siblings = parent.GetChildrenByRole(role).ToList();
@@ -76,7 +75,7 @@ namespace cil2as.Decompiler.Transforms
 		private static void RetargetEscapingJumps(WhileStatement loop)
 		{
 			var jumps = loop.EmbeddedStatement.Descendants.Where(n => n is BreakStatement || n is ContinueStatement).Cast<Statement>();
-			foreach (var jump in jumps.Where(j => TargetOf(j) == loop).ToList())
+			foreach (var jump in jumps.Where(j => TargetOf(j, j is BreakStatement) == loop).ToList())
 			{
 				var target = TargetOf(loop, jump is BreakStatement);
 				var name = target.EnclosingOrDefault<EntityDeclaration>().UniqueName();
@@ -85,30 +84,16 @@ namespace cil2as.Decompiler.Transforms
 			}
 		}
 
-		private static AstNode TargetOf(Statement jump)
-		{
-			return TargetOf(jump, jump is BreakStatement);
-		}
-
 		private static Statement TargetOf(AstNode node, bool isBreak)
 		{
-			return node.Ancestors.TakeWhile(n => !IsFunction(n)).OfType<Statement>().FirstOrDefault(s =>
+			var function = UniquifyLocalVariables.FunctionOf(node);
+			return node.Ancestors.TakeWhile(n => n != function).OfType<Statement>().FirstOrDefault(s =>
 				s is WhileStatement || s is DoWhileStatement || s is ForStatement || s is ForeachStatement || (isBreak && s is SwitchStatement));
 		}
 
 		private static Statement Jump(string kind, string label)
 		{
 			return new ExpressionStatement(new RawTextExpression(kind + " " + label, Enumerable.Empty<Expression>()));
-		}
-
-		private static AstNode FunctionOf(AstNode node)
-		{
-			return node.Ancestors.First(IsFunction);
-		}
-
-		private static bool IsFunction(AstNode node)
-		{
-			return node is EntityDeclaration || node is AnonymousMethodExpression || node is LambdaExpression;
 		}
 	}
 }

@@ -1,4 +1,3 @@
-using System.Linq;
 using cil2as.Extensions;
 using ICSharpCode.NRefactory.CSharp;
 
@@ -54,7 +53,7 @@ namespace cil2as.Decompiler.Transforms
 
 		private static BlockStatement FunctionBodyOf(AstNode node)
 		{
-			var function = node.Ancestors.FirstOrDefault(n => n is EntityDeclaration || n is AnonymousMethodExpression || n is LambdaExpression);
+			var function = UniquifyLocalVariables.FunctionOf(node);
 			var body = function == null ? null : function.GetChildByRole(Roles.Body);
 			return body == null || body.IsNull ? null : body;
 		}

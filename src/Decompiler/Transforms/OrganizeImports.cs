@@ -7,7 +7,7 @@ using Mono.Cecil;
 namespace cil2as.Decompiler.Transforms
 {
 	/// <summary>
-	/// Replaces the C# usings of each package by "import pkg.Type;" for exactly the types its class
+	/// Gives each package "import pkg.Type;" for exactly the types its class
 	/// names that live in another package (PackageNameProvider decides packages; the global package
 	/// needs no import), sorted, before the class. Types written as ActionScript built-ins
 	/// (PrimitiveType after ApplyTypeMappings) and generic parameters need none.
@@ -23,8 +23,6 @@ namespace cil2as.Decompiler.Transforms
 
 		public override object VisitNamespaceDeclaration(NamespaceDeclaration namespaceDeclaration, object data)
 		{
-			foreach (var usingDeclaration in namespaceDeclaration.Descendants.OfType<UsingDeclaration>().ToList())
-				usingDeclaration.Remove();
 			var firstMember = namespaceDeclaration.Members.FirstOrDefault();
 			if (firstMember == null) return null;
 

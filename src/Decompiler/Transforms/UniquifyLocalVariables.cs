@@ -53,7 +53,7 @@ namespace cil2as.Decompiler.Transforms
 			}
 		}
 
-		static AstNode FunctionOf(AstNode node)
+		internal static AstNode FunctionOf(AstNode node)
 		{
 			return node.Ancestors.FirstOrDefault(a => a is AnonymousMethodExpression || a is LambdaExpression || a is EntityDeclaration);
 		}
