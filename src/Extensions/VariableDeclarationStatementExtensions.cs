@@ -11,9 +11,7 @@ namespace cil2as.Extensions
         /// </summary>
         public static Expression Reference(this VariableDeclarationStatement node)
         {
-            var reference = new IdentifierExpression(node.VariableName());
-            var type = node.Type.OptionalTypeReference();
-            return type == null ? reference : reference.WithTypeInformation(type);
+            return new IdentifierExpression(node.VariableName()).WithTypeInformation(node.Type.OptionalTypeReference());
         }
 
         public static string VariableName(this VariableDeclarationStatement node)

@@ -25,7 +25,7 @@ namespace cil2as.Decompiler.Transforms
 		/// </summary>
 		public static Expression DefaultValueOf(this AstType type)
 		{
-			return type.Invoke(DefaultValueMethodName).WithOptionalAnnotation(TypeInformationFor(type));
+			return type.Invoke(DefaultValueMethodName).WithTypeInformation(type.OptionalTypeReference());
 		}
 
 		/// <summary>
@@ -34,12 +34,6 @@ namespace cil2as.Decompiler.Transforms
 		public static Expression DefaultValueFunctionReferenceFor(AstType type)
 		{
 			return type.Member(DefaultValueMethodName);
-		}
-
-		static object TypeInformationFor(AstType type)
-		{
-			var typeReference = type.OptionalTypeReference();
-			return typeReference == null ? null : new ICSharpCode.Decompiler.Ast.TypeInformation(typeReference);
 		}
 	}
 }

@@ -31,8 +31,6 @@ namespace cil2as.Decompiler.Transforms
 
 		public override object VisitSyntaxTree(SyntaxTree syntaxTree, object data)
 		{
-			// A nested type converted without its owner (picked alone) takes its flattened name too.
-			foreach (var alone in syntaxTree.Descendants<TypeDeclaration>().Where(t => !(t.Parent is TypeDeclaration) && t.Definition() != null && t.Definition().DeclaringType != null)) alone.Name = FlattenedNameFor(alone.Definition());
 			foreach (var nested in syntaxTree.Descendants<TypeDeclaration>().Where(t => t.Parent is TypeDeclaration).ToList())
 			{
 				MoveToNamespace(nested);
@@ -53,7 +51,8 @@ namespace cil2as.Decompiler.Transforms
 		}
 
 		/// <summary>
-		/// Renames nested types wherever they are: the decompiler may hand one over alone.
+		/// Renames nested types wherever they are: the decompiler may hand one over alone (a nested
+		/// type converted without its owner, picked alone).
 		/// </summary>
 		public override object VisitTypeDeclaration(TypeDeclaration typeDeclaration, object data)
 		{

@@ -24,9 +24,8 @@ namespace cil2as.Decompiler.Transforms
 				type = (ActionScriptIdentifiers.IsBuiltinTypeName(typeReference.Name)
 					? new MemberType(new SimpleType(typeReference.Namespace), typeReference.Name)
 					: (AstType) new SimpleType(typeReference.Name)).WithAnnotations(type);
-			var array = type as ComposedType;
-			if (array != null && array.ArraySpecifiers.Count > 0)
-				type = array.ArraySpecifiers.Count == 1 && array.BaseType.OptionalTypeReference()?.MetadataType == MetadataType.Byte ? ActionScriptAstNodeBuilder.CLIByteArray() : ActionScriptAstNodeBuilder.CLIObjectArray();
+			var array = typeReference as ArrayType;
+			if (array != null) type = array.IsByteArray() ? ActionScriptAstNodeBuilder.CLIByteArray() : ActionScriptAstNodeBuilder.CLIObjectArray();
 			typeOfExpression.ReplaceWith(new TypeReferenceExpression(type).Member(TypeGetter).WithAnnotations(typeOfExpression));
 			return null;
 		}

@@ -61,18 +61,13 @@ namespace cil2as.Decompiler.Transforms
 					identifier.Parent.ReplaceWith(identifier.Detach().WithTypeInformation(HolderType().OptionalTypeReference()));
 				}
 				else
-					identifier.ReplaceWith(holder => ByRefMemberReferenceBuilder.Value((Expression) holder).WithOptionalAnnotation(TypeInformationFor(valueType)));
+					identifier.ReplaceWith(holder => ByRefMemberReferenceBuilder.Value((Expression) holder).WithTypeInformation(valueType));
 			}
 
 			foreach (var direction in body.Descendants<DirectionExpression>().ToList())
 			{
 				PassThroughTemporaryHolder(function, direction);
 			}
-		}
-
-		private static object TypeInformationFor(TypeReference type)
-		{
-			return type == null ? null : new ICSharpCode.Decompiler.Ast.TypeInformation(type);
 		}
 
 		/// <summary>
@@ -99,7 +94,7 @@ namespace cil2as.Decompiler.Transforms
 			block.Statements.InsertBefore(statement, new VariableDeclarationStatement(HolderType(), name));
 			direction.ReplaceWith(name.ToIdentifier().Assign(holder));
 			call.ReplaceWith(value => new IndexerExpression(ActionScriptAstNodeBuilder.ArrayLiteralWith(new[] {(Expression) value, writeBack}), 0.ToExpression())
-				.WithOptionalAnnotation(value.Annotation<ICSharpCode.Decompiler.Ast.TypeInformation>() ?? TypeInformationFor(value.Annotation<MethodReference>()?.ReturnType)));
+				.WithTypeInformation(value.Annotation<ICSharpCode.Decompiler.Ast.TypeInformation>()?.InferredType ?? value.Annotation<MethodReference>()?.ReturnType));
 		}
 
 		/// <summary>
