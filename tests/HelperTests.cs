@@ -80,6 +80,14 @@ public class Own : I { public void M() {} public int P { get { return 2; } } }";
                 "E.ValueOf(e.value | E.B.value);",
                 "\"e: \" + e;",
                 "(int)unknown;"), Lines(block));
+            // Equality compares values; a number operand is one already.
+            var compared = new BlockStatement
+            {
+                new BinaryOperatorExpression(Variable("e", e), BinaryOperatorType.InEquality, new PrimitiveExpression(0)),
+                new BinaryOperatorExpression(Variable("e", e), BinaryOperatorType.Add, new PrimitiveExpression(1))
+            };
+            new EraseEnums(Types, Inference).Run(compared);
+            Assert.Equal("e.value != 0;\nE.ValueOf(e.value + 1);", Lines(compared));
         }
 
         [Fact]

@@ -101,9 +101,7 @@ namespace cil2as.Decompiler.Transforms
 
             var binaryOperatorExpressionOperator = binaryOperatorExpression.Operator;
 
-            // Equality, logical and string concatenation keep their operands as members; equality
-            // then compares the member instances.
-            if (IsEqualityComparison(binaryOperatorExpressionOperator)) return null;
+            // Logical and string concatenation keep their operands as members.
             if (IsLogicalOperator(binaryOperatorExpressionOperator)) return null;
             if (IsStringConcat(binaryOperatorExpression)) return null;
 
@@ -115,9 +113,10 @@ namespace cil2as.Decompiler.Transforms
             ReplaceByValueAccess(binaryOperatorExpression.Left);
             ReplaceByValueAccess(binaryOperatorExpression.Right);
 
-            // Relational comparisons yield a boolean, so only the operands are unwrapped and no
-            // member is rebuilt.
-            if (IsComparisonOperator(binaryOperatorExpressionOperator)) return null;
+            // Relational comparisons and equality (by value, as ValueOf makes a new member for a
+            // value no constant has, and (flags & F.A) != 0 compares with a number) yield a
+            // boolean, so only the operands are unwrapped and no member is rebuilt.
+            if (IsComparisonOperator(binaryOperatorExpressionOperator) || IsEqualityComparison(binaryOperatorExpressionOperator)) return null;
 
             // Arithmetic and bitwise results are numbers again and are turned back into a member,
             // so A | B stays enum-typed.
@@ -184,9 +183,13 @@ namespace cil2as.Decompiler.Transforms
             }
         }
 
-        private static void ReplaceByValueAccess(Expression enumExpression)
+        /// <summary>
+        /// A number operand (the 1 of e + 1) is already a value.
+        /// </summary>
+        private void ReplaceByValueAccess(Expression enumExpression)
         {
-            enumExpression.ReplaceWith(Value(enumExpression));
+            var type = TypeOf(enumExpression);
+            if (type == null || type.IsEnum()) enumExpression.ReplaceWith(Value(enumExpression));
         }
 
         private static bool IsEqualityComparison(BinaryOperatorType binaryOperatorType)
