@@ -58,7 +58,7 @@ namespace ICSharpCode.Decompiler.Ast
 				ThrowOnAssemblyResolveErrors = false, AlwaysQualifyMemberReferences = true, ExtensionMethods = false,
 				YieldReturn = false, UsingStatement = false, ForEachStatement = false, LockStatement = false,
 				ObjectOrCollectionInitializers = false, AutomaticProperties = false, QueryExpressions = false,
-				AnonymousMethods = true, AutomaticEvents = false, AnonymousTypes = false, ExpressionTrees = false, ShowXmlDocumentation = false };
+				AnonymousMethods = true, AutomaticEvents = false, AnonymousTypes = false, ExpressionTrees = false, ShowXmlDocumentation = false, ExpandParamsArguments = false };
 			_decompiler = new CSharpDecompiler(file, resolver, settings);
 		}
 

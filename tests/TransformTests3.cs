@@ -44,7 +44,9 @@ namespace Alpha {
         public uint Bits(uint x, int s) { uint a = x >> 3; uint b = x & 0xFF000000u; uint c = ~x; int f = s >> 2; return a ^ b ^ c ^ (x << s) ^ (uint)f; }
         public Func<int, int> Adder(int n) { int k = n * 2; return x => x + k + Count; }
         public Beta.Circle Circle() { return new Beta.Circle(this); }
-        public int Total(int[] values) { return Sum(values); }
+        public int Total(int[] values) { return Sum(values) + Pick(1, 2); }
+        static int Pick(params int[] xs) { return xs[0]; }
+        public bool Blank(string s) { return string.IsNullOrEmpty(s) || int.Parse(s) == 0; }
         static int Sum(IEnumerable<int> items) { return 0; }
         public void Fail() { throw new InvalidOperationException(""no""); }
         public void Retry() { try { Fail(); } catch { throw; } }
@@ -110,6 +112,7 @@ namespace Beta {
                 Assert.Matches(@"public var \S+: " + type + ";", Shapes);
             Assert.Matches(@"Math\w*\(a: int, b: int, c: uint, d: Number\): int", Shapes);
             Assert.Contains("int(d)", Shapes);
+            Assert.Matches(@"return System\.String\.\w*IsNullOrEmpty\w*\(s\) \|\| Int32\.\w*Parse\w*\(s\) == 0;", Shapes);
         }
 
         [Fact]
@@ -178,7 +181,7 @@ namespace Beta {
         [Fact]
         public void ArraysPassedAsEnumerablesAreAdaptedAndErrorsKeepTheirStack()
         {
-            Assert.Matches(@"Sum\w*\(new VectorAdapter\(values\)\)", Shapes);
+            Assert.Matches(@"Sum\w*\(new VectorAdapter\(values\)\) \+ \w*Pick\w*\(CLIArrayFactory\.NewArrayWithElements\(Int32\.\$Type, 1, 2\)\)", Shapes);
             Assert.Contains("import System.Collections.VectorAdapter;", Shapes);
             Assert.Contains(".WithStackTrace();", Shapes);
             Assert.Matches(@"catch \((\S+)\) \{\s+throw \1;", Shapes);

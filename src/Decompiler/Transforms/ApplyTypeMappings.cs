@@ -9,8 +9,9 @@ namespace cil2as.Decompiler.Transforms
 	/// Replaces each CLI type that ActionScript has built in by the built-in type, e.g. System.Int32
 	/// by int, System.Double by Number, System.String by String, System.Boolean by Boolean (64-bit
 	/// integers become Number too). The new type keeps the annotations of the old one, so later
-	/// transforms still see the CLI type. The target of a "$Type" getter (EraseTypeOfExpressions)
-	/// stays the CLI class.
+	/// transforms still see the CLI type. The target of a static member reference (Int32.Parse, or
+	/// the "$Type" getter of EraseTypeOfExpressions) stays the CLI class, which holds that member;
+	/// a keyword there names the class as in EraseTypeOfExpressions.
 	/// </summary>
 	public class ApplyTypeMappings : DepthFirstAstTransform
 	{
@@ -58,14 +59,18 @@ namespace cil2as.Decompiler.Transforms
 			var typeReference = type.OptionalTypeReference();
 			var fullName = typeReference != null ? typeReference.FullName : keywordFullName;
 			var name = fullName == null ? null : BuiltinActionScriptTypeNameFor(fullName);
-			if (name == null || IsTypeGetterTarget(type) || (type is PrimitiveType && ((PrimitiveType) type).Keyword == name)) return;
+			if (name != null && IsStaticMemberTarget(type))
+			{
+				if (type is PrimitiveType && typeReference != null) type.ReplaceWith(EraseTypeOfExpressions.ClassFor(type));
+				return;
+			}
+			if (name == null || (type is PrimitiveType && ((PrimitiveType) type).Keyword == name)) return;
 			type.ReplaceWith(new PrimitiveType(name).WithAnnotations(type));
 		}
 
-		private static bool IsTypeGetterTarget(AstType type)
+		private static bool IsStaticMemberTarget(AstType type)
 		{
-			var member = type.Parent == null ? null : type.Parent.Parent as MemberReferenceExpression;
-			return type.Parent is TypeReferenceExpression && member != null && member.MemberName == EraseTypeOfExpressions.TypeGetter;
+			return type.Parent is TypeReferenceExpression && type.Parent.Parent is MemberReferenceExpression;
 		}
 	}
 }

@@ -20,14 +20,22 @@ namespace cil2as.Decompiler.Transforms
 		{
 			var type = typeOfExpression.Type.Detach();
 			var typeReference = type.OptionalTypeReference();
-			if (type is PrimitiveType && typeReference != null)
-				type = (ActionScriptIdentifiers.IsBuiltinTypeName(typeReference.Name)
-					? new MemberType(new SimpleType(typeReference.Namespace), typeReference.Name)
-					: (AstType) new SimpleType(typeReference.Name)).WithAnnotations(type);
+			if (type is PrimitiveType && typeReference != null) type = ClassFor(type);
 			var array = typeReference as ArrayType;
 			if (array != null) type = array.IsByteArray() ? ActionScriptAstNodeBuilder.CLIByteArray() : ActionScriptAstNodeBuilder.CLIObjectArray();
 			typeOfExpression.ReplaceWith(new TypeReferenceExpression(type).Member(TypeGetter).WithAnnotations(typeOfExpression));
 			return null;
+		}
+
+		/// <summary>
+		/// The CLI class that a primitive keyword with a TypeReference names.
+		/// </summary>
+		internal static AstType ClassFor(AstType keyword)
+		{
+			var typeReference = keyword.OptionalTypeReference();
+			return (ActionScriptIdentifiers.IsBuiltinTypeName(typeReference.Name)
+				? new MemberType(new SimpleType(typeReference.Namespace), typeReference.Name)
+				: (AstType) new SimpleType(typeReference.Name)).WithAnnotations(keyword);
 		}
 	}
 }
