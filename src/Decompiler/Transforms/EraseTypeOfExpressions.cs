@@ -14,7 +14,7 @@ namespace cil2as.Decompiler.Transforms
 	/// </summary>
 	public class EraseTypeOfExpressions : DepthFirstAstTransform
 	{
-		public const string TypeGetter = "$Type";
+		private const string TypeGetter = "$Type";
 
 		public override object VisitTypeOfExpression(TypeOfExpression typeOfExpression, object data)
 		{

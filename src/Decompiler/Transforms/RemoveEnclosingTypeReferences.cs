@@ -36,7 +36,7 @@ namespace cil2as.Decompiler.Transforms
 			if (declaration == null) return false;
 			var reference = type.OptionalTypeReference();
 			var definition = declaration.Definition();
-			if (reference != null && definition != null) return (reference is MappedTypeReference ? reference.Resolve() : reference.GetElementType()).FullName == definition.FullName;
+			if (reference != null && definition != null) return (reference is MappedTypeReference ? reference.Resolve() : reference.GetElementType())?.FullName == definition.FullName;
 			var simpleType = type as SimpleType;
 			return simpleType != null && simpleType.Identifier == declaration.Name && simpleType.TypeArguments.Count == 0;
 		}
