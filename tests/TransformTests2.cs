@@ -71,6 +71,7 @@ public struct Point { public int X; }").Read("N/C.as");
         {
             var conversion = Convert(@"public class Box<T> { T value; public Box(T v) { value = v; } public T Get() { return value; } }
 public class Ordered<T> where T : System.IComparable<T> { public T Max(T a, T b) { return a.CompareTo(b) > 0 ? a : b; } }
+public class Cell<T> { public virtual T Put(T x) { return x; } } public class IntCell : Cell<int> { public override int Put(int x) { return x + 1; } }
 public static class U { public static T Same<T>(T v) { return v; }
     public static string Use() { Box<string> box = new Box<string>(""a""); int i = Same(3); return box.Get() + i; } }");
             var box = conversion.Read("N/Box$1.as");
@@ -82,6 +83,7 @@ public static class U { public static T Same<T>(T v) { return v; }
             Assert.Contains("var box: Box$1 = new Box$1()", use);
             Assert.Matches(@"int\((U_)?Same\$1(_T)?\(3\)\)", use);
             Assert.Matches(@"String\(box\.\w*Get\(\)\)", use);
+            Assert.Matches(@"override public function \w*Put\w*\(x: Object\): Object \{\s*return int\(x\) \+ 1;", conversion.Read("N/IntCell.as"));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System.Linq;
 using cil2as.Extensions;
 using ICSharpCode.Decompiler.Ast;
+using ICSharpCode.Decompiler.ILAst;
 using ICSharpCode.NRefactory.CSharp;
 using Mono.Cecil;
 
@@ -33,11 +34,28 @@ namespace cil2as.Decompiler.Transforms
 			return null;
 		}
 
+		/// <summary>
+		/// An override or implementation of a method declared with T (G&lt;int&gt;.Get(int)) takes the
+		/// erased signature of the method it stands for, as ActionScript wants them alike; its body
+		/// casts such a parameter back to the type that it uses.
+		/// </summary>
 		public override object VisitMethodDeclaration(MethodDeclaration methodDeclaration, object data)
 		{
 			methodDeclaration.Constraints.Clear();
-			base.VisitMethodDeclaration(methodDeclaration, data);
 			var definition = methodDeclaration.Definition();
+			var original = OriginalMethod.For(methodDeclaration);
+			var parameters = methodDeclaration.Parameters.ToList();
+			for (var i = 0; original != null && original != definition && i < parameters.Count; i++)
+			{
+				var type = original.Parameters[i].ParameterType;
+				if (ErasedType(type) == type) continue;
+				parameters[i].Type = ActionScriptAstNodeBuilder.AstTypeFor(type);
+				foreach (var use in methodDeclaration.Body.Descendants.OfType<IdentifierExpression>().Where(u => u.Identifier == parameters[i].Name && u.Annotation<ILVariable>() != null).ToList())
+					CastErasedValue(use, true);
+			}
+			if (original != null && original != definition && ErasedType(original.ReturnType) != original.ReturnType)
+				methodDeclaration.ReturnType = ActionScriptAstNodeBuilder.AstTypeFor(original.ReturnType);
+			base.VisitMethodDeclaration(methodDeclaration, data);
 			if (definition != null) methodDeclaration.Name = NameErasure.ErasedGenericNameFor(definition, methodDeclaration.Name);
 			methodDeclaration.TypeParameters.Clear();
 			return null;
@@ -149,10 +167,10 @@ namespace cil2as.Decompiler.Transforms
 			return arity == 0 || name.EndsWith("$" + arity) ? name : name + "$" + arity;
 		}
 
-		private void CastErasedValue(Expression value)
+		private void CastErasedValue(Expression value, bool retyped = false)
 		{
-			if (value.Role == Roles.TargetExpression || value.Parent is ExpressionStatement || value.Parent is CastExpression || value.IsBeingAssignedTo()) return;
-			if (!IsDeclaredAsTypeParameter(value.Annotation<MemberReference>())) return;
+			if (value.Role == Roles.TargetExpression && !(retyped && value.Parent is MemberReferenceExpression) || value.Parent is ExpressionStatement || value.Parent is CastExpression || value.IsBeingAssignedTo()) return;
+			if (!retyped && !IsDeclaredAsTypeParameter(value.Annotation<MemberReference>())) return;
 			var type = _typeInference.TypeOf(value);
 			if (type == null || type.IsGenericParameter || Corlib.IsSystemObject(type)) return;
 			value.ReplaceWith(erased => ((Expression) erased).CastTo(type));
@@ -164,7 +182,7 @@ namespace cil2as.Decompiler.Transforms
 			if (method != null)
 			{
 				var definition = method.Resolve();
-				return definition != null && definition.ReturnType.IsGenericParameter;
+				return definition != null && AnnotateOriginalMethodReferences.OriginalOf(definition).ReturnType.IsGenericParameter;
 			}
 			var field = member as FieldReference;
 			if (field != null)
@@ -173,7 +191,7 @@ namespace cil2as.Decompiler.Transforms
 				return definition != null && definition.FieldType.IsGenericParameter;
 			}
 			var property = member as PropertyDefinition;
-			return property != null && property.PropertyType.IsGenericParameter;
+			return property != null && property.GetMethod != null && AnnotateOriginalMethodReferences.OriginalOf(property.GetMethod).ReturnType.IsGenericParameter;
 		}
 	}
 }
