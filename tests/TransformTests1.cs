@@ -41,6 +41,7 @@ public class C : Base, IShape {
     public V Add(V a, V b, int c) { V d = (V)c; return ++d + a + b; }
     public V Grow(V a, long n) { return a + n; }
     public int First(string s) { return s[0]; }
+    public string Letter(string s, char c) { return s[1] + c.ToString() + c; }
     public object Raw(string s) { return Flash.ActionScript.Expression(""{0}.length"", s); }
     public int Keyword(int @function, int @var) { return @function + @var; }
     public int Sw(int k, int[] a) { switch (k) { case 1: a[0] = 1; goto default; case 2: return 2; default: a[1] = 4; return 3; } }
@@ -73,6 +74,7 @@ public class C : Base, IShape {
             // An implicit conversion, which C# leaves unwritten, is a call too.
             Assert.Matches(@"return V\.op_Addition_V_V\(a\S*, V\.op_Implicit_Int64_V\(n\)\);", c);
             Assert.Contains("return s.charCodeAt(0);", c);
+            Assert.Contains("return String.fromCharCode(s.charCodeAt(1)) + String.fromCharCode(c) + String.fromCharCode(c);", c);
             Assert.Contains("return s.length;", c);
             var v = Read("N/V.as");
             Assert.Contains("public static function op_Addition_V_V(a: V, b: V): V {", v);
