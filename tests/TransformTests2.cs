@@ -82,7 +82,7 @@ public static class U { public static T Same<T>(T v) { return v; }
             Assert.Matches(@"function (U_)?Same\$1(_T)?\(v: Object\): Object", use);
             Assert.Contains("var box: Box$1 = new Box$1()", use);
             Assert.Matches(@"int\((U_)?Same\$1(_T)?\(3\)\)", use);
-            Assert.Matches(@"String\(box\.\w*Get\(\)\)", use);
+            Assert.Matches(@"\(box\.\w*Get\(\) as String\)", use);
             Assert.Matches(@"override public function \w*Put\w*\(x: Object\): Object \{\s*return int\(x\) \+ 1;", conversion.Read("N/IntCell.as"));
         }
 

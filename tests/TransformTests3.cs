@@ -47,6 +47,7 @@ namespace Alpha {
         public int Total(int[] values) { return Sum(values) + Pick(1, 2); }
         static int Pick(params int[] xs) { return xs[0]; }
         public bool Blank(string s) { return string.IsNullOrEmpty(s) || int.Parse(s) == 0; }
+        public string Text(object o) { return (string)o; }
         static int Sum(IEnumerable<int> items) { return 0; }
         public void Fail() { throw new InvalidOperationException(""no""); }
         public void Retry() { try { Fail(); } catch { throw; } }
@@ -112,6 +113,7 @@ namespace Beta {
                 Assert.Matches(@"public var \S+: " + type + ";", Shapes);
             Assert.Matches(@"Math\w*\(a: int, b: int, c: uint, d: Number\): int", Shapes);
             Assert.Contains("int(d)", Shapes);
+            Assert.Contains("return o as String;", Shapes);
             Assert.Matches(@"return System\.String\.\w*IsNullOrEmpty\w*\(s\) \|\| Int32\.\w*Parse\w*\(s\) == 0;", Shapes);
         }
 

@@ -54,6 +54,19 @@ namespace cil2as.Decompiler.Transforms
 			return null;
 		}
 
+		/// <summary>
+		/// A C# cast to string only checks the type, while ActionScript's String(x) converts (null to
+		/// "null"), so the cast becomes "x as String".
+		/// </summary>
+		public override object VisitCastExpression(CastExpression castExpression, object data)
+		{
+			base.VisitCastExpression(castExpression, data);
+			var type = castExpression.Type.OptionalTypeReference();
+			if (type != null && type.FullName == "System.String")
+				castExpression.ReplaceWith(new AsExpression(castExpression.Expression.Detach(), castExpression.Type.Detach()).WithAnnotations(castExpression));
+			return null;
+		}
+
 		private static void Map(AstType type, string keywordFullName)
 		{
 			var typeReference = type.OptionalTypeReference();
