@@ -143,6 +143,7 @@ public class C { F all;
     public Shape(string n) { name = n; while (name.Length < 3) { if (name == ""a"") return; name += ""!""; } name = ""x""; }
     public Shape() : this(""shape"") { } }
 public class Circle : Shape { public Circle(double r) : base(""circle"") { } public Circle() { } }
+public class Filled : Shape { public System.Collections.Generic.List<int> items = new System.Collections.Generic.List<int> { 1 }; }
 public class Outer { public class Inner { public int v; } public Inner Make() { return new Inner(); } }
 public static class Util { public static Circle Make() { return new Circle(2.0); } }");
             var shape = conversion.Read("N/Shape.as");
@@ -154,6 +155,8 @@ public static class Util { public static Circle Make() { return new Circle(2.0);
             Assert.Contains("super.Shape_Constructor_String(\"circle\");", circle);
             // Without an initializer the base class's parameterless constructor is called.
             Assert.Matches(@"function Circle_Constructor\(\): Circle \{\s+super\.Shape_Constructor\(\);", circle);
+            // A base call that the decompiler leaves after the field initializers is the only one.
+            Assert.Matches(@"function Filled_Constructor\(\): Filled \{\s+var list[^}]+= list;\s+super\.Shape_Constructor\(\);\s+return this;", conversion.Read("N/Filled.as"));
             var util = conversion.Read("N/Util.as");
             Assert.Contains("public final class Util ", util);
             Assert.Contains("return new Circle().Circle_Constructor_Double(2);", util);

@@ -41,7 +41,8 @@ namespace Alpha {
         public int Math(int a, int b, uint c, double d) { int q = a / b; int m = a * b; uint u = c / 3u; return q + m + (int)u + (int)d; }
         public int Narrow(int a) { return (byte)a + (short)a; }
         public long Wide(long a, long b) { return (a & b) + ~a; }
-        public uint Bits(uint x, int s) { uint a = x >> 3; uint b = x & 0xFF000000u; uint c = ~x; int f = s >> 2; return a ^ b ^ c ^ (x << s) ^ (uint)f; }
+        public long Whole(double d) { return (long)d; }
+        public uint Bits(uint x, int s) { uint a = x >> 3; uint b = x & 0xFF000000u; uint c = ~x; int f = s >> 2; return a ^ b ^ c ^ (x << s) ^ (uint)f ^ (x >> s); }
         public Func<int, int> Adder(int n) { int k = n * 2; return x => x + k + Count; }
         public Beta.Circle Circle() { return new Beta.Circle(this); }
         public int Total(int[] values) { return Sum(values) + Pick(1, 2); }
@@ -109,7 +110,7 @@ namespace Beta {
         [Fact]
         public void CliTypesBecomeActionScriptBuiltins()
         {
-            foreach (var type in new[] { "int", "uint", "Number", "Boolean", "String" })
+            foreach (var type in new[] { "int", "uint", "Number = 0", "Boolean", "String" })
                 Assert.Matches(@"public var \S+: " + type + ";", Shapes);
             Assert.Matches(@"Math\w*\(a: int, b: int, c: uint, d: Number\): int", Shapes);
             Assert.Contains("int(d)", Shapes);
@@ -124,6 +125,8 @@ namespace Beta {
             Assert.Contains("int((a * (b >> 16) << 16) + a * (b & 65535))", Shapes);
             Assert.Contains("uint(c / 3)", Shapes);
             Assert.Matches(@"return uint\(\(?a & 255\)?\) \+ int\(\(?a << 16 >> 16\)?\);", Shapes);
+            // A cast to long drops the fraction toward zero, as (int)d does.
+            Assert.Contains("return Number((d - d % 1));", Shapes);
         }
 
         [Fact]
@@ -133,7 +136,8 @@ namespace Beta {
             Assert.Contains("uint(x & 4278190080)", Shapes);
             Assert.Contains("uint(~x)", Shapes);
             Assert.Matches(@"var \S+: int = s >> 2;", Shapes);
-            Assert.Matches(@"return uint\(\w+ \^ \w+ \^ \w+ \^ \(?x << s\)? \^ uint\(\w+\)\);", Shapes);
+            // ">>" inside another unsigned operator is still ">>>": its signed form copies the top bit.
+            Assert.Matches(@"return uint\(\w+ \^ \w+ \^ \w+ \^ \(?x << s\)? \^ uint\(\w+\) \^ \(+x >>> s\)+\);", Shapes);
             Assert.Contains("return ((Math.floor(a / 4294967296) & Math.floor(b / 4294967296)) * 4294967296 + uint(a & b)) + (-a - 1);", Shapes);
         }
 

@@ -7,7 +7,7 @@ namespace cil2as.Decompiler.Services
 	/// <summary>
 	/// ActionScript starts int, uint and Boolean at 0 and false and objects at null, like the CLI;
 	/// a Number (float, double, and long, which has no other ActionScript type) starts at NaN, and a
-	/// struct or enum at null, so those need their CLI default written out.
+	/// struct or enum at null, so those need their CLI default written out (a Nullable's is null).
 	/// </summary>
 	public class ActionScriptDefaultValueProvider : IDefaultValueProvider
 	{
@@ -21,7 +21,8 @@ namespace cil2as.Decompiler.Services
 					if (!type.IsValueType || type.IsPrimitive) return null;
 					break;
 			}
-			return DefaultValueBuilder.DefaultValueFor(type);
+			var value = DefaultValueBuilder.DefaultValueFor(type);
+			return value is NullReferenceExpression ? null : value;
 		}
 	}
 }

@@ -7,10 +7,11 @@ using Mono.Cecil;
 namespace cil2as.Decompiler.Transforms
 {
 	/// <summary>
-	/// Turns struct declarations into final classes extending System.ValueType. Each field of a
-	/// struct, and each struct or enum field of a class, without an initialiser gets the one the
-	/// output language's IDefaultValueProvider gives (T.$DefaultValue() for a struct or enum, 0 for
-	/// an ActionScript Number; every default in JavaScript, where a field starts undefined), so
+	/// Turns struct declarations into final classes extending System.ValueType. Each field without
+	/// an initialiser gets the one the output language's IDefaultValueProvider gives
+	/// (T.$DefaultValue() for a struct or enum, 0 for an ActionScript Number, none for what
+	/// ActionScript already starts at its default; every default in JavaScript, where a field
+	/// starts undefined), so
 	/// that a new instance equals C#'s zeroed one; a copy method returns a new instance with the
 	/// instance fields copied, struct fields copied in turn (PreserveValueTypeSemantics calls it through Copy); and
 	/// default(S), the decompiler's form of new S(), becomes S's default value, as does any other
@@ -39,7 +40,7 @@ namespace cil2as.Decompiler.Transforms
 		{
 			base.VisitTypeDeclaration(typeDeclaration, data);
 			var isStruct = typeDeclaration.ClassType == ClassType.Struct;
-			foreach (var field in typeDeclaration.Fields().Where(f => !f.IsConst() && (isStruct || TypeOf(f).IsStruct() || TypeOf(f).IsEnum())))
+			foreach (var field in typeDeclaration.Fields().Where(f => !f.IsConst()))
 			{
 				foreach (var variable in field.Variables.Where(v => v.Initializer.IsNull))
 				{

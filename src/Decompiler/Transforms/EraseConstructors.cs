@@ -42,7 +42,7 @@ namespace cil2as.Decompiler.Transforms
 
 			var body = constructor.Body.Detach();
 			var chained = ChainedConstructorCall(constructor.Initializer, definition);
-			if (chained != null) body.InsertFirst(chained);
+			if (chained != null && !body.Statements.Any(IsChainedCall)) body.InsertFirst(chained);
 			foreach (var exit in body.Descendants<ReturnStatement>().Where(r => r.EnclosingOrDefault<AnonymousMethodExpression>() == null).ToList())
 			{
 				exit.Expression = new ThisReferenceExpression();
@@ -75,6 +75,17 @@ namespace cil2as.Decompiler.Transforms
 				: Resolve(initializer.Annotation<MethodReference>());
 			if (chained == null || !HasInitializingMethod(chained)) return null;
 			return Call(isThis ? (Expression) new ThisReferenceExpression() : new BaseReferenceExpression(), chained, initializer.Arguments.ToList().DetachAll());
+		}
+
+		/// <summary>
+		/// base(args) or this(args) that the decompiler left in the body, after the field
+		/// initializers that C# runs before it.
+		/// </summary>
+		private static bool IsChainedCall(Statement statement)
+		{
+			var call = statement is ExpressionStatement ? ((ExpressionStatement) statement).Expression as InvocationExpression : null;
+			var target = call == null ? null : call.Target as MemberReferenceExpression;
+			return target != null && (target.Target is BaseReferenceExpression || target.Target is ThisReferenceExpression) && Resolve(call.Annotation<MethodReference>()) != null;
 		}
 
 		public override object VisitObjectCreateExpression(ObjectCreateExpression objectCreation, object data)

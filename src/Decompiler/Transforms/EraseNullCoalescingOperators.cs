@@ -23,21 +23,28 @@ namespace cil2as.Decompiler.Transforms
 			if (binaryOperatorExpression.Operator != BinaryOperatorType.NullCoalescing) return null;
 
 			var type = _typeInference.TypeOf(binaryOperatorExpression.Left);
-			var left = binaryOperatorExpression.Left.Detach();
-			Expression test = left, value = left.Clone();
-			var body = FunctionBodyOf(binaryOperatorExpression);
-			var entity = binaryOperatorExpression.EnclosingOrDefault<EntityDeclaration>();
-			if (!IsEvaluatedOnceAnyway(left) && body != null && entity != null)
-			{
-				var temp = entity.UniqueName();
-				var tempType = type != null ? ActionScriptAstNodeBuilder.AstTypeFor(type) : new PrimitiveType("Object");
-				body.InsertFirst(new VariableDeclarationStatement(tempType, temp));
-				test = new ParenthesizedExpression(temp.ToIdentifier().Assign(left));
-				value = temp.ToIdentifier();
-			}
+			Expression test;
+			var value = EvaluatedOnce(binaryOperatorExpression, binaryOperatorExpression.Left.Detach(), type != null ? ActionScriptAstNodeBuilder.AstTypeFor(type) : new PrimitiveType("Object"), out test);
 			var conditional = test.NotEqual(new NullReferenceExpression()).Conditional(value, binaryOperatorExpression.Right.Detach());
 			binaryOperatorExpression.ReplaceWith(conditional.WithAnnotations(binaryOperatorExpression));
 			return null;
+		}
+
+		/// <summary>
+		/// The expression to read a second time; first reads it once, into a temporary of the given
+		/// type declared at the top of the function where "expression" is no plain variable,
+		/// literal or field read: first is ($0 = expression) and the result $0.
+		/// </summary>
+		internal static Expression EvaluatedOnce(AstNode place, Expression expression, AstType tempType, out Expression first)
+		{
+			first = expression;
+			var body = FunctionBodyOf(place);
+			var entity = place.EnclosingOrDefault<EntityDeclaration>();
+			if (IsEvaluatedOnceAnyway(expression) || body == null || entity == null) return expression.Clone();
+			var temp = entity.UniqueName();
+			body.InsertFirst(new VariableDeclarationStatement(tempType, temp));
+			first = new ParenthesizedExpression(temp.ToIdentifier().Assign(expression));
+			return temp.ToIdentifier();
 		}
 
 		/// <summary>

@@ -46,7 +46,7 @@ namespace cil2as.Decompiler.Transforms
 				binaryOperatorExpression.ReplaceWith(high.Times(new PrimitiveExpression(4294967296)).Plus(low).WithTypeInformation(type));
 				return null;
 			}
-			if (!IsUnsigned(type) || IsOperandOfUnsignedBitwiseOperator(binaryOperatorExpression)) return null;
+			if (!IsUnsigned(type) || (@operator != BinaryOperatorType.ShiftRight && IsOperandOfUnsignedBitwiseOperator(binaryOperatorExpression))) return null;
 			if (@operator == BinaryOperatorType.ShiftRight)
 			{
 				var operands = new[] { binaryOperatorExpression.Left.Detach(), binaryOperatorExpression.Right.Detach() };
@@ -75,7 +75,8 @@ namespace cil2as.Decompiler.Transforms
 
 		/// <summary>
 		/// The bits of a signed result are the same, and the enclosing operator converts the
-		/// final result anyway: uint(a &amp; b | c), not uint(uint(a &amp; b) | c).
+		/// final result anyway: uint(a &amp; b | c), not uint(uint(a &amp; b) | c). Not so for
+		/// "&gt;&gt;", whose signed form copies the top bit: it is always "&gt;&gt;&gt;".
 		/// </summary>
 		private bool IsOperandOfUnsignedBitwiseOperator(Expression expression)
 		{

@@ -12,7 +12,7 @@ namespace cil2as.Decompiler.Transforms
 	/// A product that can pass 2^53 is split so that no low bit is lost: a * b becomes
 	/// int((a * (b &gt;&gt; 16) &lt;&lt; 16) + a * (b &amp; 65535)), where a and b are variables,
 	/// literals or field reads (other operands are left as they are). Casts to the narrower integer
-	/// types keep their low bits. A long division of variables or literals drops the remainder
+	/// types keep their low bits, and casts of float and double to long drop the fraction. A long division of variables or literals drops the remainder
 	/// first, which is exact below 2^53: a / b becomes (a - a % b) / b.
 	/// </summary>
 	public class PreserveIntegerMathSemantics : DepthFirstAstTransform
@@ -63,6 +63,7 @@ namespace cil2as.Decompiler.Transforms
 		/// <summary>
 		/// A cast to an integer type narrower than int keeps the low bits only, as C# does: the
 		/// operand of (byte)x becomes x &amp; 255, that of (short)x becomes x &lt;&lt; 16 &gt;&gt; 16.
+		/// A float or double cast to long drops its fraction toward zero: (long)d becomes d - d % 1.
 		/// </summary>
 		public override object VisitCastExpression(CastExpression castExpression, object data)
 		{
@@ -70,6 +71,13 @@ namespace cil2as.Decompiler.Transforms
 			var type = castExpression.Type.OptionalTypeReference();
 			var operandType = _typeInference.TypeOf(castExpression.Expression);
 			if (type == null || operandType == null || operandType.MetadataType == type.MetadataType || !operandType.IsPrimitiveNumber()) return null;
+			if (IsLong(type) && (operandType.MetadataType == MetadataType.Single || operandType.MetadataType == MetadataType.Double))
+			{
+				Expression first;
+				var again = EraseNullCoalescingOperators.EvaluatedOnce(castExpression, castExpression.Expression.Detach(), new PrimitiveType("Number"), out first);
+				castExpression.Expression = new ParenthesizedExpression(first.Minus(new BinaryOperatorExpression(again, BinaryOperatorType.Modulus, new PrimitiveExpression(1)))).WithTypeInformation(operandType);
+				return null;
+			}
 			var bits = type.MetadataType == MetadataType.Byte || type.MetadataType == MetadataType.SByte ? 8
 				: type.MetadataType == MetadataType.Int16 || type.MetadataType == MetadataType.UInt16 || type.MetadataType == MetadataType.Char ? 16 : 0;
 			if (bits == 0) return null;
