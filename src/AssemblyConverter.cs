@@ -4,6 +4,7 @@ using System.Linq;
 using cil2as.Decompiler;
 using cil2as.Decompiler.Core;
 using cil2as.Configuration;
+using cil2as.Extensions;
 using ICSharpCode.NRefactory.CSharp;
 using Mono.Cecil;
 
@@ -114,8 +115,8 @@ namespace cil2as
         private IEnumerable<TypeDefinition> AllTypesExcept(IEnumerable<TypeDefinition> failedTypes)
         {
             // Except uses default equality and also drops duplicates, so a type that appears twice
-            // in the provider shows up once at most.
-            return _memberDefinitionProvider.Types.Except(failedTypes);
+            // in the provider shows up once at most. Delegates become Function and write no file.
+            return _memberDefinitionProvider.Types.Except(failedTypes).Where(type => !type.IsDelegate());
         }
 
         private string ActionScriptNameFor(TypeReference type)

@@ -14,6 +14,7 @@ namespace Ns {
     public class MarkerAttribute : Attribute {}
     [Marker] public class Marked { public void M() {} public class Inner { public int F; } }
     public class Plain { [Marker] public void Kept() {} public void Dropped() {} public int Field; public class Nested {} }
+    public delegate void Changed(object sender, int value);
     public struct S { public int X; [MethodImpl(MethodImplOptions.InternalCall)] public extern void Native(); }
 }
 public class Top {}";
@@ -93,11 +94,14 @@ public class Top {}";
         [Fact]
         public void ClassIndexListsTheConvertedTypes()
         {
-            var c = Convert("--classindex", "--type=Ns.Plain", "--type=Top");
+            var c = Convert("--classindex", "--type=Ns.Plain", "--type=Top", "--type=Ns.Changed");
             var index = c.Read("SampleClassIndex.as");
             Assert.Contains("import Ns.Plain;", index);
             Assert.Contains("import Top;", index);
             Assert.DoesNotContain("Marked", index);
+            // A delegate becomes Function and has no file to import.
+            Assert.DoesNotContain("Changed", index);
+            Assert.Equal(0, c.ExitCode);
         }
 
         [Fact]
@@ -128,7 +132,7 @@ public class Top {}";
         {
             var module = Module();
             var names = new FilteredDefinitionProvider(AnyMemberDefinitionFilter.Default, new[] {module}).Types.Select(t => t.FullName);
-            Assert.Equal(new[] {"Ns.Marked", "Ns.MarkerAttribute", "Ns.Plain", "Ns.S", "Top"}, names.OrderBy(n => n, System.StringComparer.Ordinal));
+            Assert.Equal(new[] {"Ns.Changed", "Ns.Marked", "Ns.MarkerAttribute", "Ns.Plain", "Ns.S", "Top"}, names.OrderBy(n => n, System.StringComparer.Ordinal));
             var whitelisted = new FilteredDefinitionProvider(new WhitelistFilter(AnyMemberDefinitionFilter.Default, new[] {"Ns.Marked+Inner"}), new[] {module});
             Assert.Equal("Ns.Marked/Inner", whitelisted.Types.Single().FullName);
             var inner = module.GetType("Ns.Marked/Inner");
