@@ -30,7 +30,7 @@ namespace cil2as.Tests
             var sourceFile = Path.Combine(Directory, assemblyName + ".cs");
             File.WriteAllText(sourceFile, source);
             Assembly = Path.Combine(Directory, assemblyName + ".dll");
-            var mcs = Process.Start(new ProcessStartInfo("mcs", (debug ? "-debug " : "") + "-target:library -out:" + Assembly + " " + sourceFile)
+            var mcs = Process.Start(new ProcessStartInfo("mcs", (debug ? "-debug " : "") + "-unsafe -target:library -out:" + Assembly + " " + sourceFile)
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true

@@ -17,19 +17,24 @@ namespace cil2as.Tests
         }
     }
     public class Good2 { public int Two() { return 2; } }
+    public unsafe class Pinned { public int[] A = new int[4]; public int F(uint v) { fixed (int* p = &A[v >> 1]) { return *p; } } }
 }";
 
         [Fact]
         public void AFailedTypeIsReportedWithItsLineAndLeftOutOfTheClassIndex()
         {
             var conversion = new Conversion(Source).Run("--classindex", "--libid=Lib");
-            Assert.Equal(1, conversion.ExitCode);
+            Assert.Equal(2, conversion.ExitCode);
             Assert.Contains("ERROR: Failed to convert type 'App.Bad'", conversion.Errors);
             Assert.Contains("Sample.cs(8)", conversion.Errors);
+            // The refused statement holds ActionScript nodes (v >>> 1), which its C# text names.
+            Assert.Contains("ERROR: Failed to convert type 'App.Pinned': Not supported: fixed (", conversion.Errors);
+            Assert.Contains("Sample.cs(13)", conversion.Errors);
             Assert.True(conversion.Exists("App/Good1.as"));
             var index = conversion.Read("LibClassIndex.as");
             Assert.Contains("App.Good2", index);
             Assert.DoesNotContain("App.Bad", index);
+            Assert.DoesNotContain("App.Pinned", index);
         }
 
         [Fact]
@@ -38,7 +43,7 @@ namespace cil2as.Tests
             var conversion = new Conversion(Source);
             File.Delete(conversion.Assembly + ".mdb");
             conversion.Run();
-            Assert.Equal(1, conversion.ExitCode);
+            Assert.Equal(2, conversion.ExitCode);
             Assert.Contains("ERROR: Failed to convert type 'App.Bad'", conversion.Errors);
             Assert.DoesNotContain("Sample.cs(", conversion.Errors);
         }

@@ -13,9 +13,15 @@ namespace cil2as.Decompiler.Ast
 		/// </summary>
 		protected abstract bool Accept(object visitor);
 
+		/// <summary>
+		/// Any other visitor takes the node as a placeholder named by its class: a depth-first one
+		/// walks its children, and NRefactory's C# printer (ToString, as in an error message) starts
+		/// the node and prints the name in its place, where walking the children unstarted would
+		/// fail its assertion and end the process.
+		/// </summary>
 		public override void AcceptVisitor(IAstVisitor visitor)
 		{
-			if (!Accept(visitor)) foreach (var child in Children) child.AcceptVisitor(visitor);
+			if (!Accept(visitor)) visitor.VisitPatternPlaceholder(this, new ICSharpCode.NRefactory.PatternMatching.AnyNode(GetType().Name));
 		}
 
 		public override T AcceptVisitor<T>(IAstVisitor<T> visitor)
