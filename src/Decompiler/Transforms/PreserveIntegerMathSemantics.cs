@@ -12,8 +12,9 @@ namespace cil2as.Decompiler.Transforms
 	/// A product that can pass 2^53 is split so that no low bit is lost: a * b becomes
 	/// int((a * (b &gt;&gt; 16) &lt;&lt; 16) + a * (b &amp; 65535)), where a and b are variables,
 	/// literals or field reads (other operands are left as they are). Casts to the narrower integer
-	/// types keep their low bits, and casts of float and double to long drop the fraction. A long division of variables or literals drops the remainder
-	/// first, which is exact below 2^53: a / b becomes (a - a % b) / b.
+	/// types keep their low bits, and casts of float and double to long drop the fraction. A long
+	/// division of variables or literals drops the remainder first, which is exact below 2^53:
+	/// a / b becomes (a - a % b) / b.
 	/// </summary>
 	public class PreserveIntegerMathSemantics : DepthFirstAstTransform
 	{
