@@ -1,10 +1,12 @@
 using System;
 using System.CodeDom.Compiler;
+using System.Collections.Generic;
 using System.Linq;
 using cil2as.Decompiler;
 using cil2as.Decompiler.Transforms;
 using cil2as.Extensions;
 using ICSharpCode.NRefactory.CSharp;
+using Mono.Cecil;
 using StringWriter = System.IO.StringWriter;
 using TextWriter = System.IO.TextWriter;
 
@@ -40,7 +42,26 @@ namespace cil2as
             }
 
             Write(FullNameOf(typeDeclaration));
-            WriteLine(" = function () { return this; };");
+            // A constructor that the pipeline leaves (an enum's) is the type's own function.
+            var constructor = typeDeclaration.Members.OfType<ConstructorDeclaration>().FirstOrDefault(c => !c.IsStatic());
+            if (constructor == null)
+                WriteLine(" = function () { return this; };");
+            else
+            {
+                Write(" = function ");
+                WriteParenthesizedCommaSeparatedListOf(constructor.Parameters);
+                Write(" ");
+                WriteBlockOf(constructor.Body, false);
+                WriteLine(";");
+            }
+
+            // An interface has no class to inherit from.
+            if (baseType == null)
+            {
+                WriteLine(string.Empty);
+                Visit(typeDeclaration.Members);
+                return null;
+            }
 
             // Inheritance is set up by using a base instance as the prototype. As a result, the
             // base constructor runs once for each derived type, when the file is loaded.
@@ -70,13 +91,12 @@ namespace cil2as
 
         private static AstType BaseTypeOf(TypeDeclaration typeDeclaration)
         {
-            // First throws when no base type resolves to a non-interface, so the declaration has
-            // to name a class base type. The conversion of that type then fails.
+            // Null when no base type resolves to a non-interface, as for an interface.
             return typeDeclaration.BaseTypes
                 .Select(t => new { AstType = t, TypeRef = t.OptionalTypeReference() })
                 .Where(t => t.TypeRef != null && !t.TypeRef.CheckedResolve().IsInterface)
                 .Select(t => t.AstType)
-                .First();
+                .FirstOrDefault();
         }
 
         static string PrototypeOf(TypeDeclaration typeDeclaration)
@@ -95,11 +115,14 @@ namespace cil2as
         protected override void WriteMethodDeclaration(MethodDeclaration methodDeclaration)
         {
             var semantic = methodDeclaration.Annotation<MethodSemantic>();
-            // A method carrying a MethodSemantic annotation is written as a getter-only property
-            // through Object.defineProperty.
+            // The accessors carrying a MethodSemantic annotation are written together, at the
+            // first of them, as one property through Object.defineProperty.
             if (semantic != null)
             {
-                WritePropertyDeclaration(methodDeclaration);
+                var accessors = methodDeclaration.DeclaringType().Members.OfType<MethodDeclaration>()
+                    .Where(m => m.Name == methodDeclaration.Name && m.Annotation<MethodSemantic>() != null).ToList();
+                if (accessors[0] == methodDeclaration)
+                    WritePropertyDeclaration(accessors);
                 return;
             }
             Write("{0}.{1} = function ", DeclaringTypeOf(methodDeclaration), methodDeclaration.Name);
@@ -119,13 +142,20 @@ namespace cil2as
                 : PrototypeOf(node.DeclaringType());
         }
 
-        private void WritePropertyDeclaration(MethodDeclaration methodDeclaration)
+        private void WritePropertyDeclaration(List<MethodDeclaration> accessors)
         {
-            Write("Object.defineProperty({0}, '{1}', ", DeclaringTypeOf(methodDeclaration), methodDeclaration.Name);
+            Write("Object.defineProperty({0}, '{1}', ", DeclaringTypeOf(accessors[0]), accessors[0].Name);
                 BeginBlock();
 
-                Write("get: function () ");
-                WriteBlockOf(methodDeclaration.Body, true);
+                foreach (var methodDeclaration in accessors)
+                {
+                    if (methodDeclaration != accessors[0]) WriteLine(",");
+                    Write(methodDeclaration.Annotation<MethodSemantic>() == MethodSemantic.Getter ? "get: function " : "set: function ");
+                    WriteParenthesizedCommaSeparatedListOf(methodDeclaration.Parameters);
+                    Write(" ");
+                    WriteBlockOf(methodDeclaration.Body, false);
+                }
+                WriteLine();
 
             EndBlock(false);
             WriteLine(");");
@@ -205,16 +235,45 @@ namespace cil2as
         }
 
         /// <summary>
-        /// A function expression has no super: base.M(a) calls the base prototype's M on this.
+        /// A function expression has no super: base.M(a) calls the base prototype's M on this, and
+        /// base(a) the base type's function, which the prototype's constructor holds.
         /// </summary>
         public override object VisitInvocationExpression(InvocationExpression invocationExpression, object data)
         {
             var member = invocationExpression.Target as MemberReferenceExpression;
-            if (member == null || !(member.Target is BaseReferenceExpression))
+            var prototype = PrototypeOf(invocationExpression.Ancestors.OfType<TypeDeclaration>().First());
+            if (invocationExpression.Target is BaseReferenceExpression)
+                Write("{0}.constructor.call", prototype);
+            else if (member != null && member.Target is BaseReferenceExpression)
+                Write("{0}.base.{1}.call", prototype, member.MemberName);
+            else
                 return base.VisitInvocationExpression(invocationExpression, data);
-            Write("{0}.base.{1}.call", PrototypeOf(invocationExpression.Ancestors.OfType<TypeDeclaration>().First()), member.MemberName);
             WriteParenthesizedCommaSeparatedListOf(new AstNode[] { new ThisReferenceExpression() }.Concat(invocationExpression.Arguments));
             return null;
+        }
+
+        /// <summary>
+        /// The type's own function takes the constructor, so only a static one is left to refuse.
+        /// </summary>
+        public override object VisitConstructorDeclaration(ConstructorDeclaration constructorDeclaration, object data)
+        {
+            return constructorDeclaration.IsStatic() ? base.VisitConstructorDeclaration(constructorDeclaration, data) : null;
+        }
+
+        /// <summary>
+        /// An inherited field is this object's own, so base reads as this.
+        /// </summary>
+        public override object VisitBaseReferenceExpression(BaseReferenceExpression baseReferenceExpression, object data)
+        {
+            Write("this");
+            return null;
+        }
+
+        /// <summary>
+        /// JavaScript types take no type arguments.
+        /// </summary>
+        protected override void WriteTypeArguments(AstNodeCollection<AstType> typeArguments)
+        {
         }
 
         public override object VisitIdentifierExpression(IdentifierExpression identifierExpression, object data)
@@ -223,12 +282,41 @@ namespace cil2as
             return null;
         }
 
+        /// <summary>
+        /// A base property is read through the base prototype's getter, called on this.
+        /// </summary>
         public override object VisitMemberReferenceExpression(MemberReferenceExpression memberReferenceExpression, object data)
         {
+            if (IsBaseProperty(memberReferenceExpression, m => m.IsGetter))
+            {
+                Write("Reflect.get({0}.base, '{1}', this)", PrototypeOf(memberReferenceExpression.Ancestors.OfType<TypeDeclaration>().First()), memberReferenceExpression.MemberName);
+                return null;
+            }
             Visit(memberReferenceExpression.Target);
             Write(".");
             Write(memberReferenceExpression.MemberName);
             return null;
+        }
+
+        /// <summary>
+        /// A base property set as a statement goes through the base prototype's setter, called on
+        /// this; Reflect.set gives no value, so an assignment whose value is used stays as it is.
+        /// </summary>
+        public override object VisitAssignmentExpression(AssignmentExpression assignmentExpression, object data)
+        {
+            var member = assignmentExpression.Left as MemberReferenceExpression;
+            if (member == null || !(assignmentExpression.Parent is ExpressionStatement) || !IsBaseProperty(member, m => m.IsSetter))
+                return base.VisitAssignmentExpression(assignmentExpression, data);
+            Write("Reflect.set({0}.base, '{1}', ", PrototypeOf(member.Ancestors.OfType<TypeDeclaration>().First()), member.MemberName);
+            Visit(assignmentExpression.Right);
+            Write(", this)");
+            return null;
+        }
+
+        static bool IsBaseProperty(MemberReferenceExpression member, Func<MethodDefinition, bool> isAccessor)
+        {
+            var accessor = member.Annotation<MethodDefinition>();
+            return member.Target is BaseReferenceExpression && accessor != null && isAccessor(accessor);
         }
     }
 }

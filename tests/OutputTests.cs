@@ -63,7 +63,11 @@ public class G { }";
         [Fact]
         public void StartCommandWritesJavaScript()
         {
-            var conversion = new Conversion(Library).Run("--js");
+            var conversion = new Conversion(Library + @"namespace js { public enum K { A, B = 5 }
+public class P { protected int size = 2; public virtual string Name { get { return ""p""; } set { } } }
+public class Q : P { public override string Name { get { return ""q"" + base.Name + base.size; } set { base.Name = value; } }
+public System.Collections.Generic.KeyValuePair<string, int> Pair() { return default(System.Collections.Generic.KeyValuePair<string, int>); } } }").Run("--js");
+            Assert.Equal(0, conversion.ExitCode);
             var x = conversion.Read("ns/X.js");
             Assert.StartsWith("$namespace('ns');", x);
             Assert.Contains("ns.X = function () { return this; };", x);
@@ -72,6 +76,17 @@ public class G { }";
             Assert.Matches(@"o instanceof \S*X\) \? \(?o\)?\.I_M_Int32\(1\)", x);
             // A function expression has no super: a base call goes through the base prototype.
             Assert.Matches(@"ns\.Y\.prototype\.base\.X_Constructor\.call\(this\);", conversion.Read("ns/Y.js"));
+            // An interface has no class base type, so no prototype is inherited.
+            Assert.Matches(@"^\$namespace\('ns'\);\s+ns\.I = function \(\) \{ return this; \};\s+ns\.I\.prototype\.I_M_Int32 = function \(a\)", conversion.Read("ns/I.js"));
+            // One property with both accessors; base members read and write through this and the base prototype.
+            var q = conversion.Read("js/Q.js");
+            Assert.Matches(@"Object\.defineProperty\(js\.Q\.prototype, 'P_Name', \{\s+get: function \(\) \{\s+return ""q"" \+ Reflect\.get\(js\.Q\.prototype\.base, 'P_Name', this\) \+ this\.P\$size\$;\s+\},\s+set: function \(value\) \{\s+Reflect\.set\(js\.Q\.prototype\.base, 'P_Name', value, this\);\s+\}\s+\}\);", q);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(q, @"defineProperty\(js\.Q\.prototype, 'P_Name'"));
+            Assert.Contains("return KeyValuePair.$DefaultValue();", q);
+            // An enum's constructor is its type's function, and calls the base type's on this.
+            var k = conversion.Read("js/K.js");
+            Assert.StartsWith("$namespace('js');\n\njs.K = function ($name, $value) {\n\tjs.K.prototype.constructor.call(this, $name, $value);\n};", k.Replace("\r", ""));
+            Assert.All(new[] { x, q, k }, text => Assert.DoesNotMatch(@"super|\.<", text));
         }
 
         [Fact]

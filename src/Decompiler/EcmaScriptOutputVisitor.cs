@@ -789,7 +789,7 @@ namespace cil2as.Decompiler
 			return null;
 		}
 
-		void WriteTypeArguments(AstNodeCollection<AstType> typeArguments)
+		protected virtual void WriteTypeArguments(AstNodeCollection<AstType> typeArguments)
 		{
 			if (typeArguments.Count > 0) WriteCall(".<", typeArguments, ">");
 		}
