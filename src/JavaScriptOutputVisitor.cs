@@ -241,11 +241,10 @@ namespace cil2as
         public override object VisitInvocationExpression(InvocationExpression invocationExpression, object data)
         {
             var member = invocationExpression.Target as MemberReferenceExpression;
-            var prototype = PrototypeOf(invocationExpression.Ancestors.OfType<TypeDeclaration>().First());
             if (invocationExpression.Target is BaseReferenceExpression)
-                Write("{0}.constructor.call", prototype);
+                Write("{0}.constructor.call", PrototypeOf(invocationExpression.EnclosingType()));
             else if (member != null && member.Target is BaseReferenceExpression)
-                Write("{0}.base.{1}.call", prototype, member.MemberName);
+                Write("{0}.base.{1}.call", PrototypeOf(invocationExpression.EnclosingType()), member.MemberName);
             else
                 return base.VisitInvocationExpression(invocationExpression, data);
             WriteParenthesizedCommaSeparatedListOf(new AstNode[] { new ThisReferenceExpression() }.Concat(invocationExpression.Arguments));
@@ -289,7 +288,7 @@ namespace cil2as
         {
             if (IsBaseProperty(memberReferenceExpression, m => m.IsGetter))
             {
-                Write("Reflect.get({0}.base, '{1}', this)", PrototypeOf(memberReferenceExpression.Ancestors.OfType<TypeDeclaration>().First()), memberReferenceExpression.MemberName);
+                Write("Reflect.get({0}.base, '{1}', this)", PrototypeOf(memberReferenceExpression.EnclosingType()), memberReferenceExpression.MemberName);
                 return null;
             }
             Visit(memberReferenceExpression.Target);
@@ -307,7 +306,7 @@ namespace cil2as
             var member = assignmentExpression.Left as MemberReferenceExpression;
             if (member == null || !(assignmentExpression.Parent is ExpressionStatement) || !IsBaseProperty(member, m => m.IsSetter))
                 return base.VisitAssignmentExpression(assignmentExpression, data);
-            Write("Reflect.set({0}.base, '{1}', ", PrototypeOf(member.Ancestors.OfType<TypeDeclaration>().First()), member.MemberName);
+            Write("Reflect.set({0}.base, '{1}', ", PrototypeOf(member.EnclosingType()), member.MemberName);
             Visit(assignmentExpression.Right);
             Write(", this)");
             return null;
