@@ -50,7 +50,7 @@ namespace cil2as
                             // reference makes the class load.
                             WriteLine("c = {0};", type);
                         }
-                        WriteLine("return {0};", 44);
+                        WriteLine("return {0};", _types.Count);
                         EndBlock();
                     }
 

@@ -42,12 +42,13 @@ namespace cil2as
             if (ilRange != null)
             {
                 var instructionSymbol = methodSymbols.Instructions.FirstOrDefault(i => ilRange.Any((range) => range.Contains(i.Offset)));
-                // If no instruction falls inside the range, this dereferences null and throws.
+                // InstructionSymbol is a struct: where no instruction falls inside the range, the
+                // default one has no sequence point and the fallback below is used.
                 if (instructionSymbol.SequencePoint != null)
                     return SourceLocationFor(instructionSymbol.SequencePoint);
             }
-            // Falls back to the method's first sequence point. If the method has no instructions,
-            // this dereferences null.
+            // Falls back to the method's first sequence point, or to none where no instruction
+            // has one.
             var sp = methodSymbols.Instructions.FirstOrDefault(i => i.SequencePoint != null).SequencePoint;
             return sp != null ? SourceLocationFor(sp) : null;
         }

@@ -101,6 +101,7 @@ public class Top {}";
             Assert.DoesNotContain("Marked", index);
             // A delegate becomes Function and has no file to import.
             Assert.DoesNotContain("Changed", index);
+            Assert.Contains("return 2;", index);
             Assert.Equal(0, c.ExitCode);
         }
 

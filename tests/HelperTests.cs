@@ -84,10 +84,11 @@ public class Own : I { public void M() {} public int P { get { return 2; } } }";
             var compared = new BlockStatement
             {
                 new BinaryOperatorExpression(Variable("e", e), BinaryOperatorType.InEquality, new PrimitiveExpression(0)),
-                new BinaryOperatorExpression(Variable("e", e), BinaryOperatorType.Add, new PrimitiveExpression(1))
+                new BinaryOperatorExpression(Variable("e", e), BinaryOperatorType.Add, new PrimitiveExpression(1)),
+                new BinaryOperatorExpression(new PrimitiveExpression(1), BinaryOperatorType.Add, Variable("e", e))
             };
             new EraseEnums(Types, Inference).Run(compared);
-            Assert.Equal("e.value != 0;\nE.ValueOf(e.value + 1);", Lines(compared));
+            Assert.Equal("e.value != 0;\nE.ValueOf(e.value + 1);\nE.ValueOf(1 + e.value);", Lines(compared));
         }
 
         [Fact]

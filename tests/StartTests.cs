@@ -14,6 +14,10 @@ namespace Util { public class Counter { int n; public int Next() { return ++n; }
             Assert.Contains("package Shapes", conversion.Read("Shapes/Circle.as"));
             Assert.Contains("class Circle", conversion.Read("Shapes/Circle.as"));
             Assert.True(conversion.Exists("Util/Counter.as"));
+            // A relative output folder is made below the current one.
+            System.IO.Directory.SetCurrentDirectory(conversion.Directory);
+            Assert.Equal(0, conversion.Run("--out=relative").ExitCode);
+            Assert.True(System.IO.File.Exists(System.IO.Path.Combine(conversion.Directory, "relative/Util/Counter.as")));
         }
 
         [Fact]

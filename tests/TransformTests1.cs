@@ -44,6 +44,7 @@ public class C : Base, IShape {
     public string Letter(string s, char c) { return s[1] + c.ToString() + c; }
     public object Raw(string s) { return Flash.ActionScript.Expression(""{0}.length"", s); }
     public int Keyword(int @function, int @var) { return @function + @var; }
+    public void Triple(int[] a, int i) { a[i++] *= 3; }
     public int Sw(int k, int[] a) { switch (k) { case 1: a[0] = 1; goto default; case 2: return 2; default: a[1] = 4; return 3; } }
 } }";
 
@@ -76,6 +77,8 @@ public class C : Base, IShape {
             Assert.Contains("return s.charCodeAt(0);", c);
             Assert.Contains("return String.fromCharCode(s.charCodeAt(1)) + String.fromCharCode(c) + String.fromCharCode(c);", c);
             Assert.Contains("return s.length;", c);
+            // A compound assignment reads its target's index once.
+            Assert.Matches(@"a\.elements\[\((\$\d+) = i\+\+\)\] = int\(int\(a\.elements\[\1\]\) \* 3\);", c);
             var v = Read("N/V.as");
             Assert.Contains("public static function op_Addition_V_V(a: V, b: V): V {", v);
             Assert.Contains("public static function op_Explicit_Int32_V(x: int): V {", v);

@@ -26,7 +26,8 @@ namespace cil2as.Tests
     public void Fields() { Swap(ref field, ref items[0]); }
     public static void Pass(ref int a) { Swap(ref a, ref a); }
     [System.Runtime.InteropServices.DllImport(""native"")] static extern void Move(ref Pt p);
-    public void Ext() { Pt q = new Pt(); Move(ref q); }
+    [System.Runtime.InteropServices.DllImport(""native"")] static extern object Find(string name);
+    public object Ext() { Pt q = new Pt(); Move(ref q); return Find(""q""); }
     public bool Tested() { return Half(7, out field); } }
 public struct Pt { public int X; }").Read("N/C.as");
             Assert.Matches(@"function \w*Swap\w*\(a: CLIByRef, b: CLIByRef\): void", text);
@@ -47,6 +48,19 @@ public struct Pt { public int X; }").Read("N/C.as");
             // An extern method marshals the struct in its holder; the caller passes the holder uncopied.
             Assert.Matches(@"= Pt\.SizeOf;[\s\S]*p\.value\.MarshalTo\(p_ptr\);", text);
             Assert.Matches(@"Move\w*\(\w+\);", text);
+            // The data block is released before an object result is returned.
+            Assert.Matches(@"ReleaseStorageForDataBlock\(dataPtr\);\s+return UnityNative\.marshallmap\.getObjectWithId", text);
+        }
+
+        [Fact]
+        public void SerializableClassesRemapTheirUnityObjectFields()
+        {
+            var conversion = new Conversion(@"namespace UnityEngine { public class Object { } }
+namespace N { public class Holder { public class Tex : UnityEngine.Object { } }
+[System.Serializable] public class Saved { public Holder.Tex tex; } }").Run();
+            Assert.True(conversion.ExitCode == 0, conversion.Errors);
+            // A field of a nested type is a single reference too.
+            Assert.Contains("this.Saved$tex$ = Holder_Tex(remapper.GetNewInstanceToReplaceOldInstance(this.Saved$tex$));", conversion.Read("N/Saved.as"));
         }
 
         [Fact]

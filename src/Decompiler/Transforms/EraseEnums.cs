@@ -105,9 +105,10 @@ namespace cil2as.Decompiler.Transforms
             if (IsLogicalOperator(binaryOperatorExpressionOperator)) return null;
             if (IsStringConcat(binaryOperatorExpression)) return null;
 
-            // The enum type is taken from whichever side is typed, left first, so a literal on one
-            // side does not hide it.
-            var type = TypeOf(binaryOperatorExpression.Left) ?? TypeOf(binaryOperatorExpression.Right);
+            // The enum type is taken from whichever side is an enum, left first, so a number on one
+            // side (1 + e) does not hide it.
+            var type = TypeOf(binaryOperatorExpression.Left);
+            if (type == null || !type.IsEnum()) type = TypeOf(binaryOperatorExpression.Right);
             if (type == null || !type.IsEnum()) return null;
 
             ReplaceByValueAccess(binaryOperatorExpression.Left);

@@ -61,6 +61,8 @@ namespace cil2as.Decompiler.Transforms
 		private static BlockStatement FunctionBodyOf(AstNode node)
 		{
 			var function = UniquifyLocalVariables.FunctionOf(node);
+			// A lambda's temporary goes in its block, or in the enclosing function's where it has none.
+			if (function is LambdaExpression) return ((LambdaExpression) function).Body as BlockStatement ?? FunctionBodyOf(function);
 			var body = function == null ? null : function.GetChildByRole(Roles.Body);
 			return body == null || body.IsNull ? null : body;
 		}

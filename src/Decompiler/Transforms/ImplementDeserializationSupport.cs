@@ -351,9 +351,9 @@ namespace cil2as.Decompiler.Transforms
             foreach (var field in RemappableFields())
             {
 
-                // SimpleType fields are single object references; every other remappable field is
-                // taken to be an array and is cast to ComposedType in the array branch.
-                if (field.ReturnType is SimpleType)
+                // Array fields (a ComposedType) are remapped element by element; any other
+                // remappable field, named simply or qualified, is a single object reference.
+                if (!(field.ReturnType is ComposedType))
                 {
                     methodBody.Add(RemappingStatementForSimpleField(field));
                 }

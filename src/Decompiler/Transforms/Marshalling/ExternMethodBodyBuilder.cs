@@ -143,7 +143,7 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 					break;
 				case MetadataType.Class:
 				case MetadataType.Object:
-					PostInvocationSegment(ReturnFromObMap());
+					Return(ReturnFromObMap());
 					break;
 				case MetadataType.IntPtr:
 				case MetadataType.Char:
@@ -657,9 +657,9 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 			return MemoryWriteReference(new ThisReferenceExpression(), _method.DeclaringType().Definition());
 		}
 
-		private static Statement ReturnFromObMap()
+		private static Expression ReturnFromObMap()
 		{
-			return new ReturnStatement{Expression = MarshallMapGetOb(Registers.r_g0)};
+			return MarshallMapGetOb(Registers.r_g0);
 		}
 
 		private IEnumerable<Statement> MemoryWriteFor(ParameterDeclaration parameter)
