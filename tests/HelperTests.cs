@@ -105,7 +105,8 @@ public class Own : I { public void M() {} public int P { get { return 2; } } }";
                 NewArray(Type("S"), n.Clone()),
                 NewArray(system.String, n.Clone()),
                 new AssignmentExpression(new IndexerExpression(Variable("a", new ArrayType(system.Int32)), n.Clone()), new PrimitiveExpression(1)),
-                new IndexerExpression(Variable("a", new ArrayType(system.Int32)), n.Clone())
+                new IndexerExpression(Variable("a", new ArrayType(system.Int32)), n.Clone()),
+                new UnaryOperatorExpression(UnaryOperatorType.PostIncrement, new IndexerExpression(Variable("a", new ArrayType(system.Int32)), n.Clone()))
             };
             new EraseArrays(Inference, Types).Run(block);
             Assert.Equal(string.Join("\n",
@@ -116,7 +117,8 @@ public class Own : I { public void M() {} public int P { get { return 2; } } }";
                 "CLIArrayFactory.NewArrayOfValueType(typeof(S), n);",
                 "CLIArrayFactory.NewArrayWithLength(typeof(string), n);",
                 "a.elements[n] = 1;",
-                "(int)a.elements[n];"), Lines(block));
+                "(int)a.elements[n];",
+                "a.elements[n]++;"), Lines(block));
         }
 
         [Fact]
