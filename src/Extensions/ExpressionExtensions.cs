@@ -135,5 +135,11 @@ namespace cil2as.Extensions
         {
             return expression.Role == AssignmentExpression.LeftRole && expression.Parent is AssignmentExpression;
         }
+
+        public static bool IsIncrementOrDecrement(this AstNode node)
+        {
+            var unary = node as UnaryOperatorExpression;
+            return unary != null && new[] { UnaryOperatorType.Increment, UnaryOperatorType.Decrement, UnaryOperatorType.PostIncrement, UnaryOperatorType.PostDecrement }.Contains(unary.Operator);
+        }
     }
 }

@@ -81,7 +81,7 @@ namespace cil2as.Decompiler.Transforms
 			var op = unaryOperatorExpression.Operator;
 			var indexer = unaryOperatorExpression.Expression as IndexerExpression;
 			var increment = op == UnaryOperatorType.Increment || op == UnaryOperatorType.PostIncrement;
-			if (indexer == null || PropertyOf(indexer) == null || !increment && op != UnaryOperatorType.Decrement && op != UnaryOperatorType.PostDecrement)
+			if (indexer == null || PropertyOf(indexer) == null || !unaryOperatorExpression.IsIncrementOrDecrement())
 				return base.VisitUnaryOperatorExpression(unaryOperatorExpression, data);
 			var assignment = indexer.Clone().Assign(increment ? indexer.Clone().Plus(1) : indexer.Clone().Minus(1));
 			unaryOperatorExpression.ReplaceWith(assignment);

@@ -57,7 +57,7 @@ namespace cil2as.Decompiler.Transforms
             {
                 indexerExpression.Parent.ReplaceWith(SetValueFor(indexerExpression));
             }
-            else if (IsIncrementedOrDecremented(indexerExpression) && IsSingleDimension(indexerExpression))
+            else if (indexerExpression.Parent.IsIncrementOrDecrement() && IsSingleDimension(indexerExpression))
             {
                 // An element incremented or decremented in place is read and written through the
                 // elements store itself, since a cast is no operand for ++ or --.
@@ -267,12 +267,6 @@ namespace cil2as.Decompiler.Transforms
 		static IndexerExpression RawElementsIndexerFor(IndexerExpression indexerExpression)
 		{
 			return indexerExpression.Target.Detach().Member("elements").Indexer(indexerExpression.Arguments.DetachAll());
-		}
-
-		static bool IsIncrementedOrDecremented(IndexerExpression indexerExpression)
-		{
-			var unary = indexerExpression.Parent as UnaryOperatorExpression;
-			return unary != null && new[] { UnaryOperatorType.Increment, UnaryOperatorType.Decrement, UnaryOperatorType.PostIncrement, UnaryOperatorType.PostDecrement }.Contains(unary.Operator);
 		}
 
 		static bool IsSingleDimension(IndexerExpression indexerExpression)

@@ -64,8 +64,7 @@ namespace cil2as.Decompiler.Transforms
 		{
 			var invoke = TypeAnonymousMethods.InvokeMethodOf(TypeAnonymousMethods.DelegateTypeOf(lambda, _typeInference));
 			if (invoke != null) return invoke.ReturnType.MetadataType != MetadataType.Void;
-			var unary = body as UnaryOperatorExpression;
-			return !(body is AssignmentExpression || unary != null && new[] { UnaryOperatorType.Increment, UnaryOperatorType.Decrement, UnaryOperatorType.PostIncrement, UnaryOperatorType.PostDecrement }.Contains(unary.Operator));
+			return !(body is AssignmentExpression || body.IsIncrementOrDecrement());
 		}
 	}
 }
