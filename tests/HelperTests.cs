@@ -25,7 +25,8 @@ public interface I { void M(); int P { get; } }
 public class Base { public void M() {} }
 public class Derived : Base, I { int I.P { get { return 1; } } }
 public class MoreDerived : Derived, I {}
-public class Own : I { public void M() {} public int P { get { return 2; } } }";
+public class Own : I { public void M() {} public int P { get { return 2; } } }
+public class Outer { public class Inner {} }";
 
         private static readonly ModuleDefinition Module = ModuleDefinition.ReadModule(new Conversion(Source).Assembly);
         private static readonly PrimitiveTypeBuilder Types = new PrimitiveTypeBuilder(new FilteredDefinitionProvider(AnyMemberDefinitionFilter.Default, new[] {Module}));
@@ -151,6 +152,21 @@ public class Own : I { public void M() {} public int P { get { return 2; } } }";
             Assert.Equal("M:base.M();, get_P:return this.I.get_P;", Forwarders("Derived"));
             Assert.Equal("", Forwarders("MoreDerived"));
             Assert.Equal("", Forwarders("Own"));
+        }
+
+        [Fact]
+        public void ANestedClassGetsTheObjectBaseTypeAndTheTypeGetterLikeItsOuterClass()
+        {
+            var inner = new TypeDeclaration {Name = "Inner"}.WithAnnotation(Type("Outer/Inner"));
+            var outer = new TypeDeclaration {Name = "Outer", Members = {inner}}.WithAnnotation(Type("Outer"));
+            new NamespaceDeclaration {Name = "", Members = {outer}};
+            new IntroduceCLIObjectBaseType().Run(outer);
+            new IntroduceReflectionType().Run(outer);
+            foreach (var type in new[] {outer, inner})
+            {
+                Assert.Equal("CLIObject", Text(type.BaseTypes.Single()));
+                Assert.Contains(type.Members, m => m.Name == "$Type");
+            }
         }
 
         [Fact]

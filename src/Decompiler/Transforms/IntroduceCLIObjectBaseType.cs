@@ -15,6 +15,7 @@ namespace cil2as.Decompiler.Transforms
 	{
 		public override object VisitTypeDeclaration(TypeDeclaration typeDeclaration, object data)
 		{
+			base.VisitTypeDeclaration(typeDeclaration, data);
 			// Only classes qualify; structs, interfaces and enums keep their base types.
 			if (typeDeclaration.ClassType != ClassType.Class) return null;
 			TypeReference baseType = typeDeclaration.Definition().BaseType;

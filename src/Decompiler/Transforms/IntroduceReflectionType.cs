@@ -19,6 +19,7 @@ namespace cil2as.Decompiler.Transforms
 
 		public override Object VisitTypeDeclaration(TypeDeclaration typeDeclaration, Object data)
 		{
+			base.VisitTypeDeclaration(typeDeclaration, data);
 			var def = typeDeclaration.Definition();
 			if (def.IsInterface)
 			{
